@@ -8,7 +8,7 @@ namespace Tierfamilie.Core.Account;
 /// <summary>A failure that can be shown to the person.</summary>
 public sealed class ApiError : Exception
 {
-    public ApiError(string message, int status, string? code = null, JsonElement body = default) : base(message)
+    public ApiError(string message, int status = -1, string? code = null, JsonElement body = default) : base(message)
     {
         Status = status;
         Code = code;

@@ -213,7 +213,7 @@ public sealed class FigureFlow
     public async Task Agree()
     {
         _settings.FigureConsent = true;
-        _settings.Changed(persist: false);
+        _settings.Changed();
         await StartJob();
     }
 
@@ -387,8 +387,8 @@ public sealed class FigureFlow
             // its key is absent or false.
             if (check is null || !check.Ok) return [];
             return FigureText.Views
-                .Where(v => !check.Views.GetValueOrDefault(v.Key))
-                .Select(v => FigureText.MissingView(v.Key, IsDog))
+                .Where(v => !check.Views.GetValueOrDefault(v.Aspekt))
+                .Select(v => FigureText.MissingView(v.Aspekt, IsDog))
                 .ToList();
         }
     }

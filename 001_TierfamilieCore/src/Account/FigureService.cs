@@ -1,4 +1,3 @@
-using Tierfamilie.Core.Pets;
 
 namespace Tierfamilie.Core.Account;
 

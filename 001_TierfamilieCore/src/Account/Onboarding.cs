@@ -21,6 +21,8 @@ public enum OnboardingPage
     Pets,
     /// <summary>Der Autostart.</summary>
     Autostart,
+    /// <summary>Fertig.</summary>
+    Done,
 }
 
 /// <summary>Eine Rundgang-Seite: welche Anzeige, welcher Text.</summary>

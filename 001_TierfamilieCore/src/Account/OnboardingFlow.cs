@@ -216,7 +216,7 @@ public sealed class OnboardingFlow
         _ when Message is not null && !MessageIsInfo
             // Der Hinweis, dass noch kein Tier gewählt ist, ist kein Fehler
             // zum Wiederholen.
-            && !(Page == OnboardingPage.Pets && Message == OnboardingTexts.MovingIn()) => "Noch einmal versuchen",
+            && !(Page == OnboardingPage.Pets && Message == OnboardingTexts.MovingIn([])) => "Noch einmal versuchen",
         _ => "Weiter",
     };
 
@@ -330,7 +330,7 @@ public sealed class OnboardingFlow
     {
         if (on) State.Chosen.Add(sampleKey); else State.Chosen.Remove(sampleKey);
         // Clears only the "nothing chosen" hint, not other errors.
-        if (Message == OnboardingTexts.MovingIn()) Message = null;
+        if (Message == OnboardingTexts.MovingIn([])) Message = null;
         Notify();
     }
 
@@ -347,7 +347,7 @@ public sealed class OnboardingFlow
     {
         _ownNames[species] = name;
         // The hint goes only once a non-blank name is typed.
-        if (Message == OnboardingTexts.MovingIn() && name.Trim().Length > 0) Message = null;
+        if (Message == OnboardingTexts.MovingIn([]) && name.Trim().Length > 0) Message = null;
         Notify();
     }
 
@@ -463,7 +463,7 @@ public sealed class OnboardingFlow
                     }
                     // Kinds are saved before advancing. If saving throws, the step stays at
                     // Household and the error becomes the message.
-                    await _account.UpdateUser(kinds: wire);
+                    await _account.UpdateUser(household: wire);
                     State.Advance(true, false);
                     await LoadSamples();
                     // Samples are preselected only after they are loaded, using the ids of the
@@ -479,7 +479,7 @@ public sealed class OnboardingFlow
                     State.Existing = ExistingPets.Count;
                     if (!State.CanGoOn(true))
                     {
-                        Say(OnboardingTexts.MovingIn());
+                        Say(OnboardingTexts.MovingIn([]));
                         break;
                     }
                     await CreatePets();

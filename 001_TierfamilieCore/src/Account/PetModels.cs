@@ -35,7 +35,7 @@ public sealed record HomeInfo(DeviceInfo? Device,IReadOnlyList<PetPlace> Pets,IR
 }
 internal static class Json
 {
- public static string? Str(JsonElement e,string k)=>e.ValueKind == JsonValueKind.Object&&e.TryGetProperty(k,out JsonElement v)&&v.ValueKind == JsonValueKind.String?v.GetString():null;
+ public static string? Str(this JsonElement e,string k)=>e.ValueKind == JsonValueKind.Object&&e.TryGetProperty(k,out JsonElement v)&&v.ValueKind == JsonValueKind.String?v.GetString():null;
  public static int Int(JsonElement e,string k,int fallback=0)=>e.ValueKind == JsonValueKind.Object&&e.TryGetProperty(k,out JsonElement v)&&v.ValueKind == JsonValueKind.Number&&v.TryGetInt32(out int n)?n:fallback;
  public static IReadOnlyList<string> Strings(JsonElement e,string k)=>e.ValueKind == JsonValueKind.Object&&e.TryGetProperty(k,out JsonElement v)&&v.ValueKind == JsonValueKind.Array?(IReadOnlyList<string>)v.EnumerateArray().Where(x=>x.ValueKind == JsonValueKind.String).Select(x=>x.GetString()!).ToList():[];
  /// <summary>

@@ -13,30 +13,6 @@ public enum FigureStep
     Done,
 }
 
-public enum OnboardingStep
-{
-    Welcome,
-    SignIn,
-    Household,
-    Pets,
-    Autostart,
-    Done,
-}
-
-public enum OnboardingPage
-{
-    Welcome,
-    Character,
-    Travel,
-    Care,
-    Account,
-    Code,
-    Household,
-    Pets,
-    Autostart,
-    Done,
-}
-
 /// <summary>
 /// Keeps the sign-in token between runs.
 /// </summary>

@@ -161,7 +161,7 @@ public sealed partial class Cat
                 break;
             case Step.Sniff sniff:
             {
-                var anim = IsDog ? AnimKind.DogSniff : AnimKind.Sniff;
+                var anim = IsDog ? AnimKind.Sniff : AnimKind.Sniff;
                 Current = new Step.Pose(anim, sniff.Seconds);
                 _sniffing = true;
                 SetAnim(anim, true);
@@ -169,7 +169,7 @@ public sealed partial class Cat
             }
             case Step.Scratch scratch:
             {
-                var anim = IsDog ? AnimKind.Sniff : AnimKind.Scratch;
+                var anim = IsDog ? AnimKind.Sniff : AnimKind.Dig;
                 // A dog has no scratch animation, so it holds a 0.6 s sniff pose instead.
                 Current = IsDog ? new Step.Pose(anim, 0.6) : (Step)new Step.Once(anim);
                 _scratching = true;
@@ -327,7 +327,7 @@ public sealed partial class Cat
             }
             if (Rnd.Next() < 0.35)
             {
-                wake.Add(new Step.Pose(Rnd.Bool() ? AnimKind.Sit : AnimKind.Groom, Rnd.Range(2.5, 5.0)));
+                wake.Add(new Step.Pose(Rnd.Bool() ? AnimKind.Idle : AnimKind.Groom, Rnd.Range(2.5, 5.0)));
             }
             Plan.InsertRange(0, wake);
         }
@@ -397,7 +397,7 @@ public sealed partial class Cat
         // The step never overshoots the target. At speed 42 and dt 0.1 the cat moves 4.2 px.
         pos.X = Pos.X + Math.Sign(dx) * Math.Min(Math.Abs(dx), speed * dt);
         Pos = pos;
-        SetAnim(carrying ? AnimKind.CarryWalk : run ? AnimKind.Run : AnimKind.Walk, false);
+        SetAnim(carrying ? AnimKind.Carry : run ? AnimKind.Run : AnimKind.Walk, false);
     }
 
     /// <summary>Runs after the mouse pointer and pounces once it is right there.</summary>

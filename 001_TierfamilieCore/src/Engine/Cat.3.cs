@@ -244,7 +244,7 @@ public sealed partial class Cat
 		var footBefore = Pos.Y;
 		Vel += new Vec(0, Scene.Gravity * dt);
 		Pos += Vel * dt;
-		if (_fallTo == null) World.KeepInRoom(ref Pos, ref Vel, HalfW, margin: 0.35);
+		if (_fallTo == null) World.KeepInRoom(ref Pos, ref Vel, HalfW, bounce: 0.35);
 		var room = World.Room(Pos);
 		var ceiling = room.Top + 32 * S;
 		// Zeroing upward speed stops the cat from pressing into the room top. A fall to a fixed
@@ -259,8 +259,8 @@ public sealed partial class Cat
 			// relativ zur waagrechten Geschwindigkeit, damit es für jede Skalierung passt.
 			SetAnim(
 				Vel.Y < 0
-					? (-Vel.Y > Math.Abs(Vel.X) * 1.1 ? AnimKind.JumpUp : AnimKind.Jump)
-					: (Vel.Y > Math.Abs(Vel.X) * 0.7 ? AnimKind.JumpDown : AnimKind.Jump));
+					? (-Vel.Y > Math.Abs(Vel.X) * 1.1 ? AnimKind.LeapUp : AnimKind.Jump)
+					: (Vel.Y > Math.Abs(Vel.X) * 0.7 ? AnimKind.LeapDown : AnimKind.Jump));
 		}
 		else
 			SetAnim(-Vel.Y > 60 * D ? AnimKind.Jump : AnimKind.Fall);

@@ -41,10 +41,10 @@ public sealed partial class Cat
             {
                 _sandTimer = 0.35;
                 var dirty = UsingProp == PropKind.Litter && Scene.PropState.LitterDirt >= 0.25;
-                Spawn(dirty ? Glyph.Sparkle : Glyph.Dust, 28, dirty ? 9 : 6, dirty ? 1 : 4, dirty ? 7 : 3, dirty ? 1.2 : 0.6);
+                Spawn(dirty ? Glyph.Stink : Glyph.Dust, 28, dirty ? 9 : 6, dirty ? 1 : 4, dirty ? 7 : 3, dirty ? 1.2 : 0.6);
             }
             else if (_scratching && Anim is AnimKind.Swat or AnimKind.Dig)
-            { _sandTimer = 0.12; Spawn(UsingProp == PropKind.Litter ? Glyph.Grit : Glyph.Sand, Rnd.Range(24.0, 29), 2, Rnd.Range(-6.0, 10), Rnd.Range(6.0, 11), 0.5); }
+            { _sandTimer = 0.12; Spawn(UsingProp == PropKind.Litter ? Glyph.Sand : Glyph.Sand, Rnd.Range(24.0, 29), 2, Rnd.Range(-6.0, 10), Rnd.Range(6.0, 11), 0.5); }
             else if (Anim == AnimKind.Dig && !IsDog)
             { _sandTimer = 0.18; Spawn(Glyph.Sand, Rnd.Range(6.0, 12), 5, -Rnd.Range(8.0, 16), Rnd.Range(6.0, 12), 0.6); }
             else if (Anim == AnimKind.Eat && UsingProp == PropKind.Fountain && _propWorked)
@@ -116,16 +116,16 @@ public sealed partial class Cat
         // Mellow gets chance a, and the rest is split evenly. For example, sociability 0.5 and
         // shyness 0.2 give a = 0.425, so a roll below 0.7125 is Wriggly and anything higher is
         // Escape.
-        _holdMood = roll < a ? HoldMood.Mellow : roll < a + (1 - a) * 0.5 ? HoldMood.Wriggly : HoldMood.Escape;
+        _holdMood = roll < a ? HoldMood.Calm : roll < a + (1 - a) * 0.5 ? HoldMood.Wriggle : HoldMood.Escape;
         _holdTime = 0;
         _escapeAt = Rnd.Range(0.7, 2.2);
-        SetAnim(_holdMood == HoldMood.Mellow ? AnimKind.Dragged : AnimKind.Struggle, false);
+        SetAnim(_holdMood == HoldMood.Calm ? AnimKind.Dragged : AnimKind.Struggle, false);
     }
 
     private void HeldTick(double dt)
     {
         _holdTime += dt;
-        if (_holdMood == HoldMood.Mellow)
+        if (_holdMood == HoldMood.Calm)
             Jitter = Vec.Zero;
         else
         {
@@ -176,9 +176,9 @@ public sealed partial class Cat
 
         // Throw speed comes only from samples in the last 0.1 s. A span of 0.01 s or less yields
         // zero rather than dividing by a tiny interval.
-        var recent = _dragSamples.Where(s => now - s.T < 0.1).ToList();
-        var vel = recent.Count >= 2 && recent[^1].T - recent[0].T > 0.01
-            ? (recent[^1].P - recent[0].P) * (1.0 / (recent[^1].T - recent[0].T))
+        var recent = _dragSamples.Where(s => now - s.Time < 0.1).ToList();
+        var vel = recent.Count >= 2 && recent[^1].Time - recent[0].Time > 0.01
+            ? (recent[^1].Pos - recent[0].Pos) * (1.0 / (recent[^1].Time - recent[0].Time))
             : Vec.Zero;
         var len = vel.Length;
         var cap = 2200 * D;
@@ -187,7 +187,7 @@ public sealed partial class Cat
 
         // A mellow pet is always dropped calmly. Any other pet is dropped calmly only 30% of the
         // time and otherwise flees, annoyed for 12 s.
-        if (_holdMood == HoldMood.Mellow || Rnd.Next() < 0.3)
+        if (_holdMood == HoldMood.Calm || Rnd.Next() < 0.3)
             JustDropped = true;
         else
         {
@@ -266,7 +266,7 @@ public sealed partial class Cat
                 new Step.Walk(x + Rnd.Range(-70.0, 70) * S / 3, true),
                 new Step.Face(Rnd.Bool()),
                 new Step.Once(AnimKind.Meow),
-                new Step.Pose(IsDog ? AnimKind.Sit : AnimKind.Idle, Rnd.Range(2.0, 4)),
+                new Step.Pose(IsDog ? AnimKind.Idle : AnimKind.Idle, Rnd.Range(2.0, 4)),
             });
         Interrupt(plan);
     }

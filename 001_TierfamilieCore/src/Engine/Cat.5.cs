@@ -146,7 +146,7 @@ public sealed partial class Cat
             Add((0.6 + p.Curiosity + 0.6 * p.Sociability + Affection) * (0.4 + Energy) + TimeOnSupport / 90, ComeOutPlan);
         if (CanClimb)
         {
-            Add(p.Curiosity * Energy * 1.6 * Forced("climb"), () => InstalledCurrentPlan());
+            Add(p.Curiosity * Energy * 1.6 * Forced("climb"), () => ClimbPlan());
             Add(p.Curiosity * Energy * 1.2 * Forced("jump"), JumpToPlatformPlan);
             if (onPlatform)
                 Add((1.2 + 1.6 * p.Activity) * (0.4 + Energy) * Forced("hop"), JumpToPlatformPlan);

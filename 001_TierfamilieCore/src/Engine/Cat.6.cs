@@ -170,6 +170,18 @@ public sealed partial class Cat
         return [Step.FaceMouseStep, new Step.Once(AnimKind.Meow), new Step.Pose(AnimKind.Idle, Rnd.Range(1.5, 3))];
     }
 
+    /// Curiosity: walks to a placed prop on its own ground, faces it and sniffs; null when none is reachable.
+    internal List<Step>? SniffPropPlan()
+    {
+        if (!IsGrounded) return null;
+        var near = Scene.Props.Where(p => p.Body.Resting && OnSameGround(p.Body.Support, p.Body.Pos)).ToList();
+        if (near.Count == 0) return null;
+        var prop = Rnd.Pick(near);
+        var to = WalkRange().Clamp(prop.Spot(this).X);
+        return [new Step.Walk(to), new Step.Face(prop.Body.Pos.X > to),
+                new Step.Sniff(Rnd.Range(1.5, 3.0)), new Step.Pose(AnimKind.Idle, Rnd.Range(1, 2))];
+    }
+
     // --- must-go ------------------------------------------------------------------
 
     public bool IsWaitingAtFlap => _waitSince != null && NeedsOut && !Exited && Scene.Present != null;
@@ -265,7 +277,7 @@ public sealed partial class Cat
         var hesitate = .2 + 1.3 * (1 - affinity) * Rnd.Range(.6, 1);                 // a loved dog hesitates less
         var toying = _sniffing && p.Curiosity > .7;
         if (toying) hesitate += Math.Min(3, Rnd.Range(1.0, 3));
-        plan.Add(new Step.Pose(toying ? AnimKind.Pounce : AnimKind.Sit, hesitate));
+        plan.Add(new Step.Pose(toying ? AnimKind.Crouch : AnimKind.Idle, hesitate));
         if (IsOnPlatform) plan.AddRange(JumpDownPlan() ?? []);
 
         plan.AddRange(ToYou());
@@ -302,7 +314,7 @@ public sealed partial class Cat
         FacingRight = want > 0;
         // Step at most speed*dt so the dog never overshoots its place.
         Pos = Pos with { X = Pos.X + Math.Sign(want) * Math.Min(Math.Abs(want), (run ? 165 : 60) * SpeedFactor * dt) };
-        SetAnim(CarriesBall ? AnimKind.FetchBack : run ? AnimKind.Run : AnimKind.Walk);
+        SetAnim(CarriesBall ? AnimKind.Carry : run ? AnimKind.Run : AnimKind.Walk);
     }
 
     public void Command(DogCommand c)

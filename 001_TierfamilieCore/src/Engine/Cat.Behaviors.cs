@@ -202,7 +202,7 @@ public sealed partial class Cat
 			new Step.Walk(sx, Abs(sx - Pos.X) > 300 * D),
 			Step.FaceMouseStep,
 			new Step.Pose(AnimKind.Wag, Rnd.Range(1.2, 2.5)),
-			new Step.Pose(Rnd.Bool() ? AnimKind.Idle : AnimKind.Sit, Rnd.Range(1.5, 3.0)),
+			new Step.Pose(Rnd.Bool() ? AnimKind.Idle : AnimKind.Idle, Rnd.Range(1.5, 3.0)),
 		};
 	}
 
@@ -219,7 +219,7 @@ public sealed partial class Cat
 			var jd = JumpDownPlan();
 			if (jd is not null) plan.AddRange(jd);
 		}
-		plan.AddRange(new Step[] { new Step.Walk(sx, IsDog), Step.FaceMouseStep, new Step.Pose(IsDog ? AnimKind.Wag : AnimKind.Pet, Rnd.Range(1, 1.8)), Step.HeartsStep,
+		plan.AddRange(new Step[] { new Step.Walk(sx, IsDog), Step.FaceMouseStep, new Step.Pose(IsDog ? AnimKind.Wag : AnimKind.Happy, Rnd.Range(1, 1.8)), Step.HeartsStep,
 			Rnd.Bool() ? new Step.Pose(AnimKind.Loaf, Rnd.Range(10,30)) : (Step)new Step.Pose(AnimKind.Sleep, Rnd.Range(30,90)) });
 		return plan;
 	}

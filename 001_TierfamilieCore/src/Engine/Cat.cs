@@ -1,5 +1,4 @@
 using Tierfamilie.Core.Art;
-using Tierfamilie.Core.Logic;
 using Tierfamilie.Core.Model;
 
 namespace Tierfamilie.Core.Engine;
@@ -326,7 +325,7 @@ public sealed partial class Cat
         : NeedsOut && Scene.Present != null ? "Muss raus"
         : IsHungry ? "Hunger!"
         : IsThirsty ? "Durst!"
-        : UsingProp is PropKind.Bowl or PropKind.DryFood ? "Frisst"
+        : UsingProp is PropKind.Bowl or PropKind.DogBowl ? "Frisst"
         : UsingProp == PropKind.Fountain ? "Trinkt"
         : UsingProp == PropKind.Litter ? "Auf dem Klo"
         : _sniffing ? "Schnuffelt"

@@ -1,7 +1,5 @@
 namespace Tierfamilie.Core.Engine;
 
-public enum FlapPhase { Closed, Opening, Open, Closing }
-
 /// <summary>
 /// Die Katzenklappe in der Wand. Geht oder kommt ein Tier, öffnet sie sich
 /// und schließt danach wieder.

@@ -38,9 +38,9 @@ public sealed class Scene
             case PropKind.Litter: Settings.LitterBox = false; break;
             default: throw new ArgumentOutOfRangeException(nameof(k), k, null);
         }
-        // This only switches the setting off and reports it with persistPositions false. The prop
-        // itself is left in place by this call.
-        Settings.Changed(persistPositions: false);
+        // This only switches the setting off and reports it. The prop itself is left in place by
+        // this call.
+        Settings.Changed();
     }
 
     /// <summary>Set up again after the displays changed: back onto whatever floor there now is.</summary>
@@ -577,7 +577,7 @@ public sealed class Scene
         }
         Flap.Tick(dt, exiting);
         // The flap is hidden only after it has closed, so it never vanishes mid-swing.
-        if (_flapHideAt >= 0 && _homeTime >= _flapHideAt && Flap.Phase == Tierfamilie.Core.Model.FlapPhase.Closed)
+        if (_flapHideAt >= 0 && _homeTime >= _flapHideAt && Flap.Phase == Tierfamilie.Core.Engine.FlapPhase.Closed)
         { Flap.Visible = false; _flapHideAt = -1; }
     }
 

@@ -1,5 +1,4 @@
 using Tierfamilie.Core.Art;
-using Tierfamilie.Core.World;
 
 namespace Tierfamilie.Core.Engine;
 
@@ -19,7 +18,7 @@ public abstract record Step
     /// <summary>Plays an animation and completes when it ends.</summary>
     public sealed record Once(AnimKind Anim) : Step;
     /// <summary>Walks to a world x, then waits for arrival.</summary>
-    public sealed record Walk(double X, bool Run) : Step;
+    public sealed record Walk(double X, bool Run = false) : Step;
     /// <summary>Walks to a spot at the given speed, then waits.</summary>
     public sealed record WalkOut(Vec To, double Speed) : Step;
     public sealed record Face(bool Right) : Step;

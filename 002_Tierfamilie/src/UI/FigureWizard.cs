@@ -385,7 +385,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         // The views row appears only once the flow reports any views.
         if (_flow.Views.Count > 0)
             Say(string.Join("   ", FigureText.Views.Select(v =>
-                (_flow.Views.TryGetValue(v.Key, out var have) && have ? "✓ " : "○ ") + v.Caption)));
+                (_flow.Views.TryGetValue(v.Aspekt, out var have) && have ? "✓ " : "○ ") + v.Titel)));
 
         Buttons(
             B("Fotos prüfen", () => _flow.CheckPhotos(), _flow.CanCheck),
@@ -687,7 +687,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         var list = new System.Windows.Forms.FlowLayoutPanel { FlowDirection = System.Windows.Forms.FlowDirection.TopDown, AutoSize = true, WrapContents = false, Padding = new(12) };
         list.Controls.Add(Ui.Text("Was stimmt nicht?", true, 520));
         // The first reason is preselected, so First(r => r.Checked) always finds one.
-        var reasons = FigureText.Reasons.Select((r, i) => new System.Windows.Forms.RadioButton { Text = r.Text, Tag = r.Code, AutoSize = true, Checked = i == 0 }).ToList();
+        var reasons = FigureText.Reasons.Select((r, i) => new System.Windows.Forms.RadioButton { Text = r.Grund, Tag = r.Aspekt, AutoSize = true, Checked = i == 0 }).ToList();
         foreach (var radio in reasons) list.Controls.Add(radio);
         list.Controls.Add(Ui.Text("Magst du mehr erzählen?", false, 520));
         var note = new System.Windows.Forms.TextBox { Multiline = true, Width = 360, Height = 80, MaxLength = 500 };

@@ -290,6 +290,6 @@ internal sealed class DesktopHost : IHost
 
     public SpriteSet SpritesFor(CatProfile profile) => _sprites.For(profile);
 
-    public (int width, int height) PropSize(PropKind kind, string style)
+    public (int Width, int Height) PropSize(PropKind kind, string style)
         => _sprites.Prop(kind, style) is [var frame, ..] ? (frame.Image.Width, frame.Image.Height) : PropKinds.FallbackSize(kind);
 }

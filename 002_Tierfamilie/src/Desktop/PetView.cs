@@ -81,9 +81,10 @@ internal sealed class PetView : IDisposable
         }
 
         if (!_visible) { Window.SetVisible(_visible = true); _zVersion = -1; }
-        // The Z layer is set again when it changes, and once a second since other windows come
-        // and go in front.
-        if (c.ZVersion != _zVersion || _stage.Seconds - _zPlacedAt > 1) PlaceZ();
+        // The Z layer is set again when it changes. Behind or on a window it is set once a second
+        // too, since other windows come and go in front; in front it stays, so an open menu is
+        // not covered.
+        if (c.ZVersion != _zVersion || (c.Z.Kind != ZKind.Front && _stage.Seconds - _zPlacedAt > 1)) PlaceZ();
     }
 
     private void PlaceZ()

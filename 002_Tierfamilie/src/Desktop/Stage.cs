@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Tierfamilie.Core;
 using Tierfamilie.Core.Engine;
 using Tierfamilie.Core.Model;
+using Tierfamilie.Native;
 
 namespace Tierfamilie.Desktop;
 
@@ -165,6 +166,14 @@ internal sealed class Stage : IDisposable
         return _menu = new ContextMenuStrip();
     }
 
+    private static void Show(ContextMenuStrip m, Vec at)
+    {
+        // The pets' windows never take the focus. Made the foreground first, as the tray icon
+        // does, the menu closes when the user clicks elsewhere.
+        Win32.SetForegroundWindow(m.Handle);
+        m.Show(new Point((int)at.X, (int)at.Y));
+    }
+
     private static ToolStripMenuItem Title(string text) => new(text) { Enabled = false };
 
     /// <summary>A prop's own menu: fill, clean or switch it, or put it away.</summary>
@@ -195,7 +204,7 @@ internal sealed class Stage : IDisposable
         }
         m.Items.Add(new ToolStripSeparator());
         m.Items.Add("Wegräumen", null, (_, _) => Scene.PutAway(kind));
-        m.Show(new Point((int)at.X, (int)at.Y));
+        Show(m, at);
     }
 
     /// <summary>A pet's menu: play and treats; for a dog also the commands, the ball and the walk.</summary>
@@ -218,7 +227,7 @@ internal sealed class Stage : IDisposable
         }
         m.Items.Add("Spielen", null, (_, _) => cat.Play());
         m.Items.Add("Leckerlis geben …", null, (_, _) => FeedRequested?.Invoke());
-        m.Show(new Point((int)at.X, (int)at.Y));
+        Show(m, at);
     }
 
     public void Dispose()

@@ -141,6 +141,9 @@ internal static class Win32
     public static extern bool ShowWindow(nint hwnd, int cmd);
 
     [DllImport("user32.dll")]
+    public static extern bool SetForegroundWindow(nint hwnd);
+
+    [DllImport("user32.dll")]
     public static extern nint GetWindow(nint hwnd, uint cmd);
 
     [DllImport("user32.dll")]

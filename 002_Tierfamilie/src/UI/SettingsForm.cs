@@ -376,7 +376,7 @@ internal sealed class SettingsForm : Form
         try { found = await VetSearch.Search(_account.Api, query, emergency); }
         catch (ApiError e)
         {
-            if (mine == _search && !IsDisposed) Say(_vetMessage, e.Status == 0 ? AccountService.NoConnectionText : e.Message);
+            if (mine == _search && !IsDisposed) Say(_vetMessage, e.Message);
             return;
         }
         // A later search or a closed window makes this answer stale.

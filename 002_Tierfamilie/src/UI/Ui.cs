@@ -40,9 +40,12 @@ internal static class Ui
     public static Label Text(string text, bool big = false, int w = 520)
     {
         var label = new Label { Text = text, AutoSize = true, MaximumSize = new(w, 0), Margin = new(3, big ? 12 : 3, 3, 3) };
-        if (big) label.Font = new Font(SystemFonts.MessageBoxFont!.FontFamily, 11, FontStyle.Bold);
+        if (big) label.Font = Heading;
         return label;
     }
+
+    /// <summary>One font for every heading; a label does not dispose a font it was given.</summary>
+    static readonly Font Heading = new(SystemFonts.MessageBoxFont!.FontFamily, 11, FontStyle.Bold);
 
     /// <summary>A grey text that explains what stands above it.</summary>
     public static Label Hint(string text, int w) => new()

@@ -1,0 +1,36 @@
+using Tierfamilie.Core.Account;
+using Tierfamilie.Core.Model;
+using Xunit;
+
+namespace Tierfamilie.Tests.Server;
+
+/// <summary>Two devices of one account keeping their pets in step through the stand-in.</summary>
+public class SyncTests
+{
+    [Fact]
+    public async Task AddedPetItsNeedsAndItsDeletionReachTheOtherDevice()
+    {
+        await using var server = await StandIn.Start();
+        var needs = new Dictionary<string, double>();
+        var laptopCats = new AppSettings();
+        var laptop = await server.SignIn("du@example.com", "Laptop", laptopCats, _ => needs.Count > 0 ? needs : null);
+        var officeCats = new AppSettings();
+        var office = await server.SignIn("du@example.com", "Büro", officeCats);
+
+        await laptop.AddCat("Minka");
+        await office.Sync();
+        var minka = Assert.Single(officeCats.Cats);
+        Assert.Equal("Minka", minka.Name);
+
+        needs[CatState.Hunger] = 0.25;
+        await laptop.Sync();
+        await office.Sync();
+        Assert.Equal(0.25, office.ServerState(minka.Id)![CatState.Hunger]);
+
+        laptopCats.Cats = [];
+        await laptop.Sync();
+        await office.Sync();
+        Assert.Empty(officeCats.Cats);
+        Assert.Null(laptop.LastError);
+    }
+}

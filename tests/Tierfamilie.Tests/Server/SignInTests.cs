@@ -60,4 +60,21 @@ public class SignInTests
         await one.RefreshDeletion();
         Assert.False(one.DeletionPending);
     }
+
+    [Fact]
+    public async Task ATokenTheServerNoLongerKnowsSignsTheDeviceOutAndSaysWhy()
+    {
+        await using var server = await StandIn.Start();
+        var leaving = await server.SignIn("du@example.com", "Laptop");
+        var other = await server.SignIn("du@example.com", "Büro");
+        await leaving.RequestDeletion();
+
+        server.State.Tokens.Clear();
+        await leaving.Sync();
+        await other.Sync();
+
+        Assert.False(leaving.IsSignedIn || other.IsSignedIn);
+        Assert.Equal(AccountService.DeletedText, leaving.LastError);
+        Assert.Equal(AccountService.ExpiredText, other.LastError);
+    }
 }

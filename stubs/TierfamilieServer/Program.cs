@@ -10,8 +10,8 @@ public static class Program
 
     /// <summary>
     /// The stand-in, built from the command line (e.g. <c>--urls http://127.0.0.1:5080</c>). Each
-    /// part of the server maps its own routes under <c>/api</c>; the state is one
-    /// <see cref="ServerState"/> for the whole run.
+    /// part of the server maps its own routes under <c>/api</c> with one Map call here; the state
+    /// is one <see cref="ServerState"/> for the whole run, which a route takes as a parameter.
     /// </summary>
     public static WebApplication Build(string[] args)
     {

@@ -8,7 +8,7 @@ namespace TierfamilieServer;
 
 public static class VetRoutes
 {
-    static readonly JsonArray Vets = JsonNode.Parse(typeof(VetRoutes).Assembly.GetManifestResourceStream("vets.json")!)!.AsArray();
+    static readonly JsonArray Vets = JsonNode.Parse(typeof(VetRoutes).Assembly.GetManifestResourceStream("vets.json")!)!["vets"]!.AsArray();
 
     public static void Map(RouteGroupBuilder api)
     {

@@ -31,7 +31,7 @@ internal static class PagePictures
         AppPaths.DataDir = Path.Combine(Path.GetTempPath(), "tierfamilie-bilder-" + Guid.NewGuid().ToString("N")[..8]);
         // Each run closes its window before the next opens. Under the default shutdown mode, the
         // first Close would end the application.
-        var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        var app = new System.Windows.Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         int result = 0;
         app.Startup += async (_, _) =>
         {

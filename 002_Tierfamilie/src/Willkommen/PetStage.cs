@@ -105,15 +105,15 @@ internal sealed class PetStage : FrameworkElement
             {
                 // && binds tighter than ||: every pet walks in after the first Show, and on the
                 // first Show only dogs on the greeting page do.
-                bool walksIn = _started || page == OnboardingPage.LandingGreeting && pet.IsDog;
+                bool walksIn = _started || page == OnboardingPage.Welcome && pet.IsDog;
                 // Beim ersten Zeigen steht jedes Tier schon da; kommt eines später dazu (oder
                 // ist es auf der Begrüßungsseite ein Hund), läuft es von der Seite herein.
                 actor = new Actor(pet)
                 {
-                    X = walksIn ? (place.X < 210 || page == OnboardingPage.LandingGreeting ? -Out : W + Out) : place.X,
+                    X = walksIn ? (place.X < 210 || page == OnboardingPage.Welcome ? -Out : W + Out) : place.X,
                     Since = Clock,
                 };
-                actor.CheerOnArrival = page == OnboardingPage.FamilyIntro;
+                actor.CheerOnArrival = page == OnboardingPage.Pets;
                 _actors.Add(actor);
             }
             // A pet that keeps the same Pace keeps its current target, so re-showing a page does
@@ -151,33 +151,33 @@ internal sealed class PetStage : FrameworkElement
         var d = new Dictionary<string, Place>();
         switch (page)
         {
-            case OnboardingPage.LandingGreeting:
+            case OnboardingPage.Welcome:
                 d["mara"] = new Place(175, AnimKind.Idle);
                 d["donna"] = new Place(260, AnimKind.Idle);
                 d["pixie"] = new Place(345, AnimKind.Idle);
                 d["balu"] = new Place(85, AnimKind.Idle);
                 break;
-            case OnboardingPage.ScanIntro:
-                d["donna"] = new Place(78, AnimKind.Bed);
-                d["pixie"] = new Place(350, AnimKind.CoffeeBrush);
+            case OnboardingPage.Character:
+                d["donna"] = new Place(78, AnimKind.Sleep);
+                d["pixie"] = new Place(350, AnimKind.Groom);
                 d["mara"] = new Place(160, AnimKind.Idle, (160, 268));
                 break;
-            case OnboardingPage.LimitsIntro:
+            case OnboardingPage.Travel:
                 d["donna"] = new Place(64, AnimKind.Idle);
-                d["pixie"] = new Place(132, AnimKind.TableSit);
+                d["pixie"] = new Place(132, AnimKind.Idle);
                 d["mara"] = new Place(Home, AnimKind.Idle);
                 break;
-            case OnboardingPage.TrustIntro:
-                d["balu"] = new Place(104, AnimKind.BookSit);
+            case OnboardingPage.Care:
+                d["balu"] = new Place(104, AnimKind.Idle);
                 d["mara"] = new Place(228, AnimKind.Idle);
-                d["donna"] = new Place(300, AnimKind.TableSit);
+                d["donna"] = new Place(300, AnimKind.Idle);
                 d["pixie"] = new Place(368, AnimKind.Idle);
                 break;
-            case OnboardingPage.PartnerIntro:
-            case OnboardingPage.TransitionIntro:
+            case OnboardingPage.Account:
+            case OnboardingPage.Code:
                 d["balu"] = new Place(96, AnimKind.Idle);
                 d["mara"] = new Place(176, AnimKind.Idle);
-                d["donna"] = new Place(256, AnimKind.TableSit);
+                d["donna"] = new Place(256, AnimKind.Idle);
                 d["pixie"] = new Place(336, AnimKind.Idle);
                 break;
             default:
@@ -189,8 +189,7 @@ internal sealed class PetStage : FrameworkElement
                 double step = n <= 1 ? 0 : Math.Min(84.0, 300.0 / (n - 1));
                 for (int i = 0; i < n; i++)
                     d[cast[i].Id] = new Place(210 + (i - (n - 1) / 2.0) * step,
-                        page == OnboardingPage.AppliancesIntro ? AnimKind.Bed
-                        : i % 3 == 1 ? AnimKind.TableSit : AnimKind.Idle);
+                        page == OnboardingPage.Autostart ? AnimKind.Sleep : AnimKind.Idle);
                 break;
         }
         // The fixed pages name pets by id; ids not in the cast are dropped here.
@@ -299,7 +298,7 @@ internal sealed class PetStage : FrameworkElement
                 // Wer zur Familienseite ankommt, freut sich.
                 if (a.CheerOnArrival) Happy(a, now);
                 a.CheerOnArrival = false;
-                if (_page == OnboardingPage.LandingGreeting && a.Id == "balu")
+                if (_page == OnboardingPage.Welcome && a.Id == "balu")
                 {
                     var mara = _actors.FirstOrDefault(z => z.Id == "mara");
                     if (mara != null) Heart(mara.X, now);     // Balu schnuppert bei Mara
@@ -348,7 +347,7 @@ internal sealed class PetStage : FrameworkElement
     }
 
     // Auf dieser Seite folgt Mara nach einer kurzen Pause dem festen Weg durch die Klappe.
-    private bool MaraTravels(Actor a) => _page == OnboardingPage.LimitsIntro && a.Id == "mara"
+    private bool MaraTravels(Actor a) => _page == OnboardingPage.Travel && a.Id == "mara"
         && !a.Leaving && (T > 1.4 || !_animate);
 
     // Lage, Animation, Blickrichtung und Deckkraft zur Zeit u ∈ [0,10.5): zur Klappe,
@@ -467,11 +466,11 @@ internal sealed class PetStage : FrameworkElement
 
         switch (_page)
         {
-            case OnboardingPage.LimitsIntro:
+            case OnboardingPage.Travel:
                 Devices(dc);
                 Flap(dc, TravelFlap, TravelFlapPhase(out var scanPhase), scanPhase);
                 break;
-            case OnboardingPage.TrustIntro:
+            case OnboardingPage.Care:
                 Cards(dc);
                 break;
             case OnboardingPage.Done:
@@ -508,11 +507,11 @@ internal sealed class PetStage : FrameworkElement
         }
 
         // Der Hinweis zum kleinen Spiel, bis zum ersten Klick.
-        if (_page == OnboardingPage.ScanIntro && !_hintDone)
+        if (_page == OnboardingPage.Character && !_hintDone)
             Sign(dc, "Klick eins an!", 214, 236);
 
         // Schlafende Tiere schnarchen.
-        if (_page == OnboardingPage.AppliancesIntro) Snore(dc, now);
+        if (_page == OnboardingPage.Autostart) Snore(dc, now);
     }
 
     private void Pet(DrawingContext dc, CatProfile p, AnimKind kind, double animT,
@@ -711,7 +710,7 @@ internal sealed class PetStage : FrameworkElement
     private void Snore(DrawingContext dc, double now)
     {
         // Über bis zu drei schlafenden Tieren steigt ein z auf; ohne Animation steht es still.
-        foreach (var a in _actors.Where(a => !a.Walking && a.Rest == AnimKind.Bed && !a.Leaving).Take(3))
+        foreach (var a in _actors.Where(a => !a.Walking && a.Rest == AnimKind.Sleep && !a.Leaving).Take(3))
         {
             // Each z cycles every 2 s; the X/97 offset keeps pets out of step. Opacity sin(π·p) is
             // 0 at both ends of the cycle.

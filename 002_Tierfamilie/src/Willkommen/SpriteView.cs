@@ -85,7 +85,7 @@ internal sealed class SpriteView : FrameworkElement
         bool happy = clock < _happyUntil;
         double elapsed = clock - _started;
         var kind = happy ? AnimKind.Happy
-            : (int)(elapsed / 6.0) % 2 == 1 ? AnimKind.WalkRight : AnimKind.Idle;
+            : (int)(elapsed / 6.0) % 2 == 1 ? AnimKind.Walk : AnimKind.Idle;
         // Happy time counts from the latest Cheer, so cheering again restarts the animation.
         double inCycle = happy ? clock - (_happyUntil - HappySeconds) : elapsed % 6.0;
         // When still, the first frame of idle or happy is shown.

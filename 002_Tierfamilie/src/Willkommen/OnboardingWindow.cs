@@ -288,6 +288,7 @@ internal sealed class OnboardingWindow : Window
         Add(email);
 
         var link = new Hyperlink(new Run(Onboarding.PrivacyText));
+        link.SetResourceReference(TextElement.ForegroundProperty, Theme.Accent);
         link.Click += (_, _) => Open(Onboarding.PrivacyUrl);
         var note = Small(OnboardingTexts.PrivacyNoteBefore);
         note.Inlines.Add(link);
@@ -371,13 +372,15 @@ internal sealed class OnboardingWindow : Window
             Add(Small(OnboardingTexts.AlreadyHere + ": " + string.Join(", ", _flow.ExistingPets)));
 
         if (_flow.Samples is null) Add(Small(OnboardingTexts.Loading));
+        // One tile a sample: the pet above its box. SpriteView draws a whole frame, 96 units high.
+        var tiles = new WrapPanel();
         foreach (var sample in _flow.SamplesForHousehold)
         {
-            var row = new StackPanel { Orientation = Orientation.Horizontal };
+            var tile = new StackPanel { Width = 140, Margin = new Thickness(0, 0, 8, 8) };
             SpriteView? sprite = null;
             if (sample.Profile is not null)
-                row.Children.Add(sprite = new SpriteView(_sprites, sample.Profile, 48) { Animate = Stage.Animate });
-            var box = new CheckBox { Content = sample.Label, Margin = new Thickness(8, 0, 0, 0) };
+                tile.Children.Add(sprite = new SpriteView(_sprites, sample.Profile, 96) { Animate = Stage.Animate });
+            var box = new CheckBox { Content = sample.Name, ToolTip = sample.About, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             box.Click += (_, _) =>
             {
                 _flow.Toggle(sample.Key, box.IsChecked == true);
@@ -388,9 +391,10 @@ internal sealed class OnboardingWindow : Window
                 box.IsChecked = _flow.State.Chosen.Contains(sample.Key);
                 box.IsEnabled = !_flow.Busy;
             });
-            row.Children.Add(box);
-            Add(row);
+            tile.Children.Add(box);
+            tiles.Children.Add(tile);
         }
+        Add(tiles);
 
         foreach (var species in _flow.OwnSpecies)
         {

@@ -24,6 +24,7 @@ public static class Program
         AccountRoutes.Map(api);
         PetRoutes.Map(api);
         VetRoutes.Map(api);
+        FigureRoutes.Map(api);
         return app;
     }
 }

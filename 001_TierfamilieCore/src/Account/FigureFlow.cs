@@ -287,7 +287,7 @@ public sealed class FigureFlow
             {
                 p.Error = e.Status == 0 ? "Nicht hochgeladen." : FigureText.UploadError(e.Code);
                 // Bei zu vielen Fotos hilft der gleiche Versuch nie.
-                p.CanRetry = e.Status == 0 || e.Code is not "zu_viele";
+                p.CanRetry = e.Status == 0 || e.Code is not "zu_viele_fotos";
             }
             finally
             {

@@ -66,14 +66,14 @@ public static class FigureRoutes
 
         api.MapPost("figures/{id}/fotos", async (string id, HttpContext http, ServerState s) =>
         {
-            if (http.Request.ContentType?.Split(';')[0].Trim() != "image/jpeg")
-                return Reply.Error(StatusCodes.Status415UnsupportedMediaType, "dateityp", FigureText.Unreadable);
             using var read = new MemoryStream();
             await http.Request.Body.CopyToAsync(read);
             byte[] jpeg = read.ToArray();
             return Of(http, s, id, (c, f) =>
             {
                 if (Locked(f)) return State();
+                if (http.Request.ContentType?.Split(';')[0].Trim() != "image/jpeg")
+                    return Reply.Error(StatusCodes.Status415UnsupportedMediaType, "dateityp", FigureText.Unreadable);
                 if (jpeg.Length > MaxBytes) return Reply.Error(StatusCodes.Status413PayloadTooLarge, "zu_gross", FigureText.TooBig);
                 if (f.Photos.Count >= FigureFlow.MaxPhotos)
                     return Reply.Error(StatusCodes.Status409Conflict, "zu_viele_fotos", FigureText.TooMany);

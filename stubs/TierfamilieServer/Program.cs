@@ -25,6 +25,7 @@ public static class Program
         PetRoutes.Map(api);
         VetRoutes.Map(api);
         PlacesRoutes.Map(api);
+        FigureRoutes.Map(api);
         return app;
     }
 }

@@ -169,7 +169,7 @@ public sealed partial class Cat
             }
             case Step.Scratch scratch:
             {
-                var anim = IsDog ? AnimKind.Sniff : AnimKind.Dig;
+                var anim = IsDog ? AnimKind.Sniff : AnimKind.Swat;
                 // A dog has no scratch animation, so it holds a 0.6 s sniff pose instead.
                 Current = IsDog ? new Step.Pose(anim, 0.6) : (Step)new Step.Once(anim);
                 _scratching = true;

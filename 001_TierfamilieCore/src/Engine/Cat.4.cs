@@ -295,7 +295,7 @@ public sealed partial class Cat
     }
 
     public void SleepNow() => Interrupt([new Step.Pose(AnimKind.Knead, Rnd.Range(1.5, 3)), new Step.Pose(AnimKind.Sleep, Rnd.Range(90.0, 240))]);
-    public void WakeUp() { if (Anim is AnimKind.Loaf or AnimKind.Sleep) Interrupt([new Step.Once(AnimKind.Stretch), new Step.Once(IsDog ? AnimKind.Wag : AnimKind.Shake), new Step.Once(AnimKind.Yawn)]); }
+    public void WakeUp() { if (Anim is AnimKind.Loaf or AnimKind.Sleep) Interrupt([new Step.Once(AnimKind.Stretch), IsDog ? new Step.Pose(AnimKind.Wag, Rnd.Range(1.0, 2.0)) : new Step.Once(AnimKind.Shake), new Step.Once(AnimKind.Yawn)]); }
 
     public void Play() => Interrupt([new Step.Pose(AnimKind.Crouch, 0.8), new Step.ChaseMouse(8), new Step.Pose(AnimKind.Idle, 2)]);
 }

@@ -287,7 +287,7 @@ public sealed class Scene
     /// Pets newly wanted stop leaving, except dogs on an outing. Walk timers of pets no longer
     /// wanted are dropped, so those pets do not come back.
     /// </summary>
-    public void SetPresent(IEnumerable<string> ids, bool immediate = false)
+    public void SetPresent(IEnumerable<string> ids, bool instant = false)
     {
         var want = ids.ToHashSet(StringComparer.Ordinal);
         Present = want;
@@ -301,7 +301,7 @@ public sealed class Scene
 
         // Immediate mode skips the queues: _presentDirect lets the next SyncCats add and remove
         // pets directly, once.
-        if (immediate)
+        if (instant)
         {
             _arrivals.Clear();
             _presentDirect = true;

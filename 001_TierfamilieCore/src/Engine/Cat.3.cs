@@ -242,8 +242,9 @@ public sealed partial class Cat
 	private void Physics(double dt)
 	{
 		var footBefore = Pos.Y;
+		// Moved with the mean speed over the tick, so a launched arc reaches its target at any tick length.
+		Pos += (Vel + new Vec(0, Scene.Gravity * dt / 2)) * dt;
 		Vel += new Vec(0, Scene.Gravity * dt);
-		Pos += Vel * dt;
 		if (_fallTo == null) World.KeepInRoom(ref Pos, ref Vel, HalfW, bounce: 0.35);
 		var room = World.Room(Pos);
 		var ceiling = room.Top + 32 * S;

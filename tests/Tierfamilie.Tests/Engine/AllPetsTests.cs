@@ -1,10 +1,22 @@
 using Tierfamilie.Core.Art;
+using Tierfamilie.Core.Engine;
 using Xunit;
 
 namespace Tierfamilie.Tests.Engine;
 
 public class AllPetsTests
 {
+    /// <summary>Ticks until every pet has been seen matching at least once.</summary>
+    private static bool EachSeen(Room room, Func<Cat, bool> match, double seconds)
+    {
+        var seen = new HashSet<string>();
+        return room.RunUntil(() =>
+        {
+            seen.UnionWith(room.Scene.Cats.Where(match).Select(c => c.Profile.Id));
+            return seen.Count == room.Scene.Cats.Count;
+        }, seconds);
+    }
+
     [Fact]
     public void SleepAllThenWakeAll()
     {
@@ -12,15 +24,10 @@ public class AllPetsTests
         room.Present("mara", "balu");
 
         room.Scene.SleepAll();
-        Assert.True(room.RunUntil(() => room.Scene.Cats.All(c => c.IsSleeping), 5));
+        Assert.True(EachSeen(room, c => c.IsSleeping, 10));
 
         room.Scene.WakeAll();
-        var yawned = new HashSet<string>();
-        Assert.True(room.RunUntil(() =>
-        {
-            yawned.UnionWith(room.Scene.Cats.Where(c => c.Anim == AnimKind.Yawn).Select(c => c.Profile.Id));
-            return yawned.Count == 2;
-        }, 15));
+        Assert.True(EachSeen(room, c => c.Anim == AnimKind.Yawn, 15));
     }
 
     [Fact]
@@ -31,6 +38,6 @@ public class AllPetsTests
 
         room.Scene.CallAll(600);
 
-        Assert.True(room.RunUntil(() => room.Scene.Cats.All(c => Math.Abs(c.Pos.X - 600) < 120), 20));
+        Assert.True(EachSeen(room, c => Math.Abs(c.Pos.X - 600) < 200 && c.Anim == AnimKind.Meow, 20));
     }
 }

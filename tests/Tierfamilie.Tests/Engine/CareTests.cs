@@ -1,4 +1,5 @@
 using Tierfamilie.Core;
+using Tierfamilie.Core.Art;
 using Tierfamilie.Core.Engine;
 using Xunit;
 
@@ -70,5 +71,43 @@ public class CareTests
 
         room.Scene.CleanLitter();
         Assert.Equal(0, room.Scene.PropState.LitterDirt);
+    }
+
+    [Fact]
+    public void ATreatOnAWindowTopIsReachedByAJump()
+    {
+        using var room = new Room(Room.Cat("pixie"));
+        room.Present("pixie");
+        room.Windows.Add(new TrackedWindow(7, new Rect(700, 860, 500, 300)));
+        var pixie = room.Pet("pixie");
+        pixie.Hunger = 0.9;
+        Environment.SetEnvironmentVariable("TF_PICKY", "0");
+        try
+        {
+            room.Scene.Food.Drop(new Vec(950, 700), 1);
+            Assert.True(room.RunUntil(() => room.Scene.Food.Treats.Count == 0, 30));
+        }
+        finally { Environment.SetEnvironmentVariable("TF_PICKY", null); }
+        Assert.Equal(Support.Platform(7), pixie.Support);
+    }
+
+    [Fact]
+    public void ASnubbedTreatIsScratchedOverAndLeftToFade()
+    {
+        using var room = new Room(Room.Cat("mara"));
+        room.Present("mara");
+        var mara = room.Pet("mara");
+        double removedAtAge = 0;
+        room.Scene.Food.Removed += t => removedAtAge = t.Age;
+        Environment.SetEnvironmentVariable("TF_PICKY", "1");
+        try
+        {
+            room.Scene.Food.Drop(new Vec(mara.Pos.X < 960 ? mara.Pos.X + 200 : mara.Pos.X - 200, 900), 1);
+            Assert.True(room.RunUntil(() => mara.Anim == AnimKind.Swat, 20));
+            Assert.True(room.RunUntil(() => mara.Anim is AnimKind.Groom or AnimKind.LookAround, 20));
+            Assert.True(room.RunUntil(() => room.Scene.Food.Treats.Count == 0, 60));
+        }
+        finally { Environment.SetEnvironmentVariable("TF_PICKY", null); }
+        Assert.True(removedAtAge > 40);
     }
 }

@@ -33,6 +33,7 @@ public sealed class Room : IDisposable
     public TestHost Host { get; } = new();
     public AppSettings Settings { get; }
     public Scene Scene { get; private set; } = null!;
+    public List<Display> Displays { get; } = [Main];
     public List<TrackedWindow> Windows { get; } = [];
     public List<string> Left { get; } = [];
 
@@ -63,7 +64,7 @@ public sealed class Room : IDisposable
         Settings.OnChange += _ => { Scene.SyncCats(); Scene.SyncProps(); };
     }
 
-    public void Update() => Scene.World.Update([Main], Windows, null);
+    public void Update() => Scene.World.Update(Displays, Windows, null);
 
     /// <summary>Ticks until done holds or the simulated seconds run out; true when done held.</summary>
     public bool RunUntil(Func<bool> done, double seconds)

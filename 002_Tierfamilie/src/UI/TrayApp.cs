@@ -155,7 +155,7 @@ internal sealed class TrayApp : ApplicationContext
         // the server has not answered yet.
         if (Ready && LoadPresent() is { } remembered)
         {
-            _stage.Scene.SetPresent(remembered, immediate: true);
+            _stage.Scene.SetPresent(remembered, instant: true);
             _firstPlaces = false;
         }
         else _stage.Scene.Vacate();
@@ -265,7 +265,7 @@ internal sealed class TrayApp : ApplicationContext
         _settings.Save();
         // The room is emptied at once, so the pets found by the poll below walk in rather than
         // appear.
-        _stage.Scene.SetPresent(Array.Empty<string>(), immediate: true);
+        _stage.Scene.SetPresent(Array.Empty<string>(), instant: true);
         // With the room already set, later changes animate unless the session is locked.
         _firstPlaces = false;
         _tray.ShowBalloonTip(4000, "Tierfamilie", "Die Katzenklappe geht auf …", ToolTipIcon.None);
@@ -309,7 +309,7 @@ internal sealed class TrayApp : ApplicationContext
         var arriving = ids.Any(id => _stage.Scene.Present?.Contains(id) != true);
         _stage.Scene.Gassi(_places.GassiLeaving, _places.TakeBackFromGassi());
         // While locked nobody sees the walk-in, so the room is set at once.
-        _stage.Scene.SetPresent(ids, immediate: _firstPlaces || _locked);
+        _stage.Scene.SetPresent(ids, instant: _firstPlaces || _locked);
         _firstPlaces = false;
         // Remembered for the next start.
         SavePresent(ids);

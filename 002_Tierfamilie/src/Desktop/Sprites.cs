@@ -126,7 +126,7 @@ internal sealed class SpriteLibrary
         foreach (var name in Variants.Files(k, style))
         {
             // The dog bowl is its own cached list so the red tint applies once.
-            var isDogBowl = k == PropKind.Bowl && name == "bowl";
+            var isDogBowl = k == PropKind.DogBowl && name == "bowl";
             // The suffix keeps the reddened bowl apart from any untinted "bowl" frames cached for
             // other kinds.
             var cacheKey = isDogBowl ? name + "#dog" : name;

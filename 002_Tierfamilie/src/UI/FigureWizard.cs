@@ -74,6 +74,8 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
     {
         _flow = flow;
         _service = service;
+        // Layout waits until all is built: else setting the scale mode scales the still empty form.
+        SuspendLayout();
         AutoScaleDimensions = new(96, 96);   // The design DPI; see Ui.MarkSized.
         AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
         Font = System.Drawing.SystemFonts.MessageBoxFont;
@@ -117,6 +119,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         // Unsubscribing keeps the flow from calling into a disposed form after it closes.
         FormClosed += (_, _) => { _poll.Dispose(); _flow.Changed -= OnChanged; foreach (var i in _pictures.Values) i?.Dispose(); };
         Render();
+        ResumeLayout();
     }
 
     protected override async void OnShown(System.EventArgs e)

@@ -43,6 +43,8 @@ internal sealed class SettingsForm : Form
         _places = places;
         _figures = figures;
         _icon = icon;
+        // Layout waits until all is built: else setting the scale mode scales the still empty form.
+        SuspendLayout();
         AutoScaleDimensions = new(96, 96);   // The design DPI; see Ui.MarkSized.
         AutoScaleMode = AutoScaleMode.Dpi;
         Font = SystemFonts.MessageBoxFont;
@@ -71,6 +73,7 @@ internal sealed class SettingsForm : Form
             _settings.OnChange -= OnSettingsChanged;
         };
         Rebuild();
+        ResumeLayout();
     }
 
     /// <summary>Shows the window on the given page, brought to the front.</summary>

@@ -257,7 +257,7 @@ internal sealed class SettingsForm : Form
     {
         _settings.FigureHintSeen = true;
         _settings.Changed();
-        Rebuild();
+        OnChanged();
     }
 
     void OpenFigure(FigureFlow flow) => FigureWizard.Open(flow, _figures, _icon);

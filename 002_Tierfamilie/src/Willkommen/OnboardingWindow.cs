@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -289,7 +288,7 @@ internal sealed class OnboardingWindow : Window
 
         var link = new Hyperlink(new Run(Onboarding.PrivacyText));
         link.SetResourceReference(TextElement.ForegroundProperty, Theme.Accent);
-        link.Click += (_, _) => Open(Onboarding.PrivacyUrl);
+        link.Click += (_, _) => UI.Ui.Open(Onboarding.PrivacyUrl);
         var note = Small(OnboardingTexts.PrivacyNoteBefore);
         note.Inlines.Add(link);
         note.Inlines.Add(new Run(OnboardingTexts.PrivacyNoteAfter));
@@ -439,7 +438,7 @@ internal sealed class OnboardingWindow : Window
         Add(Lead(Onboarding.AutostartLater));
         // Where the program cannot switch it itself, Windows' own page for startup apps does.
         if (!_flow.CanSwitchAutostart)
-            Add(Link(OnboardingTexts.AutostartSettings, (_, _) => Open("ms-settings:startupapps")));
+            Add(Link(OnboardingTexts.AutostartSettings, (_, _) => UI.Autostart.OpenWindowsSettings()));
     }
 
     // ---- What the buttons do ----
@@ -496,10 +495,6 @@ internal sealed class OnboardingWindow : Window
     {
         if (!_renderOnly) element.Dispatcher.BeginInvoke(DispatcherPriority.Input, () => element.Focus());
     }
-
-    /// <summary>Opens a link or a settings page in the shell.</summary>
-    private static void Open(string target) =>
-        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
 
     // ---- Small pieces ----
 

@@ -65,8 +65,8 @@ public sealed class OnboardingFlow
         // "12456", five digits, and sign-in is not triggered.
         get => string.Concat(_codeBoxes.Where(char.IsAsciiDigit));
         // Goes through CodeDigitsOf, so the boxes never hold more than six digits, and only ASCII
-        // ones.
-        set => _codeBoxes = Boxes(CodeDigitsOf(value));
+        // ones. Input goes on after the digits it holds, so emptied boxes take it from the first.
+        set { _codeBoxes = Boxes(CodeDigitsOf(value)); CodeFocus = Math.Min(Code.Length, CodeLength - 1); }
     }
 
     /// <summary>
@@ -107,12 +107,13 @@ public sealed class OnboardingFlow
         }
 
         // Focus stays on the last box once the boxes are full, so it is never 6.
-        var next = CodeFocus = Math.Min(box, CodeLength - 1);
+        CodeFocus = Math.Min(box, CodeLength - 1);
         Notify();
         // Submits on its own only when all six boxes hold a digit. Next sets Busy at once, so
-        // further keystrokes are ignored until it returns.
+        // further keystrokes are ignored until it returns; a refused code empties the boxes, and
+        // the focus returned is then the first.
         if (Code.Length == CodeLength) await Next();
-        return next;
+        return CodeFocus;
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ internal sealed class PetView : IDisposable
     public LayeredWindow Window { get; } = new();
 
     private readonly Stage _stage;
-    private (SpriteFrame? Frame, bool Right, int W, int H, bool Name) _drawn;
+    private (SpriteFrame? Frame, bool Right, int W, int H, bool Name, bool Particles) _drawn;
     private bool _visible;
     private int _zVersion = -1;
     private double _zPlacedAt;
@@ -59,8 +59,9 @@ internal sealed class PetView : IDisposable
         if (name is not null) sw = Math.Max(w, TextRenderer.MeasureText(name, NameFont).Width + 12);
         int left = x - (sw - w) / 2;
 
-        // Particles move on every tick, so a pet with particles is drawn every tick.
-        var key = (frame, c.FacingRight, w, h, name is not null);
+        // Particles move on every tick, so a pet with particles is drawn every tick, and once
+        // more when the last one is gone.
+        var key = (frame, c.FacingRight, w, h, name is not null, c.Particles.Count > 0);
         if (key == _drawn && c.Particles.Count == 0 && _visible)
             Window.MoveTo(left, y);
         else

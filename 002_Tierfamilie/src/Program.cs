@@ -8,7 +8,7 @@ namespace Tierfamilie;
 /// <summary>The start: one tray app per user session; a second start opens its settings.</summary>
 internal static class Program
 {
-    /// <summary>Named per user, so each session has its own pets.</summary>
+    /// <summary>Named per session, so each session has its own pets.</summary>
     private const string InstanceName = "Tierfamilie.Instanz";
     private const string SignalName = "Tierfamilie.ZweiterStart";
 

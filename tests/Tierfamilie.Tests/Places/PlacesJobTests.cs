@@ -133,4 +133,22 @@ public class PlacesJobTests
         await laptop.Poll();
         Assert.False(laptop.Offline);
     }
+
+    [Fact]
+    public async Task ALeaveNeverReportedCompletesByItself()
+    {
+        await using var home = await TwoDevices.Start();
+        var (laptop, buero) = (home.Laptop.Places, home.Buero.Places);
+        await home.PetsOnLaptop();
+        await buero.Call("mara");
+        await laptop.Poll();
+        Assert.True(laptop.IsLeaving("mara"));
+
+        home.Now += TierfamilieServer.PlacesState.LeaveMs;
+        await buero.Poll();
+        await laptop.Poll();
+
+        Assert.Contains("mara", buero.Present);
+        Assert.Equal(new[] { "Mara ist jetzt auf Büro." }, home.Laptop.Moved);
+    }
 }

@@ -59,4 +59,24 @@ public class WelcomeTests
         await flow2.AnswerAutostart(false);
         Assert.True(flow2.IsCompleted);
     }
+
+    [Fact]
+    public async Task ARefusedCodeEmptiesTheBoxesAndTheInputStartsAgainInTheFirst()
+    {
+        await using var server = await StandIn.Start();
+        var settings = new AppSettings();
+        var flow = new OnboardingFlow(server.Device("Laptop", settings), settings, new Autostart());
+        flow.SkipTour();
+        flow.Email = "du@example.com";
+        await flow.Next();
+        var wrong = server.CodeFor("du@example.com") == "000000" ? "111111" : "000000";
+
+        var focus = await flow.EnterCode(0, wrong);
+
+        Assert.Equal(OnboardingPage.Code, flow.Page);
+        Assert.NotNull(flow.Message);
+        Assert.Equal("", flow.Code);
+        Assert.Equal(0, focus);
+        Assert.Equal(0, flow.CodeFocus);
+    }
 }

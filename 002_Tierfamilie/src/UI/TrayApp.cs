@@ -576,14 +576,14 @@ internal sealed class TrayApp : ApplicationContext
                 ? $"{name} – {text}" : text.Length > 0 ? text : name);
             if (_places.ShowsSend(id))
             {
-                item.DropDownItems.Add(new ToolStripMenuItem("Wegschicken", null,
+                item.DropDownItems.Add(new ToolStripMenuItem(PlacesService.SendText, null,
                     (_, _) => _places.Send(id)) { Enabled = _places.CanSend(id) });
                 // A dog can also be sent for a walk.
                 if (_places.Pet(id) is { } dog && dog.Species == "hund")
                     item.DropDownItems.Add(new ToolStripMenuItem("Gassi gehen", null,
                         (_, _) => _ = GoForAWalk([id])) { Enabled = _places.CanGassi(id) });
             }
-            else item.DropDownItems.Add(new ToolStripMenuItem("Hierher rufen", null,
+            else item.DropDownItems.Add(new ToolStripMenuItem(PlacesService.CallText, null,
                 (_, _) => _places.Call(id)) { Enabled = _places.CanCall(id) });
             var cat = _settings.Cats.FirstOrDefault(c => c.Id == id);
             if (cat is not null)

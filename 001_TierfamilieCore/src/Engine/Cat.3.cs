@@ -271,7 +271,7 @@ public sealed partial class Cat
 			if (Vel.Y >= 0 && Pos.Y >= floor)
 				Land(new LandingHit(floor, Support.Floor));
 		}
-		else if (Vel.Y >= 0 && World.Landing(Pos.X, footBefore, Pos.Y) is { } hit)
+		else if (Vel.Y >= 0 && World.Landing(Pos.X, footBefore, Pos.Y) is { } hit && hit.Support != _leftFrom)
 			Land(hit);
 	}
 
@@ -279,6 +279,7 @@ public sealed partial class Cat
 	{
 		var fell = Vel.Y;
 		_fallTo = null;
+		_leftFrom = Support.Air;
 		Pos = Pos with { Y = hit.Y };
 		Vel = Vec.Zero;
 		_leaping = false;
@@ -307,6 +308,8 @@ public sealed partial class Cat
 		// the arc lands exactly on the target at time t.
 		Vel = new Vec(dx / t, -(rise / t + 0.5 * g * t));
 		if (Math.Abs(dx) > 2) FacingRight = dx > 0;
+		// A jump down never lands back on the window top it left; a hop to its own level may.
+		_leftFrom = rise < 0 && Support.IsPlatform ? Support : Support.Air;
 		Support = Support.Air;
 		_leaping = true;
 		Current = null;
@@ -316,6 +319,7 @@ public sealed partial class Cat
 	public void StartFalling()
 	{
 		_fallTo = null;
+		_leftFrom = Support.IsPlatform ? Support : Support.Air;
 		Support = Support.Air;
 		Vel = Vec.Zero;
 		_leaping = false;

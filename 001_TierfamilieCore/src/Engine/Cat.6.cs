@@ -31,6 +31,8 @@ public sealed partial class Cat
         // A climb under 230*D can be made in one jump; a negative climb means the target is below.
         if (climb < 230 * D)
         {
+            // Straight below the walk range the way down is over the nearer edge, not through the top.
+            if (climb < -20 * D && ground.Contains(spot.X) && JumpDownPlan() is { } down) return [..down, retry];
             double walkTo;
             if (climb < -20 * D) walkTo = ground.Clamp(spot.X);
             else walkTo = ground.Clamp(spot.X - dir * Rnd.Range(50.0, 110) * D);

@@ -75,6 +75,8 @@ public sealed partial class Cat
     public const double LeaveSeconds = 15;
     /// <summary>Where the pet chose to let go. It finishes the fall from here, then walks.</summary>
     private double? _fallTo;
+    /// <summary>The window top a fall or a jump down started from; it is not landed on again before the next landing.</summary>
+    private Support _leftFrom;
     internal bool CanFetch => IsDog && !Hidden && !Exited && !IsSleeping && IsGrounded
         && Support.Kind != SupportKind.Held && !IsWaitingAtFlap
         && !Plan.Any(s => s is Step.Exit) && Clock >= _tiredOfBallUntil

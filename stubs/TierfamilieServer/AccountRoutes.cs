@@ -51,6 +51,8 @@ public static class AccountRoutes
         {
             foreach (var token in s.Tokens.Where(kv => kv.Value == c).Select(kv => kv.Key).ToList())
                 s.Tokens.Remove(token);
+            // A device signed out is stopped, as with home?leave=0: no pet is sent there.
+            c.Account.Places.Visit(c.Device, running: false, c.Device.Idle, s.NowMs);
             return Reply.Ok();
         }));
 

@@ -26,7 +26,7 @@ public static class FigureRoutes
             return Results.Json(new JsonObject
             {
                 ["figures"] = new JsonArray([.. c.Account.Figures.All.Select(f => (JsonNode)f.ToJson())]),
-                ["limits"] = c.Account.Figures.Limits(s.NowMs, s.FiguresPaused),
+                ["limits"] = c.Account.Figures.Limits(s.NowMs),
             });
         }));
 
@@ -118,7 +118,7 @@ public static class FigureRoutes
             if (!first && f.Status != FigureStatus.PreviewReady) return State();
             if (f.PreviewsUsed >= FigureState.PreviewsMax)
                 return Reply.Error(StatusCodes.Status409Conflict, "limit_vorschau", "Neu zeichnen geht für diese Figur nicht mehr.");
-            if (Busy(s, c) is { } busy) return busy;
+            if (Busy(c) is { } busy) return busy;
             // The first preview is what counts for the month.
             if (f.PreviewsUsed == 0)
             {
@@ -133,7 +133,7 @@ public static class FigureRoutes
         api.MapPost("figures/{id}/bewegungen", (string id, HttpContext http, ServerState s, [FromBody] JsonObject? body) => Of(http, s, id, (c, f) =>
         {
             if (f.Status != FigureStatus.PreviewReady) return State();
-            if (Busy(s, c) is { } busy) return busy;
+            if (Busy(c) is { } busy) return busy;
             f.Mail = body?["mail"] is not JsonValue v || !v.TryGetValue(out bool mail) || mail;
             f.Status = FigureStatus.Moves;
             return Answer(s, c, f);
@@ -142,15 +142,16 @@ public static class FigureRoutes
         api.MapPost("figures/{id}/annehmen", (string id, HttpContext http, ServerState s, [FromBody] JsonObject? body) => Of(http, s, id, (c, f) =>
         {
             if (f.Status != FigureStatus.Ready) return State();
-            // The figure goes to the pet named, else to its own pet; a figure for a new pet (or
-            // one whose pet is gone) brings the pet along, with looks of its own like any new one.
-            var pet = Live(c.Account, Str(body, "pet")) ?? Live(c.Account, f.Pet);
+            // The figure goes to its own pet; a figure for a new pet (or one whose pet is gone)
+            // brings the pet along, named as the body's "pet" says, with looks of its own like any new one.
+            var pet = Live(c.Account, f.Pet);
             if (pet is null)
             {
-                var looks = f.IsDog ? CatProfile.MakeNewDog([], f.Name) : CatProfile.MakeNew([]) with { Name = f.Name };
+                var name = Str(body, "pet") ?? f.Name;
+                var looks = f.IsDog ? CatProfile.MakeNewDog([], name) : CatProfile.MakeNew([]) with { Name = name };
                 pet = c.Account.Pets[looks.Id] = new PetRecord
                 {
-                    Id = looks.Id, Species = f.Species, Name = f.Name, Profile = looks.ToServerJson(), UpdatedAt = s.NowMs,
+                    Id = looks.Id, Species = f.Species, Name = name, Profile = looks.ToServerJson(), UpdatedAt = s.NowMs,
                 };
             }
             pet.Figure = new JsonObject { ["id"] = f.Id, ["version"] = f.Version };
@@ -198,7 +199,7 @@ public static class FigureRoutes
     /// <summary>The figure with the limits, as most steps answer.</summary>
     static IResult Answer(ServerState s, Caller c, FigureRecord f) => Results.Json(new JsonObject
     {
-        ["figure"] = f.ToJson(), ["limits"] = c.Account.Figures.Limits(s.NowMs, s.FiguresPaused),
+        ["figure"] = f.ToJson(), ["limits"] = c.Account.Figures.Limits(s.NowMs),
     });
 
     /// <summary>Photos change only before the first preview and while nothing runs.</summary>
@@ -212,10 +213,9 @@ public static class FigureRoutes
         foreach (var p in f.Photos) { p.Ok = null; p.Problems.Clear(); }
     }
 
-    /// <summary>Why no drawing can start now: the service pauses, or another figure is being drawn.</summary>
-    static IResult? Busy(ServerState s, Caller c) =>
-        s.FiguresPaused ? Reply.Error(StatusCodes.Status503ServiceUnavailable, "figur_pause", "Gerade zeichnen sehr viele.")
-        : c.Account.Figures.Drawing ? Reply.Error(StatusCodes.Status409Conflict, "laeuft_schon", "Gerade wird schon eine Figur gezeichnet.")
+    /// <summary>Why no drawing can start now: another figure is being drawn.</summary>
+    static IResult? Busy(Caller c) =>
+        c.Account.Figures.Drawing ? Reply.Error(StatusCodes.Status409Conflict, "laeuft_schon", "Gerade wird schon eine Figur gezeichnet.")
         : null;
 
     static PetRecord? Live(UserAccount account, string? id)

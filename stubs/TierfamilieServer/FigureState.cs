@@ -16,12 +16,6 @@ public sealed partial class UserAccount
     public FigureState Figures { get; } = new();
 }
 
-public sealed partial class ServerState
-{
-    /// <summary>The drawing service pauses: no preview or moves are started meanwhile.</summary>
-    public bool FiguresPaused { get; set; }
-}
-
 /// <summary>The figures of one account and how many this month has made.</summary>
 public sealed class FigureState
 {
@@ -51,11 +45,12 @@ public sealed class FigureState
     /// <summary>Whether a preview or moves are being drawn for a figure of this account.</summary>
     public bool Drawing => All.Any(f => f.Status is FigureStatus.Preview or FigureStatus.Moves);
 
-    public JsonObject Limits(long now, bool paused) => new()
+    /// <summary>The stand-in's drawing never pauses.</summary>
+    public JsonObject Limits(long now) => new()
     {
         ["month"] = new JsonObject { ["used"] = Used(now), ["max"] = MonthMax, ["resetAt"] = ResetAt(now) },
         ["running"] = All.Any(f => FigureStatus.Running(f.Status)),
-        ["paused"] = paused,
+        ["paused"] = false,
     };
 }
 

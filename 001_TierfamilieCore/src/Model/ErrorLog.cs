@@ -25,6 +25,8 @@ public static class ErrorLog
         {
             lock (Lock)
             {
+                // On a first start the data folder may not be there yet.
+                Directory.CreateDirectory(AppPaths.DataDir);
                 string p = Path;
                 FileInfo fi = new(p);
                 // Moving overwrites the old copy, and its entries are lost.

@@ -36,7 +36,6 @@ internal sealed class Stage : IDisposable
     private BallView? _ball;
     private FlapView _flap;
     private WindowTracker _tracker;
-    private List<Display> _displays;
     private ContextMenuStrip? _menu;
     private double _last;
 
@@ -45,7 +44,6 @@ internal sealed class Stage : IDisposable
         _settings = settings;
         var d = DisplayScale();
         _tracker = new WindowTracker(d);
-        _displays = WindowTracker.Displays();
         Scene = new Scene(settings, new DesktopHost(Sprites)) { D = d, Variants = Sprites.Variants };
         Scene.Flap.Art = Sprites.Flap;
         _flap = new FlapView(Scene);
@@ -86,8 +84,9 @@ internal sealed class Stage : IDisposable
         return g.DpiX / 96.0;
     }
 
+    /// <summary>The displays as they are now: a taskbar moved, resized or hidden raises no display change.</summary>
     private void UpdateWorld() =>
-        Scene.World.Update(_displays, _tracker.Windows(), WindowTracker.ActiveWindow());
+        Scene.World.Update(WindowTracker.Displays(), _tracker.Windows(), WindowTracker.ActiveWindow());
 
     private void Tick()
     {
@@ -152,7 +151,6 @@ internal sealed class Stage : IDisposable
         var d = DisplayScale();
         Scene.D = d;
         _tracker = new WindowTracker(d);
-        _displays = WindowTracker.Displays();
         UpdateWorld();
         Scene.DisplaysChanged();
     }

@@ -78,7 +78,7 @@ internal sealed class OnboardingWindow : Window
         Content = _root = Layout();
         _back.Click += (_, _) => _flow.Back();
         _no.Click += async (_, _) => await _flow.AnswerAutostart(false);
-        _primary.Click += async (_, _) => await Primary();
+        _primary.Click += async (_, _) => { await Primary(); FocusBox(_flow.CodeFocus); };
         _countdown.Tick += (_, _) => Render();
 
         _flow.Changed += Render;
@@ -335,7 +335,7 @@ internal sealed class OnboardingWindow : Window
         Add(row);
 
         Add(Small(OnboardingTexts.SpamHint));
-        var resend = Link(OnboardingTexts.Resend, async (_, _) => await _flow.Resend());
+        var resend = Link(OnboardingTexts.Resend, async (_, _) => { await _flow.Resend(); FocusBox(_flow.CodeFocus); });
         _refresh.Add(() =>
         {
             resend.Content = _flow.ResendSecondsLeft > 0

@@ -78,4 +78,27 @@ public class FigureRuleTests
         Assert.Null(cache.Dir(old));
         Assert.Equal([dir], Directory.GetDirectories(cache.Root));
     }
+
+    [Fact]
+    public async Task AcceptedForANewPetNamedLikeASampleIdTheNewPetMovesIn()
+    {
+        await using var server = await StandIn.Start();
+        var settings = new AppSettings { FigureConsent = true };
+        var account = await server.SignIn("du@example.com", "Laptop", settings);
+        await account.AddSamples(["mara"]);
+        var service = new FigureService(account);
+        var flow = FigureFlow.ForNew(service, settings);
+        flow.ChooseNew("katze");
+        flow.SetName("mara");
+        await flow.ChoosePhotos();
+        await Photos.ToPreview(flow, Photos.Three);
+        await flow.DrawMoves();
+        await flow.Poll();
+        await flow.Accept();
+
+        Assert.True(flow.MovedIn);
+        Assert.Null(account.FigureOf("mara"));
+        var moved = Assert.Single(settings.Cats, c => c.Name == "mara");
+        Assert.Equal(new FigureRef(flow.Job!.Id, 1), account.FigureOf(moved.Id));
+    }
 }

@@ -89,4 +89,19 @@ public class PlacesRuleTests
 
         Assert.True(laptop.IsLeaving("mara"));
     }
+
+    [Fact]
+    public async Task ADeviceSignedOutIsNoPlaceToSendTo()
+    {
+        await using var home = await TwoDevices.Start();
+        var laptop = home.Laptop.Places;
+        await home.PetsOnLaptop();
+
+        home.Buero.Account.SignOut();
+        await home.Buero.Account.Logout;
+        await laptop.Send("mara");
+        await laptop.Left("mara");
+
+        Assert.Equal("draußen", laptop.PlaceText("mara"));
+    }
 }

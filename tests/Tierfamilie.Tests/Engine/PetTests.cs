@@ -7,6 +7,24 @@ namespace Tierfamilie.Tests.Engine;
 
 public class PetTests
 {
+    /// <summary>
+    /// The pet picked up with the mouse and let go slowly over a window top 400 px above the
+    /// floor: it lands on it.
+    /// </summary>
+    private static Cat OnATallWindow(Room room, string id)
+    {
+        room.Present(id);
+        room.Windows.Add(new TrackedWindow(7, new Rect(700, 640, 500, 400)));
+        room.Update();
+        var pet = room.Pet(id);
+        var hand = new Vec(950, 640 - 23 * room.Scene.S);
+        pet.MouseDown(pet.Pos, room.Scene.Clock);
+        pet.MouseDragged(hand, room.Scene.Clock + 0.5);
+        pet.MouseUp(hand, room.Scene.Clock + 0.7);
+        Assert.Equal(Support.Platform(7), pet.Support);
+        return pet;
+    }
+
     [Fact]
     public void APetSetPresentWalksInAndGetsOntoAWindowTop()
     {
@@ -25,13 +43,7 @@ public class PetTests
     public void APetPutOnATallWindowTopJumpsDownToTheFloor()
     {
         using var room = new Room(Room.Dog("balu"));
-        room.Present("balu");
-        room.Windows.Add(new TrackedWindow(7, new Rect(700, 640, 500, 400)));
-        room.Update();
-        var balu = room.Pet("balu");
-
-        room.PutOn(balu, new Vec(950, 640));
-        Assert.Equal(Support.Platform(7), balu.Support);
+        var balu = OnATallWindow(room, "balu");
 
         Assert.True(room.RunUntil(() => balu.Support == Support.Floor, 60));
     }
@@ -40,11 +52,7 @@ public class PetTests
     public void APetOnAWindowTopThatIsNoLongerHereLeavesThroughTheFlap()
     {
         using var room = new Room(Room.Cat("pixie"));
-        room.Present("pixie");
-        room.Windows.Add(new TrackedWindow(7, new Rect(700, 640, 500, 400)));
-        room.Update();
-        var pixie = room.Pet("pixie");
-        room.PutOn(pixie, new Vec(950, 640));
+        var pixie = OnATallWindow(room, "pixie");
 
         room.Scene.SetPresent([]);
 
@@ -60,6 +68,7 @@ public class PetTests
         room.Windows.Add(new TrackedWindow(7, new Rect(litter - 150, 900, 300, 140)));
         room.Scene.SetPresent(["mara"], instant: true);
         var mara = room.Pet("mara");
+        // Coming in from above the window, she lands on its top.
         mara.Pos = new Vec(litter, 850);
         Assert.True(room.RunUntil(() => mara.IsGrounded, 5));
         Assert.Equal(Support.Platform(7), mara.Support);
@@ -75,11 +84,7 @@ public class PetTests
     public void APetOnAWindowAboveATreatGetsDownToIt()
     {
         using var room = new Room(Room.Cat("pixie"));
-        room.Present("pixie");
-        room.Windows.Add(new TrackedWindow(7, new Rect(700, 640, 500, 400)));
-        room.Update();
-        var pixie = room.Pet("pixie");
-        room.PutOn(pixie, new Vec(950, 640));
+        var pixie = OnATallWindow(room, "pixie");
         pixie.Hunger = 0.95;
         Environment.SetEnvironmentVariable("TF_PICKY", "0");
         try

@@ -88,15 +88,6 @@ public sealed class Room : IDisposable
         Assert.True(RunUntil(() => Scene.Cats.All(c => c.IsGrounded), 10));
     }
 
-    /// <summary>Picks the pet up with the mouse and lets go of it slowly with its feet at the point.</summary>
-    public void PutOn(Cat pet, Vec feet)
-    {
-        var hand = feet - new Vec(0, 23 * Scene.S);
-        pet.MouseDown(pet.Pos, Scene.Clock);
-        pet.MouseDragged(hand, Scene.Clock + 0.5);
-        pet.MouseUp(hand, Scene.Clock + 0.7);
-    }
-
     public Cat Pet(string id) => Scene.Cats.Single(c => c.Profile.Id == id);
 
     public static CatProfile Cat(string id) => CatProfile.Defaults.Single(c => c.Id == id);

@@ -156,7 +156,7 @@ internal sealed class SettingsForm : Form
         if (IsDisposed) return;
         _email.Text = _account.Email ?? "";
         var figures = FiguresOn;
-        Fill(_pets, string.Join("\n", _settings.Cats.Select(c => $"{c.Id}|{c.Name}|{c.IsDog}|{_places.PlaceText(c.Id)}|{_account.FigureOf(c.Id)?.Folder}")
+        Fill(_pets, string.Join("\n", _settings.Cats.Select(c => $"{c.Id}|{c.Name}|{c.IsDog}|{c.Appearance}|{c.Breed}|{_places.PlaceText(c.Id)}|{_account.FigureOf(c.Id)?.Folder}")
             .Concat(figures ? _figures.Open.Select(FigureText.Row).Append($"{_settings.FigureHintSeen}") : [])), PetRows);
         Fill(_devices, string.Join("\n", _places.Devices.Select(DeviceLine)), DeviceRows);
         Fill(_deletion, _account.DeletionNotice ?? "", DeletionRows);
@@ -232,13 +232,27 @@ internal sealed class SettingsForm : Form
         {
             block.Controls.Add(Ui.Text(pet.Name + (pet.IsDog ? " (Hund)" : ""), big: true, w: W));
             if (_places.PlaceText(pet.Id) is { Length: > 0 } place) block.Controls.Add(Ui.Hint(place, W));
-            var hasFigure = _account.FigureOf(pet.Id) is not null;
+            var figure = _account.FigureOf(pet.Id);
+            var hasFigure = figure is not null;
             if (hasFigure) block.Controls.Add(Ui.Hint(FigureText.HasFigure(pet.Name), W));
+            block.Controls.Add(Looks(pet));
+            if (hasFigure) block.Controls.Add(Ui.Hint(FigureText.LooksFooter(pet.Name), W));
             var buttons = new List<Control>();
             // The sample pets wear the figures they came with.
             if (figures && !FigureFlow.IsSample(pet.Id))
+            {
                 buttons.Add(Ui.Button(hasFigure ? FigureText.NewFigure : FigureText.MakeFigure,
                     (_, _) => OpenFigure(FigureFlow.ForPet(_figures, _settings, pet.Id))));
+                if (figure is not null)
+                    buttons.Add(Ui.Button(FigureText.RemoveFigure, async (_, _) =>
+                    {
+                        if (!Ask(FigureText.RemoveQuestion(pet.Name), "Tierfamilie")) return;
+                        Say(_petMessage, null);
+                        // The next sync brings the pet without its figure, and it is drawn from its looks.
+                        try { await _figures.Api.Delete(figure.Id); await _account.Sync(); }
+                        catch (ApiError e) { Say(_petMessage, e.Message); }
+                    }));
+            }
             buttons.Add(Ui.Button("Entfernen …", (_, _) =>
             {
                 if (Ask($"{pet.Name} entfernen?", "Tierfamilie")) _settings.RemoveCat(pet.Id);
@@ -251,6 +265,35 @@ internal sealed class SettingsForm : Form
         foreach (var job in _figures.Open)
             block.Controls.Add(Link(FigureText.Row(job), () => OpenFigure(FigureFlow.Resume(_figures, _settings, job))));
         block.Controls.Add(Ui.Row(Ui.Button(FigureText.NewFigure, (_, _) => OpenFigure(FigureFlow.ForNew(_figures, _settings)))));
+    }
+
+    /// <summary>"Fell und Farben": a cat's coat pattern and colour, a dog's breed; each change is
+    /// saved to the pet, which syncs it and redraws it on the desktop.</summary>
+    Control Looks(CatProfile pet)
+    {
+        var label = new Label { Text = "Fell und Farben", AutoSize = true, Margin = new(3, 7, 8, 3) };
+        if (pet.IsDog)
+            return Ui.Row(label, Choice("Rasse", DogBreeds.Keys, DogBreeds.Title, pet.Breed!, key => _settings.UpdateCat(pet.WithBreed(key))));
+        var colour = Ui.Button("Fellfarbe …", (_, _) =>
+        {
+            using var dialog = new ColorDialog { Color = ColorTranslator.FromHtml(pet.Appearance.Base), FullOpen = true };
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            var c = dialog.Color;
+            _settings.UpdateCat(pet with { Appearance = pet.Appearance with { Base = $"#{c.R:X2}{c.G:X2}{c.B:X2}" } });
+        });
+        return Ui.Row(label, Choice("Fellmuster", CoatPatterns.All, CoatPatterns.DisplayName, pet.Appearance.Pattern,
+            pattern => _settings.UpdateCat(pet with { Appearance = pet.Appearance with { Pattern = pattern } })), colour);
+    }
+
+    /// <summary>A drop-down of keys shown by their titles; a key picked is handed to set.</summary>
+    static ComboBox Choice(string title, string[] keys, Func<string, string> show, string chosen, Action<string> set)
+    {
+        var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, AccessibleName = title };
+        foreach (var key in keys) box.Items.Add(show(key));
+        box.SelectedIndex = Math.Max(0, Array.IndexOf(keys, chosen));
+        // Attached after the first selection, so showing the row saves nothing.
+        box.SelectedIndexChanged += (_, _) => { if (box.SelectedIndex >= 0) set(keys[box.SelectedIndex]); };
+        return box;
     }
 
     void HintSeen()

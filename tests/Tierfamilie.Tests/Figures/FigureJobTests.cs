@@ -94,4 +94,27 @@ public class FigureJobTests
         await service.Refresh();
         Assert.Equal("Bello", Assert.Single(finished).Name);
     }
+
+    [Fact]
+    public async Task AWornFigureIsRemovedAndThePetIsDrawnFromItsLooksAgain()
+    {
+        await using var server = await StandIn.Start();
+        var settings = new AppSettings { FigureConsent = true };
+        var account = await server.SignIn("du@example.com", "Laptop", settings);
+        await account.AddCat("Minka");
+        var minka = Assert.Single(settings.Cats);
+        var service = new FigureService(account);
+        var flow = FigureFlow.ForPet(service, settings, minka.Id);
+        await flow.ChoosePhotos();
+        await Photos.ToAccepted(flow, Photos.Three);
+        int changed = 0;
+        account.FiguresChanged += () => changed++;
+
+        // As the pets tab's button does: deleted on the server, then a sync.
+        await service.Api.Delete(account.FigureOf(minka.Id)!.Id);
+        await account.Sync();
+
+        Assert.Null(account.FigureOf(minka.Id));
+        Assert.Equal(1, changed);
+    }
 }

@@ -91,10 +91,7 @@ public class FigureRuleTests
         flow.ChooseNew("katze");
         flow.SetName("mara");
         await flow.ChoosePhotos();
-        await Photos.ToPreview(flow, Photos.Three);
-        await flow.DrawMoves();
-        await flow.Poll();
-        await flow.Accept();
+        await Photos.ToAccepted(flow, Photos.Three);
 
         Assert.True(flow.MovedIn);
         Assert.Null(account.FigureOf("mara"));

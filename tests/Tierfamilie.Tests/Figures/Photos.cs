@@ -31,4 +31,13 @@ static class Photos
         await flow.DrawPreview();
         await flow.Poll();
     }
+
+    /// <summary>From the photos to the figure taken, as the wizard's buttons do.</summary>
+    public static async Task ToAccepted(FigureFlow flow, params byte[][] photos)
+    {
+        await ToPreview(flow, photos);
+        await flow.DrawMoves();
+        await flow.Poll();
+        await flow.Accept();
+    }
 }

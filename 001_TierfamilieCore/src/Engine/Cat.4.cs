@@ -103,6 +103,8 @@ public sealed partial class Cat
         Current = null;
         Vel = Vec.Zero;
         _leaping = false;
+        // Caught in the air, it may be let go over the top it jumped from.
+        _leftFrom = Support.Air;
         EndUse();
         if (Z != ZMode.Front) SetZ(ZMode.Front);
         Scene.Food.Release(this);

@@ -428,7 +428,7 @@ public sealed class AccountService
 
     /// <summary>Der Zeitpunkt, an dem der Antrag abläuft, wie der Server ihn schickt: Millisekunden seit der Unix-Epoche.</summary>
     private static DateTimeOffset? ExpiresAt(JsonElement res)
-        => res.ValueKind == JsonValueKind.Object && res.TryGetProperty("expiresAt", out var t) && t.TryGetInt64(out var ms)
+        => res.ValueKind == JsonValueKind.Object && res.TryGetProperty("expiresAt", out var t) && t.ValueKind == JsonValueKind.Number && t.TryGetInt64(out var ms)
             ? DateTimeOffset.FromUnixTimeMilliseconds(ms).ToLocalTime() : null;
 
     /// <summary>Der Satz zur E-Mail: sie kommt an dieses Konto, und gelöscht wird erst mit ihr.</summary>
@@ -501,7 +501,10 @@ public sealed class AccountService
     {
         // Calls are coalesced while one queued sync is outstanding.
         if (!IsSignedIn || _pending is not null) return;
-        _pending = RunPending();
+        var run = RunPending();
+        // A sync that ends at once (one is already running) has passed RunPending's finally
+        // already, so it is not kept as the one outstanding.
+        _pending = run.IsCompleted ? null : run;
     }
 
     private async Task RunPending()
@@ -565,13 +568,19 @@ public sealed class AccountService
         bool push = _dirty || _state.Tombstones.Count > 0
             || _settings.Cats.Any(c => _catState(c.Id) is not null);
         var token = CurrentToken();
-        var res = push
-            ? await Api.Call("PUT", "sync/pets",
-                body: CatSync.PushBody(_state, _settings.Cats, _catState, _serverState), token: token).ConfigureAwait(true)
-            : await Api.Call("GET", "sync/pets", token: token).ConfigureAwait(true);
-        // This is cleared only after the server has answered. If the call throws, the flag stays
-        // set and the next Sync pushes again.
+        // Cleared before the call, so an edit made while it runs is pushed by the next Sync. If the
+        // call throws, the flag is set again and the next Sync pushes again.
+        var dirty = _dirty;
         _dirty = false;
+        JsonElement res;
+        try
+        {
+            res = push
+                ? await Api.Call("PUT", "sync/pets",
+                    body: CatSync.PushBody(_state, _settings.Cats, _catState, _serverState), token: token).ConfigureAwait(true)
+                : await Api.Call("GET", "sync/pets", token: token).ConfigureAwait(true);
+        }
+        catch { _dirty |= dirty; throw; }
         return Parse(res);
     }
 

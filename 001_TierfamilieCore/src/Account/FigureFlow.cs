@@ -417,12 +417,12 @@ public sealed class FigureFlow
             var name = Job.Name;
             await _service.Api.Delete(Job.Id);
             _service.Forget(Job.Id);
+            Job = null;
 
             NewPet = true;
             NewSpecies = sp;
             NewName = name;
             var (job, limits) = await _service.Api.Create(null, sp, name);
-            Job = null;
             Take(job, limits);
 
             // Clearing ServerId and Error makes UploadPending send every photo still held in

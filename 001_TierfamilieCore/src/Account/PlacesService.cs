@@ -441,6 +441,7 @@ public sealed class PlacesService
         Pets = Array.Empty<PetPlace>();
         Devices = Array.Empty<DeviceInfo>();
         Device = null;
+        _backFromGassi.Clear();
         Version = 0;
         Known = false;
         Offline = false;

@@ -38,7 +38,7 @@ public sealed record ServerCat(
         var shown = CatSync.Shown(animal!);
         var profile = e.TryGetProperty("profile", out var pEl)
             ? CatProfile.FromJson(pEl, animal == "hund") : null;
-        var updatedAt = e.TryGetProperty("updatedAt", out var uEl) && uEl.TryGetInt64(out var u)
+        var updatedAt = e.TryGetProperty("updatedAt", out var uEl) && uEl.ValueKind == JsonValueKind.Number && uEl.TryGetInt64(out var u)
             ? u : 0L;
         var deleted = e.TryGetProperty("deleted", out var dEl) && dEl.ValueKind == JsonValueKind.True;
         JsonObject? state = null;

@@ -306,6 +306,8 @@ public sealed class Scene
             _arrivals.Clear();
             _presentDirect = true;
             SyncCats();
+            // Those the direct sync took away are no longer queued to leave.
+            foreach (Cat c in _leaving.Keys.Where(c => !Cats.Contains(c)).ToList()) { _leaving.Remove(c); _outings.Remove(c); }
             return;
         }
 

@@ -60,6 +60,25 @@ public class DogTests
     }
 
     [Fact]
+    public void ADogOnItsWayOutIsGoneOnceWhenTheRoomIsSetAtOnce()
+    {
+        using var room = new Room(Room.Cat("mara"), Room.Dog("balu"));
+        room.Present("mara", "balu");
+        var removed = new List<string>();
+        room.Scene.CatRemoved += c => removed.Add(c.Profile.Id);
+        room.Scene.Gassi(["balu"], []);
+        room.Scene.SetPresent(["mara"]);
+        Assert.True(room.RunUntil(() => room.Pet("balu").Status == DogTexts.OnWalk, 5));
+
+        // The session is locked: nobody sees the walk out, so the room is set at once.
+        room.Scene.SetPresent(["mara"], instant: true);
+        room.Run(Scene.LeaveFallbackSeconds + 5);
+
+        Assert.Equal(["balu"], removed);
+        Assert.Empty(room.Left);
+    }
+
+    [Fact]
     public void ADogWaitingAtTheFlapIsLetOutAndComesBack()
     {
         using var room = new Room(Room.Dog("balu"));

@@ -33,4 +33,32 @@ public class SyncTests
         Assert.Empty(officeCats.Cats);
         Assert.Null(laptop.LastError);
     }
+
+    [Fact]
+    public async Task AnEditMadeWhileASyncRunsIsPushedByTheNextSyncSoon()
+    {
+        await using var server = await StandIn.Start();
+        var laptopCats = new AppSettings();
+        var laptop = await server.SignIn("du@example.com", "Laptop", laptopCats);
+        var officeCats = new AppSettings();
+        var office = await server.SignIn("du@example.com", "Büro", officeCats);
+        await laptop.AddCat("Minka");
+
+        Task running;
+        // The stand-in answers only once the edit is made.
+        lock (server.State)
+        {
+            running = laptop.Sync();
+            laptopCats.Cats = [laptopCats.Cats.Single() with { Name = "Mieze" }];
+            // As the program's push timer does, while that sync still runs.
+            laptop.SyncSoon();
+        }
+        await running;
+
+        laptop.SyncSoon();
+        Assert.True(laptop.Syncing);
+        while (laptop.Syncing) await Task.Delay(10);
+        await office.Sync();
+        Assert.Equal("Mieze", Assert.Single(officeCats.Cats).Name);
+    }
 }

@@ -322,7 +322,10 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
             var panel = new System.Windows.Forms.FlowLayoutPanel { FlowDirection = System.Windows.Forms.FlowDirection.TopDown, AutoSize = true, WrapContents = false, Margin = new(3, 3, 3, 8) };
             // A missing guide picture only leaves the tile without an image.
             var file = System.IO.Path.Combine(SpriteLibrary.BundledDir, "ratgeber", $"{(_flow.IsDog ? "hund" : "katze")}-{asset}.png");
-            if (System.IO.File.Exists(file) && PhotoPrep.Png(System.IO.File.ReadAllBytes(file)) is { } image)
+            // Decoded once into _pictures, which owns the image, so a rebuild does not decode it again.
+            if (!_pictures.TryGetValue("tipp:" + file, out var image) && System.IO.File.Exists(file))
+                _pictures["tipp:" + file] = image = PhotoPrep.Png(System.IO.File.ReadAllBytes(file));
+            if (image is not null)
                 panel.Controls.Add(new System.Windows.Forms.PictureBox { Image = image, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, Width = 120, Height = 90 });
             var label = Ui.Text((good ? "✓ " : "✗ ") + caption, true, 270);
             label.ForeColor = good ? System.Drawing.Color.SeaGreen : System.Drawing.Color.Firebrick;

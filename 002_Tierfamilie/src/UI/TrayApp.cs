@@ -480,10 +480,16 @@ internal sealed class TrayApp : ApplicationContext
     public void ShowFromSecondStart() =>
         OnUi(() => { if (!_exiting) ShowSettings(SettingsForm.Tab.Cats); });
 
+    /// <summary>The bold font of the sign-in item, made once.</summary>
+    private Font? _boldMenuFont;
+
     /// <summary>The tray menu, rebuilt for every opening so the live values show.</summary>
     private void BuildMenu(ContextMenuStrip m)
     {
+        // The items of the last opening are disposed, their drop-downs with them.
+        var old = m.Items.Cast<ToolStripItem>().ToList();
         m.Items.Clear();
+        foreach (var item in old) item.Dispose();
         var scene = _stage.Scene;
         m.Items.Add(new ToolStripMenuItem("Tierfamilie") { Enabled = false });
         m.Items.Add(new ToolStripSeparator());
@@ -492,7 +498,7 @@ internal sealed class TrayApp : ApplicationContext
         {
             var next = _account.IsSignedIn ? "Einrichtung fortsetzen …" : "Anmelden …";
             m.Items.Add(new ToolStripMenuItem(next, null, (_, _) => StartOnboarding())
-                { Font = new Font(m.Font, FontStyle.Bold) });
+                { Font = _boldMenuFont ??= new Font(m.Font, FontStyle.Bold) });
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add("Beenden", null, (_, _) => ExitThread());
             return;

@@ -492,7 +492,7 @@ internal sealed class PetStage : FrameworkElement
             }
             kind = a.Walking ? AnimKind.Walk
                 : now < a.HappyUntil ? AnimKind.Wag : a.Rest;
-            animT = a.Walking ? now : now < a.HappyUntil ? now - (a.HappyUntil - 1.3) : now - a.Since;
+            animT = a.Walking ? now - a.Since : now < a.HappyUntil ? now - (a.HappyUntil - 1.3) : now - a.Since;
             // Without animation, resting and wagging pets show their first frame.
             if (!_animate && !a.Walking) animT = 0;
             Pet(dc, a.Pet, kind, animT, a.X, a.Left, a.Alpha);

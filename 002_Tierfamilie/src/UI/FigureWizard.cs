@@ -323,8 +323,9 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
             // A missing guide picture only leaves the tile without an image.
             var file = System.IO.Path.Combine(SpriteLibrary.BundledDir, "ratgeber", $"{(_flow.IsDog ? "hund" : "katze")}-{asset}.png");
             // Decoded once into _pictures, which owns the image, so a rebuild does not decode it again.
-            if (!_pictures.TryGetValue("tipp:" + file, out var image) && System.IO.File.Exists(file))
-                _pictures["tipp:" + file] = image = PhotoPrep.Png(System.IO.File.ReadAllBytes(file));
+            var key = "tipp:" + file;
+            if (!_pictures.TryGetValue(key, out var image) && System.IO.File.Exists(file))
+                _pictures[key] = image = PhotoPrep.Png(System.IO.File.ReadAllBytes(file));
             if (image is not null)
                 panel.Controls.Add(new System.Windows.Forms.PictureBox { Image = image, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, Width = 120, Height = 90 });
             var label = Ui.Text((good ? "✓ " : "✗ ") + caption, true, 270);

@@ -55,7 +55,7 @@ namespace Tierfamilie.Core.Engine
 
         public void Tick(double dt)
         {
-            World W = _scene.World;
+            World world = _scene.World;
             if (CarriedBy != null)
             {
                 // If the carrier is gone, exited or hidden, the ball drops 6 * S above the carrier
@@ -83,12 +83,12 @@ namespace Tierfamilie.Core.Engine
                         double startedAt = Pos.Y;
                         Vel += new Vec(0, _scene.Gravity * dt);
                         Pos += Vel * dt;
-                        W.KeepInRoom(ref Pos, ref Vel, Radius, 0.6);
+                        world.KeepInRoom(ref Pos, ref Vel, Radius, 0.6);
                         // Y grows downward, since gravity adds to Vel.Y. Landings are only checked
                         // while falling, so a rising ball passes up through platforms.
                         if (Vel.Y >= 0)
                         {
-                            if (W.Landing(Pos.X, startedAt, Pos.Y) is LandingHit landed)
+                            if (world.Landing(Pos.X, startedAt, Pos.Y) is LandingHit landed)
                             {
                                 Pos = new Vec(Pos.X, landed.Y);
                                 // Above 260 * D the ball bounces, keeping 80% of its horizontal
@@ -103,7 +103,7 @@ namespace Tierfamilie.Core.Engine
                                 {
                                     Vel = new Vec(Vel.X, 0);
                                     Support = landed.Support;
-                                    _supportFrame = landed.Support.IsPlatform ? W.Window(landed.Support.Win)?.Frame : (Rect?)null;
+                                    _supportFrame = landed.Support.IsPlatform ? world.Window(landed.Support.Win)?.Frame : null;
                                 }
                             }
                         }
@@ -111,12 +111,12 @@ namespace Tierfamilie.Core.Engine
                     break;
                 case SupportKind.Floor:
                     Roll(dt);
-                    Pos = new Vec(Pos.X, W.FloorY(Pos.X, Pos.Y - 10));
+                    Pos = new Vec(Pos.X, world.FloorY(Pos.X, Pos.Y - 10));
                     break;
                 case SupportKind.Platform:
                     {
-                        TrackedWindow? w = W.Window(Support.Win);
-                        if (w == null || !W.Platforms.TryGetValue(Support.Win, out Platform plat))
+                        TrackedWindow? w = world.Window(Support.Win);
+                        if (w == null || !world.Platforms.TryGetValue(Support.Win, out Platform plat))
                         {
                             Fall();
                             break;
@@ -247,7 +247,7 @@ namespace Tierfamilie.Core.Engine
                 Drop(Pos, Vec.Zero);
                 Pos = new Vec(Pos.X, landed.Y);
                 Support = landed.Support;
-                _supportFrame = landed.Support.IsPlatform ? _scene.World.Window(landed.Support.Win)?.Frame : (Rect?)null;
+                _supportFrame = landed.Support.IsPlatform ? _scene.World.Window(landed.Support.Win)?.Frame : null;
             }
             else
                 Drop(Pos, v);

@@ -56,7 +56,7 @@ public sealed class Body   // kein record: Pos/Vel/Support/_supportFrame sind Zu
         {
             case SupportKind.Air:
             {
-                // 5. Flug
+                // Flug
                 double prevY = Pos.Y;
                 // Gravity changes the velocity before the position moves, so a landing already
                 // uses this step's speed.

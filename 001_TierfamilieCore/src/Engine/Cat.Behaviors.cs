@@ -9,12 +9,12 @@ public sealed partial class Cat
 	{
 		// Only when standing on a platform and drawn on that same window.
 		if (Support.Kind != SupportKind.Platform || Z != ZMode.On(Support.Win)) return null;
-		var plat = World.Platforms.TryGetValue(Support.Win, out var p) ? p.Segments : Array.Empty<Span>();
+		var segments = World.Platforms.TryGetValue(Support.Win, out var p) ? p.Segments : Array.Empty<Span>();
 		// A length above 2.2·CatW keeps the 1.1·CatW insets below from crossing.
-		var wide = plat.Where(s => s.Length > CatW * 2.2).ToList();
+		var wide = segments.Where(s => s.Length > CatW * 2.2).ToList();
 		if (wide.Count > 0)
 		{
-			var sg = wide.MinBy(s => s.Gap(Pos.X))!;
+			var sg = wide.MinBy(s => s.Gap(Pos.X));
 			double tx = Min(Max(Pos.X, sg.Lo + CatW * 1.1), sg.Hi - CatW * 1.1);
 			return new()
 			{
@@ -76,24 +76,24 @@ public sealed partial class Cat
 		}
 		if (options.Count == 0) return null;
 		// Without a target a random option is used; with one, the nearest.
-		var by = target is null ? Rnd.Pick(options) : options.MinBy(x => Abs(x.Mx - Pos.X))!;
+		var pick = target is null ? Rnd.Pick(options) : options.MinBy(x => Abs(x.Mx - Pos.X));
 
 		if (target is not null)
 		{
 			return new()
 			{
-				new Step.Walk(by.Mx, true),
-				new Step.Face(by.Side == WallSide.Left),
+				new Step.Walk(pick.Mx, true),
+				new Step.Face(pick.Side == WallSide.Left),
 				new Step.Pose(AnimKind.Crouch, 0.3),
-				new Step.Climb(by.Id, by.Side),
+				new Step.Climb(pick.Id, pick.Side),
 			};
 		}
 		return new()
 		{
-			new Step.Walk(by.Mx),
-			new Step.Face(by.Side == WallSide.Left),
+			new Step.Walk(pick.Mx),
+			new Step.Face(pick.Side == WallSide.Left),
 			new Step.Pose(AnimKind.LookAround, Rnd.Range(0.8, 1.6)),
-			new Step.Climb(by.Id, by.Side),
+			new Step.Climb(pick.Id, pick.Side),
 		};
 	}
 
@@ -150,20 +150,20 @@ public sealed partial class Cat
 		if (far is double fx) cands = cands.Where(c => Abs((c.Side == WallSide.Left ? c.Win.Frame.Left : c.Win.Frame.Right) - fx) > 400 * D).ToList();
 		var near = cands.Where(c => c.Dist < 1200 * D).ToList();
 		if (near.Count == 0) return null;
-		var by = Rnd.Pick(near);
-		var win2 = by.Win;
-		int sgn = by.Side == WallSide.Left ? 1 : -1; // dir toward window
-		double wall = by.Side == WallSide.Left ? win2.Frame.Left : win2.Frame.Right;
+		var pick = Rnd.Pick(near);
+		var window = pick.Win;
+		int sgn = pick.Side == WallSide.Left ? 1 : -1; // dir toward window
+		double wall = pick.Side == WallSide.Left ? window.Frame.Left : window.Frame.Right;
 		double stop = wall - sgn * CatW * 0.9;
 		double tuckX = wall + sgn * CatW * Rnd.Range(1.6, 3.0);
 		double besideX = wall + sgn * CatW * 0.3;
-		var nap = Rnd.Bool() ? new Step.Pose(AnimKind.Sleep, Rnd.Range(LeaveSeconds, 50)) : (Step)new Step.Pose(AnimKind.Loaf, Rnd.Range(10, 30));
+		var nap = Rnd.Bool() ? new Step.Pose(AnimKind.Sleep, Rnd.Range(15, 50)) : new Step.Pose(AnimKind.Loaf, Rnd.Range(10, 30));
 		// Z goes Behind only after reaching stop outside the edge, and Front only after walking
 		// back to it.
 		return new()
 		{
 			new Step.Walk(stop, far is not null),
-			new Step.Z(ZMode.Behind(win2.Id)),
+			new Step.Z(ZMode.Behind(window.Id)),
 			new Step.Walk(tuckX),
 			nap,
 			new Step.Walk(besideX),
@@ -202,7 +202,7 @@ public sealed partial class Cat
 			new Step.Walk(sx, Abs(sx - Pos.X) > 300 * D),
 			Step.FaceMouseStep,
 			new Step.Pose(AnimKind.Wag, Rnd.Range(1.2, 2.5)),
-			new Step.Pose(Rnd.Bool() ? AnimKind.Idle : AnimKind.Idle, Rnd.Range(1.5, 3.0)),
+			new Step.Pose(AnimKind.Idle, Rnd.Range(1.5, 3.0)),
 		};
 	}
 
@@ -220,7 +220,7 @@ public sealed partial class Cat
 			if (jd is not null) plan.AddRange(jd);
 		}
 		plan.AddRange(new Step[] { new Step.Walk(sx, IsDog), Step.FaceMouseStep, new Step.Pose(IsDog ? AnimKind.Wag : AnimKind.Happy, Rnd.Range(1, 1.8)), Step.HeartsStep,
-			Rnd.Bool() ? new Step.Pose(AnimKind.Loaf, Rnd.Range(10,30)) : (Step)new Step.Pose(AnimKind.Sleep, Rnd.Range(30,90)) });
+			Rnd.Bool() ? new Step.Pose(AnimKind.Loaf, Rnd.Range(10,30)) : new Step.Pose(AnimKind.Sleep, Rnd.Range(30,90)) });
 		return plan;
 	}
 
@@ -275,9 +275,9 @@ public sealed partial class Cat
 			var hide = HidePlan(src);
 			if (hide is not null)
 			{
-				var planA = new List<Step>(lead);
-				planA.AddRange(hide);
-				return planA;
+				var plan = new List<Step>(lead);
+				plan.AddRange(hide);
+				return plan;
 			}
 		}
 		if (IsOnPlatform)
@@ -285,10 +285,10 @@ public sealed partial class Cat
 			var down = JumpDownPlan();
 			if (down is not null)
 			{
-				var planD = new List<Step>(lead);
-				planD.AddRange(down);
-				planD.Add(new Step.Pose(AnimKind.Idle, 0.3));
-				return planD;
+				var plan = new List<Step>(lead);
+				plan.AddRange(down);
+				plan.Add(new Step.Pose(AnimKind.Idle, 0.3));
+				return plan;
 			}
 		}
 		double lo = r.Lo + Rnd.Range(0.0, 0.2) * r.Length;
@@ -296,10 +296,10 @@ public sealed partial class Cat
 		// Each end is pulled in by up to 20% of the range; the one farther from src wins, e.g.
 		// range 0..1000 and src 300 picks hi.
 		double ex = Abs(lo - src) > Abs(hi - src) ? lo : hi;
-		var plan2 = new List<Step>(lead);
-		plan2.Add(new Step.Walk(ex, true));
-		plan2.AddRange(hideShort);
-		return plan2;
+		var runAway = new List<Step>(lead);
+		runAway.Add(new Step.Walk(ex, true));
+		runAway.AddRange(hideShort);
+		return runAway;
 	}
 
 	internal List<Step>? BegPlan()

@@ -139,10 +139,10 @@ public sealed partial class Cat
         {
             // Kein Boden mehr – der Sprung landet am Rand des nächsten Bildschirms,
             // und von da läuft sie selbst weiter.
-            var d = World.Displays.Where(d => dx > 0 ? d.Work.Left >= Pos.X : d.Work.Right <= Pos.X)
+            var next = World.Displays.Where(d => dx > 0 ? d.Work.Left >= Pos.X : d.Work.Right <= Pos.X)
                 .OrderBy(d => dx > 0 ? d.Work.Left : -d.Work.Right).FirstOrDefault();
             // The landing sits HalfW inside the edge so the whole body is on that screen.
-            double fx = d == null ? w.To.X : dx > 0 ? d.Work.Left + HalfW : d.Work.Right - HalfW;
+            double fx = next == null ? w.To.X : dx > 0 ? next.Work.Left + HalfW : next.Work.Right - HalfW;
             JumpOut(w, new(fx, World.FloorY(fx, Pos.Y - 10 * D)));
             return;
         }

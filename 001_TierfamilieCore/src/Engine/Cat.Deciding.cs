@@ -72,14 +72,14 @@ public sealed partial class Cat
         double night = Settings.NightSleep ? NightFactor(hereNow) : 1;
         bool onPlatform = IsOnPlatform;
         bool close = Z.Kind == ZKind.On && onPlatform;
-        double close1 = close ? 1.2 + p.Shyness : 1;
+        double closeFactor = close ? 1.2 + p.Shyness : 1;
         // A need only counts against the urge to have fun while it is still bearable; at the extremes the
         // cat goes for the food.
         double urgency = Math.Max(IsHungry ? Hunger : 0, IsThirsty ? Thirst : 0);
         // This factor is 1 with no pressing need. With urgency 0.6 it is 1.6 × 0.4 = 0.64. At 0.95
         // it would be 0.08, so it is floored to 0.15. Below urgency 0.375 it exceeds 1, so a mild
         // need slightly raises napping.
-        double urgency01 = urgency > 0 ? Math.Max(0.15, 1.6 * (1 - urgency)) : 1;
+        double urgencyFactor = urgency > 0 ? Math.Max(0.15, 1.6 * (1 - urgency)) : 1;
         bool hasBowl = Scene.PropOf(MyBowl) != null && Settings.Hunger;
         bool bowlFull = props.HasFood(MyBowl);
         bool hasFountain = Scene.PropOf(PropKind.Fountain) != null;
@@ -122,8 +122,8 @@ public sealed partial class Cat
 
         // Example: tiredness 0.5, sleepiness 0.5 and a daytime factor of 1 give 0.25 + 2.8 × 0.5 ×
         // 0.8 = 1.37, before the platform and urgency factors.
-        Add((0.25 + 2.8 * tiredness * (0.3 + p.Sleepiness)) * night * (onPlatform ? 1.5 : 1) * urgency01 * close1, () => sleep);
-        Add((1 + 0.6 * p.Sleepiness) * (onPlatform ? 1.3 : 1) * close1, () => Rnd.Next() < 0.3
+        Add((0.25 + 2.8 * tiredness * (0.3 + p.Sleepiness)) * night * (onPlatform ? 1.5 : 1) * urgencyFactor * closeFactor, () => sleep);
+        Add((1 + 0.6 * p.Sleepiness) * (onPlatform ? 1.3 : 1) * closeFactor, () => Rnd.Next() < 0.3
             ? new List<Step> { new Step.Pose(AnimKind.Knead, Rnd.Range(2, 4)), new Step.Pose(AnimKind.Loaf, Rnd.Range(6, 20)) }
             : new List<Step> { new Step.Pose(AnimKind.Loaf, Rnd.Range(6, 20)) });
         Add(1, () => [new Step.Pose(AnimKind.Idle, Rnd.Range(3, 8))]);

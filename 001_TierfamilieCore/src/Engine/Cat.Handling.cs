@@ -1,7 +1,4 @@
-using System.Text.Json;
 using Tierfamilie.Core.Art;
-using Tierfamilie.Core.Engine;
-using Tierfamilie.Core.Model;
 
 namespace Tierfamilie.Core.Engine;
 
@@ -44,7 +41,7 @@ public sealed partial class Cat
                 Spawn(dirty ? Glyph.Stink : Glyph.Dust, 28, dirty ? 9 : 6, dirty ? 1 : 4, dirty ? 7 : 3, dirty ? 1.2 : 0.6);
             }
             else if (_scratching && Anim is AnimKind.Swat or AnimKind.Dig)
-            { _sandTimer = 0.12; Spawn(UsingProp == PropKind.Litter ? Glyph.Sand : Glyph.Sand, Rnd.Range(24.0, 29), 2, Rnd.Range(-6.0, 10), Rnd.Range(6.0, 11), 0.5); }
+            { _sandTimer = 0.12; Spawn(Glyph.Sand, Rnd.Range(24.0, 29), 2, Rnd.Range(-6.0, 10), Rnd.Range(6.0, 11), 0.5); }
             else if (Anim == AnimKind.Dig && !IsDog)
             { _sandTimer = 0.18; Spawn(Glyph.Sand, Rnd.Range(6.0, 12), 5, -Rnd.Range(8.0, 16), Rnd.Range(6.0, 12), 0.6); }
             else if (Anim == AnimKind.Eat && UsingProp == PropKind.Fountain && _propWorked)
@@ -115,8 +112,8 @@ public sealed partial class Cat
         var per = Profile.Personality;
         var a = 0.25 + 0.45 * per.Sociability - 0.25 * per.Shyness;
         var roll = Rnd.Next();
-        // Mellow gets chance a, and the rest is split evenly. For example, sociability 0.5 and
-        // shyness 0.2 give a = 0.425, so a roll below 0.7125 is Wriggly and anything higher is
+        // Calm gets chance a, and the rest is split evenly. For example, sociability 0.5 and
+        // shyness 0.2 give a = 0.425, so a roll below 0.7125 is Wriggle and anything higher is
         // Escape.
         _holdMood = roll < a ? HoldMood.Calm : roll < a + (1 - a) * 0.5 ? HoldMood.Wriggle : HoldMood.Escape;
         _holdTime = 0;
@@ -187,7 +184,7 @@ public sealed partial class Cat
         // Scaling keeps the throw direction and limits the speed to 2200 * D.
         if (len > cap) vel *= cap / len;
 
-        // A mellow pet is always dropped calmly. Any other pet is dropped calmly only 30% of the
+        // A pet held in the Calm mood is always dropped calmly. Any other pet is dropped calmly only 30% of the
         // time and otherwise flees, annoyed for 12 s.
         if (_holdMood == HoldMood.Calm || Rnd.Next() < 0.3)
             JustDropped = true;
@@ -268,7 +265,7 @@ public sealed partial class Cat
                 new Step.Walk(x + Rnd.Range(-70.0, 70) * S / 3, true),
                 new Step.Face(Rnd.Bool()),
                 new Step.Once(AnimKind.Meow),
-                new Step.Pose(IsDog ? AnimKind.Idle : AnimKind.Idle, Rnd.Range(2.0, 4)),
+                new Step.Pose(AnimKind.Idle, Rnd.Range(2.0, 4)),
             });
         Interrupt(plan);
     }

@@ -50,7 +50,7 @@ public sealed partial class Cat
 				}
 				if (_propWorked)
 					return [
-						.. Rnd.Next() < 0.7 ? new[] { (Step)new Step.Sniff(Rnd.Range(0.5, 1.1)) } : [],
+						.. Rnd.Next() < 0.7 ? new[] { new Step.Sniff(Rnd.Range(0.5, 1.1)) } : [],
 						new Step.Pose(AnimKind.Eat, Rnd.Range(3.5, 5.0)),
 						new Step.DoneProp(k),
 						new Step.Pose(AnimKind.Groom, Rnd.Range(2, 4)),
@@ -93,7 +93,7 @@ public sealed partial class Cat
 				}
 				if (_propWorked)
 					return [
-						.. ps.FountainDirt >= 0.3 ? new[] { (Step)new Step.Sniff(Rnd.Range(0.6, 1.2)) } : [],
+						.. ps.FountainDirt >= 0.3 ? new[] { new Step.Sniff(Rnd.Range(0.6, 1.2)) } : [],
 						new Step.Pose(AnimKind.Eat, Rnd.Range(2.5, 4.0)),
 						new Step.DoneProp(k),
 					];
@@ -174,7 +174,7 @@ public sealed partial class Cat
 			case PropKind.Bowl:
 			case PropKind.DogBowl:
 				// Each meal takes 0.34, so a level of 1 lasts three meals.
-				if (ps.HasFood(k)) { ps.SetLevel(k, Math.Max(0, ps.Level(k) - 0.34)); Hunger = Math.Max(0, Hunger - 0.65);
+				if (ps.HasFood(k)) { ps.SetLevel(k, Math.Max(0, ps.Level(k) - PropState.MealSize)); Hunger = Math.Max(0, Hunger - 0.65);
 					if (Rnd.Bool()) SpawnHearts(2); }
 				break;
 			case PropKind.Fountain:
@@ -378,11 +378,11 @@ public sealed partial class Cat
 		if (World.Window(id) is not { } t) { Pos += new Vec(side == WallSide.Left ? -HalfW : HalfW, 14 * S); StartFalling(); return; }
 		var edge = side == WallSide.Left ? t.Frame.Left : t.Frame.Right;
 		Pos = Pos with { X = edge };
-		var step = 95 * SpeedFactor;
+		var speed = 95 * SpeedFactor;
 		// The bottom 10·S of the frame is climbed at a fixed fast rate, independent of
 		// SpeedFactor.
-		if (Pos.Y > t.Frame.Bottom - 10 * S) step = 420 * D;
-		Pos -= new Vec(0, step * dt);
+		if (Pos.Y > t.Frame.Bottom - 10 * S) speed = 420 * D;
+		Pos -= new Vec(0, speed * dt);
 		SetAnim(AnimKind.Climb);
 		if (Pos.Y > t.Frame.Top + 6 * S) return;
 
@@ -391,7 +391,7 @@ public sealed partial class Cat
 		FacingRight = side == WallSide.Left;
 		_supportFrame = t.Frame;
 		// The cat stands on top only if a visible segment covers its x. Otherwise it drops.
-		if (World.Platforms.TryGetValue(id, out var pf) && pf.Segments!.Any(s => s.Contains(Pos.X)))
+		if (World.Platforms.TryGetValue(id, out var pf) && pf.Segments.Any(s => s.Contains(Pos.X)))
 		{
 			Support = Support.Platform(id);
 			TimeOnSupport = 0;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Tierfamilie.Core.Art;
-using Tierfamilie.Core.Model;
 
 namespace Tierfamilie.Core.Engine;
 
@@ -17,9 +16,9 @@ public sealed partial class Cat
 
         if (OnSameGround(target, new Vec(x, y)))
         {
-            var hw = ground.Clamp(x);
+            var walkTo = ground.Clamp(x);
             return [
-                new Step.Walk(hw, Math.Abs(hw - Pos.X) > 40 * S / 3),
+                new Step.Walk(walkTo, Math.Abs(walkTo - Pos.X) > 40 * S / 3),
                 ..arrive
             ];
         }
@@ -123,11 +122,10 @@ public sealed partial class Cat
         var mouth = t.Pos.X - dir * MouthOffset;
         // If the near side is beyond the walk range (with 2 px of slack), eat from the far side.
         if (OnSameGround(t.Support, t.Pos) && (mouth < gr.Lo - 2 || mouth > gr.Hi + 2)) mouth = t.Pos.X + dir * MouthOffset;
-        var mx = mouth;
         var fy = t.Pos.Y;                                              // t is a snapshot
         var fs = t.Support;
-        var retry = new List<Step>(2) { new Step.Face(t.Pos.X >= mouth), new Step.Eat(t.Id) };
-        var route = Route(mx, fy, fs, retry, Step.SeekTreatStep);
+        var arrive = new List<Step>(2) { new Step.Face(t.Pos.X >= mouth), new Step.Eat(t.Id) };
+        var route = Route(mouth, fy, fs, arrive, Step.SeekTreatStep);
         if (route != null) return route;
 
         SkipTreats.Add(t.Id);                                          // we can see it, we can't reach it — hand it on, not drop it
@@ -135,7 +133,7 @@ public sealed partial class Cat
         return [new Step.Face(dir > 0), new Step.Once(AnimKind.Meow), Step.SeekTreatStep];
     }
 
-    // --- drops ------------------------------------------------------------------
+    // --- props ------------------------------------------------------------------
 
     internal List<Step> SeekPropPlan(PropKind k)
     {
@@ -147,26 +145,25 @@ public sealed partial class Cat
         if (!prop.Body.Resting) return [new Step.Pose(AnimKind.LookAround, 0.6), new Step.SeekProp(k)];
 
         var gr = WalkRange();
-        var (mouth, dir) = prop.Spot(this);
+        var (mouth, faceRight) = prop.Spot(this);
         var sameGround = OnSameGround(prop.Body.Support, prop.Body.Pos);
         // Mirror the spot about the prop's centre, except for the litter box, which keeps its
         // side.
-        if (sameGround && (mouth < gr.Lo - 2 || mouth > gr.Hi + 2) && k != PropKind.Litter) (mouth, dir) = (2 * prop.Body.Pos.X - mouth, !dir);
+        if (sameGround && (mouth < gr.Lo - 2 || mouth > gr.Hi + 2) && k != PropKind.Litter) (mouth, faceRight) = (2 * prop.Body.Pos.X - mouth, !faceRight);
 
         // While another pet is using the prop, wait beside it and try again.
         if (sameGround && Scene.IsBusy(k, this) && Math.Abs(Pos.X - prop.Body.Pos.X) < CatW * 2.5)
         {
-            var spot = FreeX(mouth + (dir ? -1 : 1) * CatW * 0.7);
+            var spot = FreeX(mouth + (faceRight ? -1 : 1) * CatW * 0.7);
             return [new Step.Walk(spot, false), new Step.Face(prop.Body.Pos.X > spot),
                     new Step.Pose(AnimKind.Idle, Rnd.Range(2.5, 4)), new Step.SeekProp(k)];
         }
-        if (sameGround && Math.Abs(Pos.X - mouth) < 12 * S) return [new Step.Face(dir), new Step.UseProp(k)];
+        if (sameGround && Math.Abs(Pos.X - mouth) < 12 * S) return [new Step.Face(faceRight), new Step.UseProp(k)];
 
-        var fx = mouth;
         var fy = prop.Body.Pos.Y;                                      // snapshot
         var fs = prop.Body.Support;
-        var retry = new List<Step>(2) { new Step.Face(dir), new Step.UseProp(k) };
-        var route = Route(fx, fy, fs, retry, new Step.SeekProp(k));
+        var arrive = new List<Step>(2) { new Step.Face(faceRight), new Step.UseProp(k) };
+        var route = Route(mouth, fy, fs, arrive, new Step.SeekProp(k));
         if (route != null) return route;
 
         return [Step.FaceMouseStep, new Step.Once(AnimKind.Meow), new Step.Pose(AnimKind.Idle, Rnd.Range(1.5, 3))];
@@ -225,10 +222,10 @@ public sealed partial class Cat
             _waitFor = Rnd.Range(60.0, 90);
         }
 
-        var last = World.ScreenFor(Scene.Flap.Pos);
+        var flapScreen = World.ScreenFor(Scene.Flap.Pos);
         // Go out after 60 to 90 s of waiting, when the bladder is nearly full, or when the pet is
         // on a screen other than the flap's.
-        if (Clock - _waitSince >= _waitFor || Bladder >= .95 || World.ScreenFor(Pos) != last)
+        if (Clock - _waitSince >= _waitFor || Bladder >= .95 || World.ScreenFor(Pos) != flapScreen)
         {
             if (!Scene.TakeOut(this, .3)) return null;
             return [new Step.Pose(AnimKind.Wag, .6)];
@@ -241,7 +238,7 @@ public sealed partial class Cat
         var mp = Mouse;
         // If the mouse is on the flap's screen, also go and beg near it, but only when that spot
         // is more than a body width from the flap.
-        if (World.ScreenFor(mp) == last)
+        if (World.ScreenFor(mp) == flapScreen)
         {
             gr = WalkRange();
             var spot = gr.Clamp(mp.X + (mp.X > walkTo ? -1 : 1) * CatW * 0.7);

@@ -161,7 +161,7 @@ public sealed partial class Cat
                 break;
             case Step.Sniff sniff:
             {
-                var anim = IsDog ? AnimKind.Sniff : AnimKind.Sniff;
+                var anim = AnimKind.Sniff;
                 Current = new Step.Pose(anim, sniff.Seconds);
                 _sniffing = true;
                 SetAnim(anim, true);
@@ -171,7 +171,7 @@ public sealed partial class Cat
             {
                 var anim = IsDog ? AnimKind.Sniff : AnimKind.Swat;
                 // A dog has no scratch animation, so it holds a 0.6 s sniff pose instead.
-                Current = IsDog ? new Step.Pose(anim, 0.6) : (Step)new Step.Once(anim);
+                Current = IsDog ? new Step.Pose(anim, 0.6) : new Step.Once(anim);
                 _scratching = true;
                 SetAnim(anim, true);
                 if (scratch.Count > 1)
@@ -521,7 +521,7 @@ public sealed partial class Cat
         var plan = new List<Step>();
         if (Anim is AnimKind.Loaf or AnimKind.Sleep)
         {
-            plan.Add(IsHungry ? new Step.Pose(AnimKind.Crouch, 0.3) : (Step)new Step.Once(AnimKind.Stretch));
+            plan.Add(IsHungry ? new Step.Pose(AnimKind.Crouch, 0.3) : new Step.Once(AnimKind.Stretch));
         }
         else
         {
@@ -608,19 +608,19 @@ public sealed partial class Cat
         // The happy window opens for any need above 0.3, even when no walk follows.
         if (Hunger > 0.3 || Thirst > 0.3)
         {
-            HappyUntil = Clock + LeaveSeconds;
+            HappyUntil = Clock + 15;
         }
 
-        var scene = Scene.PropState;
+        var props = Scene.PropState;
         PropKind? want = null;
         // Going to the bowl needs hunger above 0.45, food in the bowl, a bowl in the scene and no
         // active snub of the bowl.
-        if (Hunger > 0.45 && scene.HasFood(MyBowl) && Scene.PropOf(MyBowl) != null && Clock >= BowlSnubUntil)
+        if (Hunger > 0.45 && props.HasFood(MyBowl) && Scene.PropOf(MyBowl) != null && Clock >= BowlSnubUntil)
         {
             want = MyBowl;
         }
         // A cat hungry and thirsty at once walks to the thirstier need.
-        if (Thirst > 0.45 && scene.FountainOn && Scene.PropOf(PropKind.Fountain) != null && (want == null || Thirst > Hunger))
+        if (Thirst > 0.45 && props.FountainOn && Scene.PropOf(PropKind.Fountain) != null && (want == null || Thirst > Hunger))
         {
             want = PropKind.Fountain;
         }

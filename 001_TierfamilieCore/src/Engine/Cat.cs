@@ -405,18 +405,18 @@ public sealed partial class Cat
                     break;
                 case SupportKind.Platform:
                     // If FollowPlatform fails, the pet is no longer on that window and falls.
-                    if (FollowPlatform(Support.Win!)) RunPlan(dt); else StartFalling();
+                    if (FollowPlatform(Support.Win)) RunPlan(dt); else StartFalling();
                     break;
-                case SupportKind.Wall: ClimbTick(dt, Support.Win!, Support.Side); break;
+                case SupportKind.Wall: ClimbTick(dt, Support.Win, Support.Side); break;
             }
             switch (Z.Kind)
             {
                 // A pet in a window's Z layer returns to front when that window is gone. An On
                 // layer also ends once the pet stands on anything other than that window's
                 // platform.
-                case ZKind.Behind when World.Window(Z.Win!) == null: SetZ(ZMode.Front); break;
+                case ZKind.Behind when World.Window(Z.Win) == null: SetZ(ZMode.Front); break;
                 case ZKind.On when (!(Support.Kind == SupportKind.Platform && Support.Win == Z.Win)
-                    && Support.Kind != SupportKind.Air) || World.Window(Z.Win!) == null: SetZ(ZMode.Front); break;
+                    && Support.Kind != SupportKind.Air) || World.Window(Z.Win) == null: SetZ(ZMode.Front); break;
             }
             AdvanceAnimation(dt);
             UpdateParticles(dt);
@@ -432,7 +432,7 @@ public sealed partial class Cat
         if (Bladder < .8) StopWaiting();
         // Wake for a need at the cap even mid-nap, but not the instant it starts napping.
         if ((IsHungry && Hunger > .9 || IsThirsty && Thirst > .9 || Bladder > .92)
-            && Current is Step.Pose { Anim: AnimKind.Sleep } pose && _stepTime > 25) FinishStep();
+            && Current is Step.Pose { Anim: AnimKind.Sleep } && _stepTime > 25) FinishStep();
     }
 
     /// <summary>

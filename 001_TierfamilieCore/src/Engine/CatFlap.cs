@@ -6,7 +6,7 @@ namespace Tierfamilie.Core.Engine;
 /// </summary>
 public sealed class CatFlap(Scene scene)
 {
-    private readonly Scene S = scene;
+    private readonly Scene _scene = scene;
     private double _t;
     public Vec Pos { get; internal set; }
     public FlapPhase Phase { get; private set; }
@@ -30,7 +30,7 @@ public sealed class CatFlap(Scene scene)
     /// <summary>
     /// Scale is the scene's S divided by 3. With S = 3 it is 1, so the fallback width is 72.
     /// </summary>
-    public double Scale => S.S / 3;
+    public double Scale => _scene.S / 3;
     public double Width => FrameW * Scale;
     public double Height => FrameH * Scale;
     /// <summary>Oben links des ganzen Bildes – sitzt unten mittig auf Pos.</summary>

@@ -84,7 +84,7 @@ public sealed class Prop
     public double Height => FrameHeight * PixelScale;
     public bool Dragging => _dragging;
 
-    /// Die Stelle, an der die Katze ankommt, und ob sie rechts davon steht.
+    /// Die Stelle, an der die Katze ankommt, und ob sie dabei nach rechts schaut.
     public (double X, bool Right) Spot(Cat cat)
     {
         // Ins Katzenklo steigt man in der Mitte.
@@ -92,10 +92,10 @@ public sealed class Prop
 
         // A cat at or left of the centre gets the spot on the left and the flag true; a tie goes
         // this way.
-        var rightside = cat.Pos.X <= Body.Pos.X;
+        var faceRight = cat.Pos.X <= Body.Pos.X;
         // Example: Width 30 and MouthOffset 10 give 9 + 9 = 18 from the centre.
         var reach = Width * 0.30 + cat.MouthOffset * 0.9;
-        return (rightside ? Body.Pos.X - reach : Body.Pos.X + reach, rightside);
+        return (faceRight ? Body.Pos.X - reach : Body.Pos.X + reach, faceRight);
     }
 
     /// Das Katzenklo hängt ein Stück über dem Boden: 35 % der Höhe.

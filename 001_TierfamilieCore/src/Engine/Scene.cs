@@ -317,8 +317,8 @@ public sealed class Scene
         if (goers.Count > 0) Needs.Save(this);
         // Departures follow on from those already scheduled. Example: now 10, latest scheduled
         // 10.8 gives 11.3, 11.8, 12.3 and so on.
-        double time = Math.Max(_homeTime + 0.1, _leaving.Count > 0 ? _leaving.Values.Max() + 0.5 : 0);
-        foreach (Cat c in goers) { _leaving[c] = time; time += 0.5; }
+        double time = Math.Max(_homeTime + 0.1, _leaving.Count > 0 ? _leaving.Values.Max() + LeaveStagger : 0);
+        foreach (Cat c in goers) { _leaving[c] = time; time += LeaveStagger; }
 
         QueuePresentArrivals();
     }
@@ -440,7 +440,7 @@ public sealed class Scene
         int order = 0;
         // Pets leave 0.5 s apart, nearest to the flap first, starting 0.1 s from now.
         foreach (Cat c in Cats.OrderBy(c => Math.Abs(c.Pos.X - Flap.Pos.X)))
-            _leaving[c] = _homeTime + 0.1 + 0.5 * order++;
+            _leaving[c] = _homeTime + 0.1 + LeaveStagger * order++;
         // With no pets, AllLeft still fires at once.
         if (Cats.Count == 0) FinishLeaving();
     }
@@ -514,7 +514,7 @@ public sealed class Scene
     private void HomeTick(double dt)
     {
         _homeTime += dt;
-        bool exiting = false;
+        bool wantOpen = false;
 
         if (Present != null)
         {
@@ -532,8 +532,8 @@ public sealed class Scene
             case HomeMode.Arriving:
                 if (_arrivals.Count > 0)
                 {
-                    exiting = true;
-                    // Pets enter only through an open flap, at least 1.5 s apart. The exiting flag
+                    wantOpen = true;
+                    // Pets enter only through an open flap, at least 1.5 s apart. The wantOpen flag
                     // passed to Flap.Tick stays true while anyone is queued.
                     if (_homeTime >= _nextArrival && Flap.IsOpen)
                     {
@@ -554,7 +554,7 @@ public sealed class Scene
                     Home = HomeMode.Here;
                     _flapHideAt = _homeTime + 2.5;   // let the last one through, then hide the flap
                 }
-                else exiting = true;   // the last one is still on their way in
+                else wantOpen = true;   // the last one is still on their way in
                 break;
 
             case HomeMode.Leaving:
@@ -571,15 +571,15 @@ public sealed class Scene
                     {
                         c.HeadOut(Flap.Pos);
                         // A pet within 40·S px of the flap counts as being at the door.
-                        if (Math.Abs(c.Pos.X - Flap.Pos.X) < 40 * S) exiting = true;
+                        if (Math.Abs(c.Pos.X - Flap.Pos.X) < 40 * S) wantOpen = true;
                     }
                 }
                 if (_leaving.Count == 0) FinishLeaving();
                 break;
         }
-        Flap.Tick(dt, exiting);
+        Flap.Tick(dt, wantOpen);
         // The flap is hidden only after it has closed, so it never vanishes mid-swing.
-        if (_flapHideAt >= 0 && _homeTime >= _flapHideAt && Flap.Phase == Tierfamilie.Core.Engine.FlapPhase.Closed)
+        if (_flapHideAt >= 0 && _homeTime >= _flapHideAt && Flap.Phase == FlapPhase.Closed)
         { Flap.Visible = false; _flapHideAt = -1; }
     }
 
@@ -599,8 +599,8 @@ public sealed class Scene
             if (!back)
             {
                 // Only a newcomer adopts the current state; one coming back from a walk keeps his own.
-                IReadOnlyDictionary<string, double>? lines = ArrivalState?.Invoke(p.Id);
-                if (lines != null) c.Adopt(lines);
+                IReadOnlyDictionary<string, double>? arrived = ArrivalState?.Invoke(p.Id);
+                if (arrived != null) c.Adopt(arrived);
             }
             Cats.Add(c);
             // The Gassi entry is consumed even for a pet that is not a dog.
@@ -816,7 +816,7 @@ public sealed class Scene
             }
             _saveTimer += dt;
             // Periodic save; immediate saves still call Needs.Save directly.
-            if (_saveTimer > LeaveFallbackSeconds)
+            if (_saveTimer > 60)
             { _saveTimer = 0; Needs.Save(this); }
         }
     }

@@ -223,8 +223,7 @@ public sealed class AccountService
     /// <summary>Nimmt eine Antwort des Servers entgegen, die den Stand der Tiere mitbringt.</summary>
     public async Task TakeSyncAnswer(JsonElement res)
     {
-        var apply = ApplyServer(Parse(res));
-        if (apply) await Sync().ConfigureAwait(true);
+        if (ApplyServer(Parse(res))) await Sync().ConfigureAwait(true);
         await LoadFigures().ConfigureAwait(true);
         Notify();
     }

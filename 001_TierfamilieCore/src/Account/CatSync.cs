@@ -86,20 +86,19 @@ public static class CatSync
         // Tombstones follow the profiles and carry only id, deleted and time.
         foreach (var (id, at) in state.Tombstones)
             arr.Add(new JsonObject { ["id"] = id, ["deleted"] = true, ["updatedAt"] = at });
-        var body = new JsonObject { ["pets"] = arr };
-        return body;
+        return new JsonObject { ["pets"] = arr };
     }
 
     /// <summary>
     /// Den Stand des Servers ins Gerät zusammenführen. Neue Tiere ohne eigene ID bekommen eine
-    /// aus ihrer petId; <c>renames</c> meldet, dass solche Tiere hinzugekommen sind.
+    /// aus ihrer petId; <c>added</c> meldet, dass solche Tiere hinzugekommen sind.
     /// </summary>
-    public static (List<CatProfile> cats, bool renames)
+    public static (List<CatProfile> cats, bool added)
         Apply(SyncState state, IReadOnlyList<CatProfile> local,
               IReadOnlyList<ServerCat> server, long now)
     {
         var cats = local.ToList();
-        var renames = false;
+        var added = false;
         // Seeded with the known petIds, so one server pet yields at most one new local pet per
         // call.
         var known = new HashSet<string>(state.PetIds.Values, StringComparer.Ordinal);
@@ -122,7 +121,7 @@ public static class CatSync
                     state.PetIds[born.Id] = s.PetId;
                     state.UpdatedAt[born.Id] = now;
                     known.Add(s.PetId);
-                    renames = true;
+                    added = true;
                 }
                 continue;
             }
@@ -197,6 +196,6 @@ public static class CatSync
         }
         // Rebuilt so that the next CatsChanged does not treat server data as local changes.
         state.Snapshot = cats.ToDictionary(c => c.Id, c => c.CanonicalJson());
-        return (cats, renames);
+        return (cats, added);
     }
 }

@@ -1,7 +1,5 @@
 namespace Tierfamilie.Core.Account;
 
-using System.Text.Json;
-
 /// <summary>What a figure still needs, and how it seems to the reader.</summary>
 public static class FigureStatus
 {

@@ -35,7 +35,7 @@ public sealed record FigureJob
         // Progress stays null when the server sends no progress object, which is not the same as 0
         // of 0.
         var p = e.TryGetProperty("progress", out var pr) && pr.ValueKind == JsonValueKind.Object
-            ? ((int)Json.Int(pr, "done"), (int)Json.Int(pr, "total")) : ((int, int)?)null;
+            ? (Json.Int(pr, "done"), Json.Int(pr, "total")) : ((int, int)?)null;
         // When "previews" is missing or not an object, pv stays default (kind Undefined), so used
         // falls back to 0 and max to 3.
         var pv = e.TryGetProperty("previews", out var x) && x.ValueKind == JsonValueKind.Object ? x : default;
@@ -53,9 +53,9 @@ public sealed record FigureJob
             Status = Json.Str(e, "status") ?? "entwurf", Error = Json.Str(e, "error"), Retry = Json.Str(e, "retry"),
             Waiting = e.TryGetProperty("waiting", out var w) && w.ValueKind == JsonValueKind.True, Photos = photos,
             Check = e.TryGetProperty("check", out var c) ? FigureCheck.Parse(c) : null,
-            Progress = p, PreviewsUsed = pv.ValueKind == JsonValueKind.Object ? (int)Json.Int(pv, "used") : 0,
-            PreviewsMax = pv.ValueKind == JsonValueKind.Object ? (int)(Json.Int(pv, "max", 3)) : 3,
-            Version = (int)Json.Int(e, "version"), Ready = Json.Strings(e, "ready"), Missing = Json.Strings(e, "missing"),
+            Progress = p, PreviewsUsed = pv.ValueKind == JsonValueKind.Object ? Json.Int(pv, "used") : 0,
+            PreviewsMax = pv.ValueKind == JsonValueKind.Object ? Json.Int(pv, "max", 3) : 3,
+            Version = Json.Int(e, "version"), Ready = Json.Strings(e, "ready"), Missing = Json.Strings(e, "missing"),
             Mail = !e.TryGetProperty("mail", out var ma) || ma.ValueKind != JsonValueKind.False, ExpiresAt = Json.LongOrNull(e, "expiresAt")
         };
     }
@@ -74,8 +74,8 @@ public sealed record FigureLimits(int Used, int Max, long ResetAt, bool Running,
         // When "month" is missing or not an object, m stays default, so Used becomes 0 and Max
         // becomes 2.
         var m = e.TryGetProperty("month", out var mo) && mo.ValueKind == JsonValueKind.Object ? mo : default;
-        return new FigureLimits(m.ValueKind == JsonValueKind.Object ? (int)Json.Int(m, "used") : 0,
-            m.ValueKind == JsonValueKind.Object ? (int)Json.Int(m, "max", 2) : 2, Json.Long(m, "resetAt"),
+        return new FigureLimits(m.ValueKind == JsonValueKind.Object ? Json.Int(m, "used") : 0,
+            m.ValueKind == JsonValueKind.Object ? Json.Int(m, "max", 2) : 2, Json.Long(m, "resetAt"),
             e.TryGetProperty("running", out var r) && r.ValueKind == JsonValueKind.True,
             e.TryGetProperty("paused", out var p) && p.ValueKind == JsonValueKind.True);
     }

@@ -136,7 +136,7 @@ public sealed class Onboarding
     /// <summary>Tierarten, deren Beispieltiere in diesem Lauf schon vorgewählt wurden.</summary>
     readonly HashSet<string> _preselected = new(StringComparer.Ordinal);
     /// <summary>Die Tierart jedes bekannten Beispieltiers, nach Kennung.</summary>
-    readonly Dictionary<string, string> _chosenKinds = new(StringComparer.Ordinal);
+    readonly Dictionary<string, string> _sampleKinds = new(StringComparer.Ordinal);
 
     /// <summary>Welche Beispieltiere man sich ausgesucht hat.</summary>
     public HashSet<string> Chosen { get; } = new(StringComparer.Ordinal);
@@ -195,13 +195,13 @@ public sealed class Onboarding
     public int PetCount => Existing + ChosenForHousehold.Count + OwnPets().Count();
     /// <summary>Die ausgewählten Beispieltiere, die zur gewählten Haushaltslage passen.</summary>
     public IReadOnlyList<string> ChosenForHousehold =>
-        Chosen.Where(k => !_chosenKinds.TryGetValue(k, out var kind) || Household.Has(kind)).ToList();
+        Chosen.Where(k => !_sampleKinds.TryGetValue(k, out var kind) || Household.Has(kind)).ToList();
 
     /// <summary>Merkt sich, zu welcher Tierart jedes Beispieltier gehört.</summary>
     public void Know(IEnumerable<SamplePet> all)
     {
         // A later sample with the same key overwrites the earlier kind.
-        foreach (var s in all) _chosenKinds[s.Key] = s.Species;
+        foreach (var s in all) _sampleKinds[s.Key] = s.Species;
     }
 
     /// <summary>Ob man weitergehen darf.</summary>

@@ -6,8 +6,8 @@ public sealed class MemoryTokenStore : ITokenStore
     /// <summary>
     /// The token is lost when the process ends; Delete makes Read return null.
     /// </summary>
-    private string? _t;
-    public string? Read() => _t;
-    public void Save(string token) => _t = token;
-    public void Delete() => _t = null;
+    private string? _token;
+    public string? Read() => _token;
+    public void Save(string token) => _token = token;
+    public void Delete() => _token = null;
 }

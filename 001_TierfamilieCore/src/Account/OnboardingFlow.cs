@@ -173,7 +173,7 @@ public sealed class OnboardingFlow
     public TourPage? Tour => Step == OnboardingStep.Welcome ? OnboardingTexts.Tour[Slide] : null;
 
     /// <summary>Wie viele Seiten die Einrichtung hat, vom Rundgang bis zum Abschied.</summary>
-    public int PageCount => 6 + (State.SecondDevice ? 0 : 2) + (State.AskAutostart != false ? 1 : 0);
+    public int PageCount => 6 + (State.SecondDevice ? 0 : 2) + (State.AskAutostart ? 1 : 0);
 
     /// <summary>Die Nummer der Seite, die gerade zu sehen ist, der Abschied eingerechnet.</summary>
     public int PageNumber => Page switch

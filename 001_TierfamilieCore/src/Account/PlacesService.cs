@@ -91,14 +91,13 @@ public sealed class PlacesService
         if (!pet.Here && pet.Place is null && pet.OnWalk)
         {
             // WalkUntil wins over Move.At; with neither, or 0, no return time is shown.
-            var back = (pet.WalkUntil ?? pet.Move?.At ?? 0) is var t && t > 0
+            return (pet.WalkUntil ?? pet.Move?.At ?? 0) is var t && t > 0
                 ? "beim Gassi, " + DogTexts.BackAround(LocalTime(t))
                 : "beim Gassi";
-            return back;
         }
 
         var move = pet.Move;
-        var status = move is null
+        return move is null
             ? place
             : move.Here
                 ? pet.Here
@@ -111,7 +110,6 @@ public sealed class PlacesService
                 : move.To is { } destination
                     ? $"{place} · geht gleich auf {destination.Name}"
                     : $"{place} · geht gleich nach draußen";
-        return status;
     }
 
     public static string MovedText(PetPlace p)

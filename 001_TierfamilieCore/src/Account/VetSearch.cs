@@ -74,11 +74,11 @@ public static class VetSearch
 
         // JSON null entries deserialize to null and are dropped, so the list holds only real
         // entries.
-        return list.EnumerateArray().Select(v => v.Deserialize<Vet>(Json)).Where(v => v is not null).Select(v => v!).ToList();
+        return list.EnumerateArray().Select(v => v.Deserialize<Vet>(JsonOptions)).Where(v => v is not null).Select(v => v!).ToList();
     }
 
     /// <summary>
     /// Matching ignores case, so "lat" and "Lat" both fill Lat.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
 }

@@ -74,14 +74,14 @@ public class CatSyncTests
         var state = new SyncState();
         var pet = new ServerCat(null, "abcdefgh123456789012", "Tiger", null, 100, false);
 
-        var (cats, renames) = CatSync.Apply(state, [], [pet], 200);
-        var (again, renamesAgain) = CatSync.Apply(state, cats, [pet], 300);
+        var (cats, added) = CatSync.Apply(state, [], [pet], 200);
+        var (again, addedAgain) = CatSync.Apply(state, cats, [pet], 300);
 
         var born = Assert.Single(cats);
         Assert.Equal(("pet-123456789012", "Tiger"), (born.Id, born.Name));
-        Assert.True(renames);
+        Assert.True(added);
         Assert.Single(again);
-        Assert.False(renamesAgain);
+        Assert.False(addedAgain);
     }
 
     [Fact]

@@ -10,11 +10,7 @@ namespace Tierfamilie.Core.Art;
 /// Unpacked figure sprites on disk, one folder per figure: sprite.json + strip PNGs.
 public sealed class FigureCache(string root)
 {
-    public static string DefaultRoot =>
-        string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TIERFAMILIE_DATA")) && !Model.AppPaths.Custom
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Tierfamilie", "Figuren")
-            : Path.Combine(Model.AppPaths.DataDir, "Figuren");
+    public static string DefaultRoot => Path.Combine(Model.AppPaths.DataDir, "Figuren");
 
     public string Root { get; } = root;
 
@@ -68,12 +64,12 @@ public sealed class FigureCache(string root)
     }
 
     /// Drops every cached folder that isn't referenced anymore.
-    public void Prune(System.Collections.Generic.IEnumerable<FigureRef> keep)
+    public void Prune(IEnumerable<FigureRef> keep)
     {
         if (!Directory.Exists(Root)) return;
         // Folder names are matched ignoring case.
-        var keepKeys = new System.Collections.Generic.HashSet<string>(
-            System.Linq.Enumerable.Select(keep, k => k.Folder), StringComparer.OrdinalIgnoreCase);
+        var keepKeys = new HashSet<string>(
+            keep.Select(k => k.Folder), StringComparer.OrdinalIgnoreCase);
         foreach (var d in Directory.GetDirectories(Root))
         {
             if (keepKeys.Contains(Path.GetFileName(d))) continue;

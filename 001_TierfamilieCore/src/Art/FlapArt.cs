@@ -46,15 +46,15 @@ public sealed class FlapArt
         // is used.
         foreach (var dir in dirs)
         {
-            var manPath = Path.Combine(dir, "sprite.json");
-            if (!File.Exists(manPath)) continue;
-            Manifest? man;
+            var manifestPath = Path.Combine(dir, "sprite.json");
+            if (!File.Exists(manifestPath)) continue;
+            Manifest? manifest;
             // Only malformed JSON skips a directory; file read errors propagate to the caller.
-            try { man = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(manPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); }
+            try { manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(manifestPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); }
             catch (JsonException) { continue; }
             // A non-positive FrameWidth is rejected here because the frame count below divides by
             // it.
-            if (man is null || man.FrameWidth <= 0) continue;
+            if (manifest is null || manifest.FrameWidth <= 0) continue;
 
             var strips = new Dictionary<string, List<SpriteFrame>>();
             foreach (var phase in Phases)
@@ -63,28 +63,28 @@ public sealed class FlapArt
                 if (!File.Exists(png)) continue;
                 var sheet = loadPng(png);
                 if (sheet is null) continue;
-                var durations = man.Durations?.GetValueOrDefault(phase) ?? [];
+                var durations = manifest.Durations?.GetValueOrDefault(phase) ?? [];
                 // Integer division drops a trailing partial frame, and a strip narrower than one
                 // frame still yields one frame. For example, a 400-texel strip with FrameWidth 96
                 // gives 4 frames and ignores the last 16 texels.
-                int frameCount = Math.Max(1, sheet.Width / man.FrameWidth);
+                int frameCount = Math.Max(1, sheet.Width / manifest.FrameWidth);
                 var frames = new List<SpriteFrame>();
                 // Frames beyond the manifest's duration list get 0.08 each.
                 for (int i = 0; i < frameCount; i++)
                     frames.Add(new SpriteFrame(
-                        sheet.Crop(i * man.FrameWidth, 0, man.FrameWidth, sheet.Height),
+                        sheet.Crop(i * manifest.FrameWidth, 0, manifest.FrameWidth, sheet.Height),
                         i < durations.Count ? durations[i] : 0.08));
                 strips[phase] = frames;
             }
             if (!strips.ContainsKey("closed") || !strips.ContainsKey("open")) continue;
 
             // Indexing "closed" is safe because the check above guarantees that strip exists.
-            int frameH = man.FrameHeight > 0 ? man.FrameHeight : strips["closed"][0].Image.Height;
+            int frameH = manifest.FrameHeight > 0 ? manifest.FrameHeight : strips["closed"][0].Image.Height;
             // Only Width is checked; a zero or negative Height is kept as given.
-            var door = man.Door is { Width: > 0 } d
+            var door = manifest.Door is { Width: > 0 } d
                 ? (d.X, d.Y, d.Width, d.Height)
-                : (0, 0, man.FrameWidth, frameH);
-            result = new FlapArt { Strips = strips, FrameWidth = man.FrameWidth,
+                : (0, 0, manifest.FrameWidth, frameH);
+            result = new FlapArt { Strips = strips, FrameWidth = manifest.FrameWidth,
                 FrameHeight = frameH, Door = door };
         }
         return result;

@@ -171,8 +171,8 @@ public static class SpriteLoader
         }
         // Without a dedicated wall-climb strip, synthesise one by rotating the walk loop a quarter turn so climbing isn't an
         // idle-slide. Only synthesised when the pack genuinely lacks it.
-        if (!result.ContainsKey(AnimKind.Climb) && result.TryGetValue(AnimKind.Walk, out var wk))
-            result[AnimKind.Climb] = new SpriteAnimation(wk.Frames.Select(f => new SpriteFrame(f.Image.RotatedCcw(), f.Duration * 1.2)).ToList(), true);
+        if (!result.ContainsKey(AnimKind.Climb) && result.TryGetValue(AnimKind.Walk, out var walk))
+            result[AnimKind.Climb] = new SpriteAnimation(walk.Frames.Select(f => new SpriteFrame(f.Image.RotatedCcw(), f.Duration * 1.2)).ToList(), true);
         return result;
     }
 
@@ -187,14 +187,14 @@ public static class SpriteLoader
             var atlas = loadPng(path);
             if (atlas is null) continue;
             var fw = atlas.Height;   // square frames by convention
-            var manifest = Path.Combine(dir, "props.json");
-            if (File.Exists(manifest))
+            var manifestPath = Path.Combine(dir, "props.json");
+            if (File.Exists(manifestPath))
             {
                 try
                 {
                     // Default options here, so the key must be exactly "frameWidth" and its value
                     // an integer. Anything else fails deserialisation and is caught below.
-                    var data = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, int>>>(File.ReadAllText(manifest));
+                    var data = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, int>>>(File.ReadAllText(manifestPath));
                     if (data is not null && data.TryGetValue(name, out var info) && info.TryGetValue("frameWidth", out var v)) fw = v;
                 }
                 catch (JsonException) { }

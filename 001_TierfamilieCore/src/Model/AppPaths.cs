@@ -12,9 +12,6 @@ public static class AppPaths
         set => _dataDir = value;
     }
 
-    /// <summary>True once DataDir was set in code.</summary>
-    public static bool Custom => _dataDir is not null;
-
     /// <summary>The user's own sprites, beside the bundled ones.</summary>
     public static string UserSprites => Path.Combine(DataDir, "Sprites");
 

@@ -190,7 +190,7 @@ public sealed record CatProfile
 
     /// <summary>
     /// Der kanonische Apparat-JSON (UTF-8, sortierte Schlüssel, keine Zeilenumbrüche,
-    /// keine überflüssigen Leerzeichen — CONN-013) für die Schreibrechte-Signatur
+    /// keine überflüssigen Leerzeichen) für die Schreibrechte-Signatur
     /// (tierfamilie-host.md §1.6).
     /// </summary>
     public string CanonicalJson() => Canonical(JsonSerializer.SerializeToNode(this, Json)!);
@@ -226,7 +226,7 @@ public sealed record CatProfile
     /// </summary>
     /// <param name="dog">
     /// im selben Satz wählte der Aufrufer schon aus
-    /// <c>species</c> (<see cref="PetSpecies.Classify"/>) — sonst ein zweiter, stiller
+    /// <c>species</c> — sonst ein zweiter, stiller
     /// Bruch derselben Wahrheit (<i>protokoll.md</i> §31.1)
     /// </param>
     public static CatProfile? FromJson(JsonElement e, bool? dog = null)
@@ -267,7 +267,7 @@ public sealed record CatProfile
             // Deserialize can still throw JsonException on other mistyped fields, such as a
             // numeric id; the catch turns that into null.
             var c = JsonSerializer.Deserialize<CatProfile>(e, Json)!;
-            // "hund" eines alten Eintrags kann nicht anders stehenbleiben als als
+            // "hund" eines alten Eintrags kann nicht anders stehenbleiben als
             // eingebetteter Wert — die Einbettung ist tot (protokoll.md §31.1)
             return c with { Species = null, Sprite = null };
         }

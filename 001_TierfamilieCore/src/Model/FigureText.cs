@@ -100,7 +100,7 @@ namespace Tierfamilie.Core.Model
         /// MissingView. The entries with Pflicht false are examples of what to avoid. dog only
         /// swaps the tail wording. A new list is built on each call.
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<(string Aspekt, bool Pflicht, string Titel, string Hinweis)>
+        public static IReadOnlyList<(string Aspekt, bool Pflicht, string Titel, string Hinweis)>
             Tiles(bool dog) =>
             [
                 ("seite", true, "Von der Seite", dog ? "Ganzer Körper, von der Nase bis zur Rutenspitze." : "Ganzer Körper, von der Nase bis zur Schwanzspitze."),
@@ -128,7 +128,7 @@ namespace Tierfamilie.Core.Model
         /// keeps only its scheme, host and port. The fragment is kept. A new Uri is built on every
         /// access.
         /// </summary>
-        public static Uri PrivacyUrl => new(Account.Api.Base, "/datenschutz/#figur-aus-fotos");
+        public static Uri PrivacyUrl => new(Api.Base, "/datenschutz/#figur-aus-fotos");
         public const string Agree = "Einverstanden";
 
         public static string PhotosTitle(string name) => "Fotos von " + name;

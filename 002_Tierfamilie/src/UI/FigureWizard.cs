@@ -6,7 +6,7 @@ namespace Tierfamilie.UI;
 
 /// Turns some photos into a pixel-figure: guide, consent, photos, check,
 /// preview, moves.
-internal sealed class FigureWizard : System.Windows.Forms.Form
+internal sealed class FigureWizard : Form
 {
     /// <summary>
     /// At most one wizard exists at a time; Open reuses it.
@@ -19,7 +19,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         // second one.
         if (_open is { IsDisposed: false })
         {
-            if (_open.WindowState == System.Windows.Forms.FormWindowState.Minimized) _open.WindowState = System.Windows.Forms.FormWindowState.Normal;
+            if (_open.WindowState == FormWindowState.Minimized) _open.WindowState = FormWindowState.Normal;
             _open.Activate();
             return;
         }
@@ -30,23 +30,23 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         _open.Activate();
     }
 
-    const int Thumb = 96;
+    const int ThumbSize = 96;
 
     readonly FigureFlow _flow;
-    readonly System.Windows.Forms.Label _title = new() { AutoSize = true, Margin = new(12, 12, 12, 0) };
-    readonly System.Windows.Forms.FlowLayoutPanel _body = Ui.Column();
-    readonly System.Windows.Forms.Label _message = new()
+    readonly Label _title = new() { AutoSize = true, Margin = new(12, 12, 12, 0) };
+    readonly FlowLayoutPanel _body = Ui.Column();
+    readonly Label _message = new()
     {
         AutoSize = true,
         ForeColor = System.Drawing.Color.Firebrick,
         Margin = new(12, 0, 12, 4),
         MaximumSize = new(580, 0),
     };
-    readonly System.Windows.Forms.FlowLayoutPanel _buttons = new()
+    readonly FlowLayoutPanel _buttons = new()
     {
-        FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft,
+        FlowDirection = FlowDirection.RightToLeft,
         AutoSize = true,
-        Dock = System.Windows.Forms.DockStyle.Fill,
+        Dock = DockStyle.Fill,
         WrapContents = false,
         Padding = new(8),
     };
@@ -56,12 +56,12 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
     /// or nothing decodes, so that key is not requested again while this form is open. Every image
     /// is disposed only when the form closes.
     /// </summary>
-    readonly System.Collections.Generic.Dictionary<string, System.Drawing.Image?> _pictures = [];
+    readonly Dictionary<string, System.Drawing.Image?> _pictures = [];
     /// <summary>
     /// Keys with a fetch in flight, so repeated Renders before the result arrives start only one
     /// download per key.
     /// </summary>
-    readonly System.Collections.Generic.HashSet<string> _loading = [];
+    readonly HashSet<string> _loading = [];
 
     string? _note;
     bool _tips;
@@ -77,20 +77,20 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         // Layout waits until all is built: else setting the scale mode scales the still empty form.
         SuspendLayout();
         AutoScaleDimensions = new(96, 96);   // The design DPI; see Ui.MarkSized.
-        AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
+        AutoScaleMode = AutoScaleMode.Dpi;
         Font = System.Drawing.SystemFonts.MessageBoxFont;
         Text = "Tierfamilie";
         if (icon is not null) Icon = icon;
-        StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+        StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new(640, 600);   // The photo step needs about 590 px of width at 96 dpi.
         MinimumSize = new(520, 480);
 
         _title.Font = new(System.Drawing.SystemFonts.MessageBoxFont.FontFamily, 14, System.Drawing.FontStyle.Bold);
-        var layout = new System.Windows.Forms.TableLayoutPanel { Dock = System.Windows.Forms.DockStyle.Fill, ColumnCount = 1, RowCount = 4 };
-        layout.RowStyles.Add(new(System.Windows.Forms.SizeType.AutoSize));
-        layout.RowStyles.Add(new(System.Windows.Forms.SizeType.Percent, 100));
-        layout.RowStyles.Add(new(System.Windows.Forms.SizeType.AutoSize));
-        layout.RowStyles.Add(new(System.Windows.Forms.SizeType.AutoSize));
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4 };
+        layout.RowStyles.Add(new(SizeType.AutoSize));
+        layout.RowStyles.Add(new(SizeType.Percent, 100));
+        layout.RowStyles.Add(new(SizeType.AutoSize));
+        layout.RowStyles.Add(new(SizeType.AutoSize));
         layout.Controls.Add(_title, 0, 0);
         layout.Controls.Add(_body, 0, 1);
         layout.Controls.Add(_message, 0, 2);
@@ -102,13 +102,13 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         {
             // The copy effect is set only on the photo step and only for files. Otherwise the drop
             // is refused and DragDrop doesn't fire.
-            if (_flow.Step == FigureStep.Photos && e.Data?.GetDataPresent(System.Windows.Forms.DataFormats.FileDrop) == true)
-                e.Effect = System.Windows.Forms.DragDropEffects.Copy;
+            if (_flow.Step == FigureStep.Photos && e.Data?.GetDataPresent(DataFormats.FileDrop) == true)
+                e.Effect = DragDropEffects.Copy;
         };
         DragDrop += async (_, e) =>
         {
             // The step is checked again because it may have changed during the drag.
-            if (_flow.Step == FigureStep.Photos && e.Data?.GetData(System.Windows.Forms.DataFormats.FileDrop) is string[] files)
+            if (_flow.Step == FigureStep.Photos && e.Data?.GetData(DataFormats.FileDrop) is string[] files)
                 await AddFiles(files);
         };
 
@@ -122,7 +122,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         ResumeLayout();
     }
 
-    protected override async void OnShown(System.EventArgs e)
+    protected override async void OnShown(EventArgs e)
     {
         Ui.MarkSized(this);
         base.OnShown(e);
@@ -150,8 +150,8 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         // disposed, not just cleared, because Clear alone leaves their handles alive. Anything
         // that must survive a rebuild lives in fields (_tips, _note, _preparing) or in the flow.
         // Cached images are not disposed here; _pictures owns them.
-        foreach (var child in _body.Controls.Cast<System.Windows.Forms.Control>().ToList()) child.Dispose();
-        foreach (var child in _buttons.Controls.Cast<System.Windows.Forms.Control>().ToList()) child.Dispose();
+        foreach (var child in _body.Controls.Cast<Control>().ToList()) child.Dispose();
+        foreach (var child in _buttons.Controls.Cast<Control>().ToList()) child.Dispose();
         _body.Controls.Clear();
         _buttons.Controls.Clear();
         switch (_flow.Step)
@@ -172,7 +172,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         _message.Visible = said is not null;
         // Every button is disabled while the flow is busy or photos are being prepared, Schließen
         // included. Buttons the step already disabled stay disabled.
-        foreach (System.Windows.Forms.Control b in _buttons.Controls)
+        foreach (Control b in _buttons.Controls)
             b.Enabled = b.Enabled && !_flow.Busy && !_preparing;
         _body.ResumeLayout();
         _buttons.ResumeLayout();
@@ -180,14 +180,14 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         Ui.ScaleAdded(_buttons);
     }
 
-    void Add(System.Windows.Forms.Control control) => _body.Controls.Add(control);
+    void Add(Control control) => _body.Controls.Add(control);
     void Say(string text, bool bold = false) => Add(Ui.Text(text, bold, 580));
     void Hint(string text) => Add(Ui.Hint(text, 580));
 
     /// <summary>
     /// The panel flows right to left, so the first button given sits rightmost.
     /// </summary>
-    void Buttons(params (string Text, System.Action Click, bool Enabled)[] buttons)
+    void Buttons(params (string Text, Action Click, bool Enabled)[] buttons)
     {
         foreach (var (text, click, enabled) in buttons)
         {
@@ -196,21 +196,21 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
             _buttons.Controls.Add(b);
         }
         // The first button given becomes the default for Enter.
-        if (_buttons.Controls.Count > 0) AcceptButton = (System.Windows.Forms.IButtonControl)_buttons.Controls[0];
+        if (_buttons.Controls.Count > 0) AcceptButton = (IButtonControl)_buttons.Controls[0];
     }
 
-    static (string, System.Action, bool) B(string text, System.Action click, bool enabled = true) => (text, click, enabled);
+    static (string, Action, bool) B(string text, Action click, bool enabled = true) => (text, click, enabled);
 
-    void Link(string text, System.Action click)
+    void Link(string text, Action click)
     {
-        var link = new System.Windows.Forms.LinkLabel { Text = text, AutoSize = true, Margin = new(3, 6, 3, 6) };
+        var link = new LinkLabel { Text = text, AutoSize = true, Margin = new(3, 6, 3, 6) };
         link.LinkClicked += (_, _) => click();
         Add(link);
     }
 
-    static System.Windows.Forms.ProgressBar Marquee() => new()
+    static ProgressBar Marquee() => new()
     {
-        Style = System.Windows.Forms.ProgressBarStyle.Marquee,
+        Style = ProgressBarStyle.Marquee,
         Width = 300,
         Height = 14,
         MarqueeAnimationSpeed = 30,
@@ -246,7 +246,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         _title.Text = "Für welches Tier?";
         foreach (var p in _flow.OwnPets)
         {
-            var r = new System.Windows.Forms.RadioButton
+            var r = new RadioButton
             {
                 Text = p.Name + (p.IsDog ? " (Hund)" : ""),
                 AutoSize = true,
@@ -258,7 +258,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
             Add(r);
         }
 
-        var fresh = new System.Windows.Forms.RadioButton { Text = "Neues Tier", AutoSize = true, Checked = _flow.NewPet };
+        var fresh = new RadioButton { Text = "Neues Tier", AutoSize = true, Checked = _flow.NewPet };
         // Skipped when a new pet is already chosen, so a rebuild doesn't choose again; the current
         // species is kept.
         fresh.CheckedChanged += (_, _) => { if (fresh.Checked && !_flow.NewPet) _flow.ChooseNew(_flow.NewSpecies); };
@@ -266,26 +266,26 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
 
         if (_flow.NewPet)
         {
-            var cat = new System.Windows.Forms.RadioButton { Text = "Katze", AutoSize = true, Checked = !_flow.IsDog };
-            var dog = new System.Windows.Forms.RadioButton { Text = "Hund", AutoSize = true, Checked = _flow.IsDog };
+            var cat = new RadioButton { Text = "Katze", AutoSize = true, Checked = !_flow.IsDog };
+            var dog = new RadioButton { Text = "Hund", AutoSize = true, Checked = _flow.IsDog };
             cat.CheckedChanged += (_, _) => { if (cat.Checked) _flow.ChooseNew("katze"); };
             dog.CheckedChanged += (_, _) => { if (dog.Checked) _flow.ChooseNew("hund"); };
             var species = Ui.Row(cat, dog);
             species.Margin = new(24, 0, 0, 0);
             Add(species);
 
-            var name = new System.Windows.Forms.TextBox
+            var name = new TextBox
             {
                 Width = 260,
                 Text = _flow.NewName,
                 PlaceholderText = "Wie heißt dein Tier?",
             };
             name.TextChanged += (_, _) => _flow.NewName = name.Text;
-            var nameRow = Ui.Row(new System.Windows.Forms.Label { Text = "Name", AutoSize = true, Margin = new(3, 6, 8, 3) }, name);
+            var nameRow = Ui.Row(new Label { Text = "Name", AutoSize = true, Margin = new(3, 6, 8, 3) }, name);
             nameRow.Margin = new(24, 4, 0, 0);
             Add(nameRow);
             if (_flow.NameMissing)
-                Add(new System.Windows.Forms.Label
+                Add(new Label
                 {
                     Text = "Gib deinem Tier einen Namen.",
                     AutoSize = true,
@@ -312,22 +312,22 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         Buttons(B("Fotos auswählen", () => _flow.ChoosePhotos()), ("Zurück", _flow.Back, _flow.CanGoBack));
     }
 
-    System.Windows.Forms.Control Tiles()
+    Control Tiles()
     {
-        var table = new System.Windows.Forms.TableLayoutPanel { AutoSize = true, ColumnCount = 2, Margin = new(0, 4, 0, 4) };
-        table.ColumnStyles.Add(new(System.Windows.Forms.SizeType.Absolute, 285));
-        table.ColumnStyles.Add(new(System.Windows.Forms.SizeType.Absolute, 285));
+        var table = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Margin = new(0, 4, 0, 4) };
+        table.ColumnStyles.Add(new(SizeType.Absolute, 285));
+        table.ColumnStyles.Add(new(SizeType.Absolute, 285));
         foreach (var (asset, good, caption, detail) in FigureText.Tiles(_flow.IsDog))
         {
-            var panel = new System.Windows.Forms.FlowLayoutPanel { FlowDirection = System.Windows.Forms.FlowDirection.TopDown, AutoSize = true, WrapContents = false, Margin = new(3, 3, 3, 8) };
+            var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Margin = new(3, 3, 3, 8) };
             // A missing guide picture only leaves the tile without an image.
-            var file = System.IO.Path.Combine(SpriteLibrary.BundledDir, "ratgeber", $"{(_flow.IsDog ? "hund" : "katze")}-{asset}.png");
+            var file = Path.Combine(SpriteLibrary.BundledDir, "ratgeber", $"{(_flow.IsDog ? "hund" : "katze")}-{asset}.png");
             // Decoded once into _pictures, which owns the image, so a rebuild does not decode it again.
             var key = "tipp:" + file;
-            if (!_pictures.TryGetValue(key, out var image) && System.IO.File.Exists(file))
-                _pictures[key] = image = PhotoPrep.Png(System.IO.File.ReadAllBytes(file));
+            if (!_pictures.TryGetValue(key, out var image) && File.Exists(file))
+                _pictures[key] = image = PhotoPrep.Png(File.ReadAllBytes(file));
             if (image is not null)
-                panel.Controls.Add(new System.Windows.Forms.PictureBox { Image = image, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, Width = 120, Height = 90 });
+                panel.Controls.Add(new PictureBox { Image = image, SizeMode = PictureBoxSizeMode.Zoom, Width = 120, Height = 90 });
             var label = Ui.Text((good ? "✓ " : "✗ ") + caption, true, 270);
             label.ForeColor = good ? System.Drawing.Color.SeaGreen : System.Drawing.Color.Firebrick;
             label.Margin = new(0);
@@ -359,11 +359,11 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
 
         var add = Ui.Button("Fotos auswählen …", async (_, _) => await ChooseFiles());
         // Ten photos is the limit, the same as in AddFiles.
-        add.Enabled = _flow.PhotoCount < 10 && !_preparing && !_flow.Busy;
+        add.Enabled = _flow.PhotoCount < FigureFlow.MaxPhotos && !_preparing && !_flow.Busy;
         Add(Ui.Row(add, Ui.Hint("Oder zieh Fotos hierher.", 300)));
         if (_preparing) Wait("Fotos werden vorbereitet …");
 
-        var thumbs = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, MaximumSize = new(590, 0), Margin = new(0, 6, 0, 6) };
+        var thumbs = new FlowLayoutPanel { AutoSize = true, MaximumSize = new(590, 0), Margin = new(0, 6, 0, 6) };
         foreach (var p in _flow.Uploaded)
         {
             var cell = Cell(PhotoPicture(p.Id));
@@ -414,10 +414,10 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
 
         Say(summary, true);
         // Says how many usable photos are still missing. With 1 valid photo, TooFew gets 2.
-        if (job.Check is { Ok: false } check && check.Valid < 3)
-            Say(FigureText.TooFew(3 - check.Valid));
+        if (job.Check is { Ok: false } check && check.Valid < FigureFlow.MinPhotos)
+            Say(FigureText.TooFew(FigureFlow.MinPhotos - check.Valid));
 
-        var thumbs = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, MaximumSize = new(590, 0), Margin = new(0, 6, 0, 6) };
+        var thumbs = new FlowLayoutPanel { AutoSize = true, MaximumSize = new(590, 0), Margin = new(0, 6, 0, 6) };
         foreach (var p in job.Photos.Where(p => p.Ok == false || p.Warnings.Count > 0))
         {
             var cell = Cell(PhotoPicture(p.Id));
@@ -466,15 +466,15 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         }
 
         _title.Text = FigureText.IsThis(_flow.Name);
-        Add(Ui.Row(Pixel(job, "vorschau", 192), Pixel(job, "idle", Thumb), Pixel(job, "walk", Thumb)));
+        Add(Ui.Row(Pixel(job, "vorschau", 192), Pixel(job, "idle", ThumbSize), Pixel(job, "walk", ThumbSize)));
         Hint("Kleine Abweichungen sind normal: Die Figur ist Pixel-Art, kein Foto.");
         if (_flow.Limits is { } limits) Hint(FigureText.Counts(limits.Max));
-        var mail = new System.Windows.Forms.CheckBox { Text = FigureText.MailMe(_flow.Name), Checked = _flow.Mail, AutoSize = true, Margin = new(3, 8, 3, 4) };
+        var mail = new CheckBox { Text = FigureText.MailMe(_flow.Name), Checked = _flow.Mail, AutoSize = true, Margin = new(3, 8, 3, 4) };
         mail.CheckedChanged += (_, _) => _flow.Mail = mail.Checked;
         Add(mail);
         if (_flow.CanReport) Link("Stimmt etwas nicht? Melden", ShowReport);
 
-        var buttons = new System.Collections.Generic.List<(string, System.Action, bool)>
+        var buttons = new List<(string, Action, bool)>
         {
             B("Ja, alle Bewegungen zeichnen", () => _flow.DrawMoves()),
         };
@@ -497,7 +497,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         // is outside Minimum..Maximum; Done 12 of Total 10 shows a full bar.
         if (job.Progress is { Total: > 0 } progress)
         {
-            Add(new System.Windows.Forms.ProgressBar { Minimum = 0, Maximum = progress.Total, Value = Math.Clamp(progress.Done, 0, progress.Total), Width = 360, Height = 16, Margin = new(3, 8, 3, 4) });
+            Add(new ProgressBar { Minimum = 0, Maximum = progress.Total, Value = Math.Clamp(progress.Done, 0, progress.Total), Width = 360, Height = 16, Margin = new(3, 8, 3, 4) });
             Say(FigureText.MovesCount(progress.Done, progress.Total));
         }
         else Add(Marquee());
@@ -524,7 +524,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         }
 
         _title.Text = FigureText.DoneTitle(_flow.Name);
-        Add(Ui.Row(Pixel(job, "vorschau", 192), Pixel(job, "walk", Thumb)));
+        Add(Ui.Row(Pixel(job, "vorschau", 192), Pixel(job, "walk", ThumbSize)));
         Hint("Mit KI aus deinen Fotos gezeichnet.");
         if (_flow.SubstituteText is { } note) Hint(note);
         if (_flow.AcceptUntil is { } until) Say(until);
@@ -532,19 +532,19 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         Buttons(B(FigureText.Accept(_flow.Name), () => _flow.Accept()), B("Verwerfen", AskDiscard), B("Schließen", Close));
     }
 
-    async System.Threading.Tasks.Task ChooseFiles()
+    async Task ChooseFiles()
     {
-        using var dialog = new System.Windows.Forms.OpenFileDialog
+        using var dialog = new OpenFileDialog
         {
             Multiselect = true,
             Title = FigureText.PhotosTitle(_flow.Name),
             Filter = "Fotos|*.jpg;*.jpeg;*.png;*.heic;*.heif;*.webp;*.bmp|Alle Dateien|*.*",
         };
-        if (dialog.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
         await AddFiles(dialog.FileNames);
     }
 
-    async System.Threading.Tasks.Task AddFiles(System.Collections.Generic.IEnumerable<string> files)
+    async Task AddFiles(IEnumerable<string> files)
     {
         // Guards against a drop or a second selection while an earlier batch is still being
         // prepared.
@@ -552,20 +552,20 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         _preparing = true;
         _note = null;
         Render();
-        var problems = new System.Collections.Generic.List<string>();
+        var problems = new List<string>();
         try
         {
             foreach (var file in files)
             {
                 // Checked per file because every accepted Add raises PhotoCount. With 8 photos and
                 // 4 dropped, 2 are added and the rest end in one limit message.
-                if (_flow.PhotoCount >= 10) { problems.Add("Mehr als 10 Fotos gehen nicht."); break; }
+                if (_flow.PhotoCount >= FigureFlow.MaxPhotos) { problems.Add("Mehr als 10 Fotos gehen nicht."); break; }
                 // Preparing runs off the UI thread so large photos don't freeze the window.
-                var prepared = await System.Threading.Tasks.Task.Run(() => PhotoPrep.Prepare(file));
+                var prepared = await Task.Run(() => PhotoPrep.Prepare(file));
                 // A preparation error wins. Otherwise the flow's rejection is used, and null means
                 // the photo was accepted.
-                var reject = prepared.Error ?? _flow.Add(System.IO.Path.GetFileName(file), prepared.Jpeg);
-                if (reject is not null) problems.Add(System.IO.Path.GetFileName(file) + ": " + reject);
+                var reject = prepared.Error ?? _flow.Add(Path.GetFileName(file), prepared.Jpeg);
+                if (reject is not null) problems.Add(Path.GetFileName(file) + ": " + reject);
             }
         }
         finally { _preparing = false; }
@@ -578,16 +578,16 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         await _flow.UploadPending();
     }
 
-    static System.Windows.Forms.FlowLayoutPanel Cell(System.Windows.Forms.Control picture) => new()
+    static FlowLayoutPanel Cell(Control picture) => new()
     {
-        FlowDirection = System.Windows.Forms.FlowDirection.TopDown,
+        FlowDirection = FlowDirection.TopDown,
         AutoSize = true,
         WrapContents = false,
         Margin = new(3, 3, 8, 6),
         Controls = { picture },
     };
 
-    static System.Windows.Forms.Label Small(string text, System.Drawing.Color color) => new()
+    static Label Small(string text, System.Drawing.Color color) => new()
     {
         Text = text,
         AutoSize = true,
@@ -596,42 +596,42 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         Margin = new(0, 2, 0, 0),
     };
 
-    static System.Windows.Forms.LinkLabel SmallLink(string text, System.Action click)
+    static LinkLabel SmallLink(string text, Action click)
     {
-        var link = new System.Windows.Forms.LinkLabel { Text = text, AutoSize = true, Margin = new(0, 2, 0, 0) };
+        var link = new LinkLabel { Text = text, AutoSize = true, Margin = new(0, 2, 0, 0) };
         link.LinkClicked += (_, _) => click();
         return link;
     }
 
-    System.Windows.Forms.PictureBox Box(int size, bool pixels = false) => pixels
-        ? new PixelBox { Width = size, Height = size, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, BackColor = System.Drawing.SystemColors.ControlLight }
-        : new System.Windows.Forms.PictureBox { Width = size, Height = size, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, BackColor = System.Drawing.SystemColors.ControlLight };
+    PictureBox Box(int size, bool pixels = false) => pixels
+        ? new PixelBox { Width = size, Height = size, SizeMode = PictureBoxSizeMode.Zoom, BackColor = System.Drawing.SystemColors.ControlLight }
+        : new PictureBox { Width = size, Height = size, SizeMode = PictureBoxSizeMode.Zoom, BackColor = System.Drawing.SystemColors.ControlLight };
 
-    System.Windows.Forms.PictureBox LocalPicture(LocalPhoto p)
+    PictureBox LocalPicture(LocalPhoto p)
     {
-        var picture = Box(Thumb);
+        var picture = Box(ThumbSize);
         // Keyed by content hash, so identical bytes share one thumbnail. The "local:" prefix keeps
         // these apart from server photo ids.
         var key = "local:" + p.Hash;
-        if (!_pictures.TryGetValue(key, out var image)) _pictures[key] = image = PhotoPrep.Thumb(p.Jpeg, Thumb);
+        if (!_pictures.TryGetValue(key, out var image)) _pictures[key] = image = PhotoPrep.Thumb(p.Jpeg, ThumbSize);
         picture.Image = image;
         return picture;
     }
 
     // Try the own device first, then the server copy.
-    System.Windows.Forms.PictureBox PhotoPicture(string id)
+    PictureBox PhotoPicture(string id)
     {
-        var picture = Box(Thumb);
+        var picture = Box(ThumbSize);
         var key = "photo:" + id;
         if (_pictures.TryGetValue(key, out var cached)) { picture.Image = cached; return picture; }
         // Bytes still on this device spare a download. Only otherwise is the server copy fetched,
         // and only when a job exists.
-        if (_flow.LocalBytes(id) is { } seen) picture.Image = _pictures[key] = PhotoPrep.Thumb(seen, Thumb);
-        else if (_flow.Job is { } job) Fetch(key, () => _service.Api.Photo(job.Id, id), b => PhotoPrep.Thumb(b, Thumb));
+        if (_flow.LocalBytes(id) is { } seen) picture.Image = _pictures[key] = PhotoPrep.Thumb(seen, ThumbSize);
+        else if (_flow.Job is { } job) Fetch(key, () => _service.Api.Photo(job.Id, id), b => PhotoPrep.Thumb(b, ThumbSize));
         return picture;
     }
 
-    System.Windows.Forms.PictureBox Pixel(FigureJob job, string name, int size)
+    PictureBox Pixel(FigureJob job, string name, int size)
     {
         var picture = Box(size, pixels: true);
         // PreviewsUsed and Version are part of the key, so a redraw or a new version gets a fresh
@@ -642,7 +642,7 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
         return picture;
     }
 
-    async void Fetch(string key, System.Func<System.Threading.Tasks.Task<byte[]>> fetch, System.Func<byte[], System.Drawing.Image?> decode)
+    async void Fetch(string key, Func<Task<byte[]>> fetch, Func<byte[], System.Drawing.Image?> decode)
     {
         // Add returns false when this key is already loading; the running fetch will fill the
         // cache.
@@ -661,62 +661,62 @@ internal sealed class FigureWizard : System.Windows.Forms.Form
     }
 
     bool Ask(string question) =>
-        System.Windows.Forms.MessageBox.Show(this, question, "Tierfamilie",
-            System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.OK;
+        MessageBox.Show(this, question, "Tierfamilie",
+            MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK;
 
     void AskDiscard()
     {
         // Only the Verwerfen button carries Tag true. Behalten or closing the dialog returns a
         // result without it.
-        if (System.Windows.Forms.TaskDialog.ShowDialog(this, new()
+        if (TaskDialog.ShowDialog(this, new()
             {
                 Caption = "Tierfamilie",
                 Heading = "Figur verwerfen? Die Fotos und die Figur werden gelöscht.",
-                Buttons = { new System.Windows.Forms.TaskDialogButton("Verwerfen") { Tag = true }, new System.Windows.Forms.TaskDialogButton("Behalten") },
+                Buttons = { new TaskDialogButton("Verwerfen") { Tag = true }, new TaskDialogButton("Behalten") },
             }) is { Tag: true }) _flow.Discard();
     }
 
     async void ShowReport()
     {
-        using var dialog = new System.Windows.Forms.Form
+        using var dialog = new Form
         {
             Text = "Was stimmt nicht?",
-            FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog,
+            FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox = false,
             MinimizeBox = false,
-            StartPosition = System.Windows.Forms.FormStartPosition.CenterParent,
+            StartPosition = FormStartPosition.CenterParent,
             AutoSize = true,
-            AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink,
+            AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Font = Font,
-            AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi,
+            AutoScaleMode = AutoScaleMode.Dpi,
             AutoScaleDimensions = new(96, 96),
         };
-        var list = new System.Windows.Forms.FlowLayoutPanel { FlowDirection = System.Windows.Forms.FlowDirection.TopDown, AutoSize = true, WrapContents = false, Padding = new(12) };
+        var list = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Padding = new(12) };
         list.Controls.Add(Ui.Text("Was stimmt nicht?", true, 520));
         // The first reason is preselected, so First(r => r.Checked) always finds one.
-        var reasons = FigureText.Reasons.Select((r, i) => new System.Windows.Forms.RadioButton { Text = r.Grund, Tag = r.Aspekt, AutoSize = true, Checked = i == 0 }).ToList();
+        var reasons = FigureText.Reasons.Select((r, i) => new RadioButton { Text = r.Grund, Tag = r.Aspekt, AutoSize = true, Checked = i == 0 }).ToList();
         foreach (var radio in reasons) list.Controls.Add(radio);
         list.Controls.Add(Ui.Text("Magst du mehr erzählen?", false, 520));
-        var note = new System.Windows.Forms.TextBox { Multiline = true, Width = 360, Height = 80, MaxLength = 500 };
+        var note = new TextBox { Multiline = true, Width = 360, Height = 80, MaxLength = 500 };
         list.Controls.Add(note);
-        var send = new System.Windows.Forms.Button { Text = "Senden", DialogResult = System.Windows.Forms.DialogResult.OK, AutoSize = true };
-        var cancel = new System.Windows.Forms.Button { Text = "Abbrechen", DialogResult = System.Windows.Forms.DialogResult.Cancel, AutoSize = true };
+        var send = new Button { Text = "Senden", DialogResult = DialogResult.OK, AutoSize = true };
+        var cancel = new Button { Text = "Abbrechen", DialogResult = DialogResult.Cancel, AutoSize = true };
         list.Controls.Add(Ui.Row(send, cancel));
         dialog.Controls.Add(list);
         dialog.AcceptButton = send;
         dialog.CancelButton = cancel;
 
-        if (dialog.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var code = (string)reasons.First(r => r.Checked).Tag!;
         // A note that is empty after trimming is sent as null.
         if (await _flow.Report(code, note.Text.Trim().Length > 0 ? note.Text.Trim() : null))
-            System.Windows.Forms.MessageBox.Show(this, "Danke! Wir schauen uns das an.", "Tierfamilie", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            MessageBox.Show(this, "Danke! Wir schauen uns das an.", "Tierfamilie", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     // Zooms pixel art without smoothing it.
-    sealed class PixelBox : System.Windows.Forms.PictureBox
+    sealed class PixelBox : PictureBox
     {
-        protected override void OnPaint(System.Windows.Forms.PaintEventArgs pe)
+        protected override void OnPaint(PaintEventArgs pe)
         {
             // Nearest neighbour keeps each pixel a hard square when zoomed.
             pe.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;

@@ -34,7 +34,7 @@ internal sealed class SettingsForm : Form
     readonly Label _email = Ui.Text("", big: true, w: W);
     readonly Label _petMessage = Message(), _accountMessage = Message(), _vetMessage = Message();
     /// <summary>Counts the searches, so only the answer to the last one is shown.</summary>
-    int _search;
+    int _searchCount;
 
     public SettingsForm(AppSettings settings, AccountService account, PlacesService places, FigureService figures, PropVariants variants, Icon? icon)
     {
@@ -416,17 +416,17 @@ internal sealed class SettingsForm : Form
 
     async Task Search(string query, bool emergency)
     {
-        var mine = ++_search;
+        var mine = ++_searchCount;
         Say(_vetMessage, null);
         List<Vet> found;
         try { found = await VetSearch.Search(_account.Api, query, emergency); }
         catch (ApiError e)
         {
-            if (mine == _search && !IsDisposed) Say(_vetMessage, e.Message);
+            if (mine == _searchCount && !IsDisposed) Say(_vetMessage, e.Message);
             return;
         }
         // A later search or a closed window makes this answer stale.
-        if (mine != _search || IsDisposed) return;
+        if (mine != _searchCount || IsDisposed) return;
         _built.Remove(_vets);
         Fill(_vets, "", block => VetRows(block, found));
         if (found.Count == 0) Say(_vetMessage, "Nichts gefunden.");

@@ -7,13 +7,11 @@ using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using Microsoft.Win32;
 using Tierfamilie.Core.Account;
-using Tierfamilie.Core.Art;
 using Tierfamilie.Core.Engine;
 using Tierfamilie.Core.Model;
 using Tierfamilie.Desktop;
 using Tierfamilie.Native;
 using Tierfamilie.Willkommen;
-using WpfWindow = System.Windows.Window;
 using WpfWindowState = System.Windows.WindowState;
 
 namespace Tierfamilie.UI;
@@ -70,7 +68,7 @@ internal sealed class TrayApp : ApplicationContext
         _settings = AppSettings.Load();
         _stage = new Stage(_settings);
         _ui = SynchronizationContext.Current;
-        var places = null as PlacesService;
+        PlacesService? places = null;
         _account = new AccountService(new Api(Version), new ProtectedTokenStore(), _settings,
             id => places?.IsHere(id) != true ? null : StateOf(id))
             { DeviceName = _settings.DeviceName ?? ComputerName() };
@@ -175,7 +173,7 @@ internal sealed class TrayApp : ApplicationContext
         SystemEvents.SessionSwitch += OnSessionSwitch;
     }
 
-    private void OnUi(System.Action a)
+    private void OnUi(Action a)
     {
         // Events raised off the window thread are posted to it. Without a context captured at
         // construction, the action runs on the caller's thread.
@@ -343,7 +341,7 @@ internal sealed class TrayApp : ApplicationContext
     }
 
     private readonly HashSet<string> _reporting =
-        new(System.StringComparer.Ordinal);
+        new(StringComparer.Ordinal);
 
     #region Who is home between sessions
 

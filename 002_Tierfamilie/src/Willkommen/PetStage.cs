@@ -30,8 +30,7 @@ internal sealed class PetStage : FrameworkElement
     private const double DoneFlap = 318;
     /// <summary>
     /// Must equal the length of TravelPath's cycle, whose last segment ends at u = 9 and holds
-    /// until 10.5. PixelHeart also subtracts this value as its horizontal offset, so changing it
-    /// moves the hearts.
+    /// until 10.5.
     /// </summary>
     private const double Period = 10.5;         // eine Runde durch die Öffnung alle 10,5 s
 
@@ -64,7 +63,7 @@ internal sealed class PetStage : FrameworkElement
     private bool _animate = true;
 
     // Wird ausgelöst, wenn sich die Klappe hinter dem letzten Tier geschlossen hat.
-    public event System.Action? DoneFinished;
+    public event Action? DoneFinished;
 
     private static double Clock => Environment.TickCount64 / 1000.0;
     /// <summary>
@@ -91,9 +90,9 @@ internal sealed class PetStage : FrameworkElement
         {
             if (places.ContainsKey(a.Id)) continue;
             a.Leaving = true; a.IntoFlap = false; a.Pace = null;
-            // Leaving pets exit on the nearer side; 210 is the stage's centre (W / 2). They move
+            // Leaving pets exit on the nearer side; W / 2 (210) is the stage's centre. They move
             // off to 130 units beyond the edge, then are removed.
-            a.Target = a.X < 210 ? -Out : W + Out;
+            a.Target = a.X < W / 2 ? -Out : W + Out;
         }
 
         int into = 0;
@@ -110,7 +109,7 @@ internal sealed class PetStage : FrameworkElement
                 // ist es auf der Begrüßungsseite ein Hund), läuft es von der Seite herein.
                 actor = new Actor(pet)
                 {
-                    X = walksIn ? (place.X < 210 || page == OnboardingPage.Welcome ? -Out : W + Out) : place.X,
+                    X = walksIn ? (place.X < W / 2 || page == OnboardingPage.Welcome ? -Out : W + Out) : place.X,
                     Since = Clock,
                 };
                 actor.CheerOnArrival = page == OnboardingPage.Pets;
@@ -188,7 +187,7 @@ internal sealed class PetStage : FrameworkElement
                 // 294.
                 double step = n <= 1 ? 0 : Math.Min(84.0, 300.0 / (n - 1));
                 for (int i = 0; i < n; i++)
-                    d[cast[i].Id] = new Place(210 + (i - (n - 1) / 2.0) * step,
+                    d[cast[i].Id] = new Place(W / 2 + (i - (n - 1) / 2.0) * step,
                         page == OnboardingPage.Autostart ? AnimKind.Sleep : AnimKind.Idle);
                 break;
         }
@@ -290,7 +289,7 @@ internal sealed class PetStage : FrameworkElement
             a.X = a.Target;
             if (a.Leaving) { _actors.Remove(a); continue; }
             // Arrival is handled here. A pacing pet that has rested for 1.3 s then turns toward
-            // the other end of its Pace (A when it stands within 1 unit of A, else B).
+            // the other end of its Pace (B when it stands within 1 unit of A, else A).
             if (a.Walking)
             {
                 a.Walking = false; a.Since = now;
@@ -372,8 +371,8 @@ internal sealed class PetStage : FrameworkElement
     {
         phaseT = 0;
         if (_animate && T < 1.4) return "closed";
-        // Example: at T = 13.4, u = (13.4 − 1.4) % 10.5 = 1.5, halfway through the walk from Home
-        // (212) toward the flap (362).
+        // Example: at T = 13.4, u = (13.4 − 1.4) % 10.5 = 1.5, a quarter of the way through the
+        // walk from Home (212) toward the flap (362).
         double u = TravelU;
         // Mara reaches the flap at u = 3 and is fully faded by 3.5. She reappears from 6.5 and is
         // fully visible at 7. Each window opens 0.4 s or 0.25 s before that and stays open a
@@ -414,7 +413,7 @@ internal sealed class PetStage : FrameworkElement
         double x = (p.X - _ox) / _s, y = (p.Y - _oy) / _s;
         // The grab area is ±44 units horizontally and y between 318 and 476. Mara is not clickable
         // while faded inside the flap.
-        return _actors.Where(a => !a.Leaving && a.Alpha > 0.5 && !(MaraTravels(a) && TravelPath(TravelU).Alpha < 0.5) && Math.Abs(DrawX(a) - x) < 44 && y > DoneFlap && y < Floor + 8)
+        return _actors.Where(a => !a.Leaving && a.Alpha > 0.5 && !(MaraTravels(a) && TravelPath(TravelU).Alpha < 0.5) && Math.Abs(DrawX(a) - x) < 44 && y > 318 && y < Floor + 8)
             .OrderBy(a => Math.Abs(DrawX(a) - x)).FirstOrDefault();
     }
 
@@ -429,8 +428,8 @@ internal sealed class PetStage : FrameworkElement
     // ---- Malen ----
 
     private Brush B(string key) => TryFindResource(key) as Brush ?? Brushes.Transparent;
-    private Color C(string key) => (TryFindResource(key) as System.Windows.Media.SolidColorBrush)?.Color
-        ?? System.Windows.Media.Colors.Transparent;
+    private Color C(string key) => (TryFindResource(key) as SolidColorBrush)?.Color
+        ?? Colors.Transparent;
 
     // Eine Skizzenzelle in Pixeln: die Bühne rechnet in Design-Einheiten, also wird jeder
     // Pixelblock auf ganze Gerätepixel geschnappt.
@@ -468,13 +467,13 @@ internal sealed class PetStage : FrameworkElement
         {
             case OnboardingPage.Travel:
                 Devices(dc);
-                Flap(dc, TravelFlap, TravelFlapPhase(out var scanPhase), scanPhase);
+                Flap(dc, TravelFlap, TravelFlapPhase(out var travelT), travelT);
                 break;
             case OnboardingPage.Care:
                 Cards(dc);
                 break;
             case OnboardingPage.Done:
-                Flap(dc, DoneFlap, DonePhase(out var donePhase), donePhase);
+                Flap(dc, DoneFlap, DonePhase(out var doneT), doneT);
                 break;
         }
 
@@ -609,8 +608,8 @@ internal sealed class PetStage : FrameworkElement
     {
         var fill = B("Tf.Coral");
         dc.DrawEllipse(fill, null, P(x, y + 4), 7 * _s, 6 * _s);
-        foreach (var (dxx, dyy) in new[] { (-8.0, -5.0), (-3.0, -10.0), (3.0, -10.0), (8.0, -5.0) })
-            dc.DrawEllipse(fill, null, P(x + dxx, y + dyy), 2.6 * _s, 3.2 * _s);
+        foreach (var (dx, dy) in new[] { (-8.0, -5.0), (-3.0, -10.0), (3.0, -10.0), (8.0, -5.0) })
+            dc.DrawEllipse(fill, null, P(x + dx, y + dy), 2.6 * _s, 3.2 * _s);
     }
 
     // Die Karten, einzeln eingeblendet, je 0,55 s versetzt. Icons sind Segoe MDL2 Assets,
@@ -620,20 +619,20 @@ internal sealed class PetStage : FrameworkElement
         var cards = OnboardingTexts.CareCards;
         // One icon per card, chosen by index.
         var icons = new[] { "\uE95E", "\uE717" };
-        string iconFont = (TryFindResource("Tf.IconFont") as System.Windows.Media.FontFamily)?.Source
+        string iconFont = (TryFindResource("Tf.IconFont") as FontFamily)?.Source
             ?? "Segoe MDL2 Assets";
         for (int i = 0; i < cards.Count; i++)
         {
             // Card i starts 0.4 + 0.55·i s into the page and fades in over 0.45 s while sliding up
             // 18 units.
-            double local = 0.4 + i * 0.55;
-            double t = _animate ? Math.Clamp((T - local) / 0.45, 0, 1) : 1;
+            double start = 0.4 + i * 0.55;
+            double t = _animate ? Math.Clamp((T - start) / 0.45, 0, 1) : 1;
             if (t <= 0) continue;
             double ease = 1 - Math.Pow(1 - t, 3);             // ease-out cubic
             double drift = _animate ? Math.Sin((T + i) * 1.6) * 3 : 0;
             double x = 196 + i * 30, y = 150 + i * 84 + (1 - ease) * 18 + drift;
             dc.PushOpacity(ease);
-            dc.DrawRoundedRectangle(new System.Windows.Media.SolidColorBrush(
+            dc.DrawRoundedRectangle(new SolidColorBrush(
                     Color.FromArgb(26, 0, 0, 0)), null, Box(x + 2, y + 5, 176, 60), 16 * _s, 16 * _s);
             dc.DrawRoundedRectangle(B("Tf.Surface"), new Pen(B("Tf.Line"), 1), Box(x, y, 176, 60),
                 16 * _s, 16 * _s);
@@ -669,10 +668,10 @@ internal sealed class PetStage : FrameworkElement
 
         var txt = new FormattedText(text, System.Globalization.CultureInfo.GetCultureInfo("de-DE"),
             FlowDirection.LeftToRight, Face("Segoe UI Variable Text, Segoe UI", true), 15 * _s,
-            new System.Windows.Media.SolidColorBrush(Color.FromRgb(58, 40, 30)), _dpi);
+            new SolidColorBrush(Color.FromRgb(58, 40, 30)), _dpi);
         // On a light sign (red above 200) the fixed dark brown text is drawn. The width was
         // measured with the same text, font and size, so it still fits.
-        if (TryFindResource("Tf.Honey") is System.Windows.Media.SolidColorBrush bg && bg.Color.R > 200)
+        if (TryFindResource("Tf.Honey") is SolidColorBrush bg && bg.Color.R > 200)
             ft = txt;   // helles Schild: dunkler Text
         dc.DrawText(ft, new Point(_ox + cx * _s - ft.Width / 2, _oy + (y + h / 2) * _s - ft.Height / 2));
     }
@@ -687,12 +686,12 @@ internal sealed class PetStage : FrameworkElement
         for (int r = 0; r < map.Length; r++)
             for (int c = 0; c < map[r].Length; c++)
                 if (map[r][c] == 'X')
-                    dc.DrawRectangle(fill, null, Box(x - Period + c * 3, y + r * 3, 3, 3));
+                    dc.DrawRectangle(fill, null, Box(x - 10.5 + c * 3, y + r * 3, 3, 3));
         dc.Pop();
     }
 
     private static Typeface Face(string family, bool bold)
-        => new(new System.Windows.Media.FontFamily(family), FontStyles.Normal,
+        => new(new FontFamily(family), FontStyles.Normal,
             bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal);
 
     private FormattedText Formatted(string text, string family, double size, string brush, bool bold)

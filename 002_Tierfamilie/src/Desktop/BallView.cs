@@ -39,7 +39,7 @@ internal sealed class BallView : IDisposable
         if (frames.Count > 0)
         {
             idx = Ball.Frame(frames.Count);
-            bmp = SpriteLibrary.Native(frames[idx]).Item1;
+            bmp = SpriteLibrary.Native(frames[idx]).normal;
         }
         else
         {
@@ -48,8 +48,8 @@ internal sealed class BallView : IDisposable
             idx = 100 + (int)Ball.Picture;
             bmp = GlyphBitmaps.Get(Ball.Picture);
         }
-        int w = (int)Math.Round(((Image)bmp).Width * s);
-        int h = (int)Math.Round(((Image)bmp).Height * s);
+        int w = (int)Math.Round(bmp.Width * s);
+        int h = (int)Math.Round(bmp.Height * s);
         int x = (int)Math.Round(Ball.Pos.X - w / 2.0), y = (int)Math.Round(Ball.Pos.Y - h + s);
 
         // Requiring _visible makes the first render after hiding draw and present again.

@@ -33,16 +33,16 @@ internal sealed class FlapView : IDisposable
         int frame = Math.Min(f.FrameIndex, frames.Count - 1);
 
         // The phase name is part of the key because different phases reuse the same frame indexes.
-        var tuple = (f.PhaseName, frame, w, h);
-        if (tuple == _drawn && _visible)
+        var key = (f.PhaseName, frame, w, h);
+        if (key == _drawn && _visible)
         {
             Window.MoveTo((int)Math.Round(p.X), (int)Math.Round(p.Y));
             return;
         }
-        _drawn = tuple;
+        _drawn = key;
 
         using (var g = Window.Surface(w, h).Begin())
-            g.DrawImage(SpriteLibrary.Native(frames[frame]).Item1, new RectangleF(0, 0, w, h));
+            g.DrawImage(SpriteLibrary.Native(frames[frame]).normal, new RectangleF(0, 0, w, h));
         Window.Present((int)Math.Round(p.X), (int)Math.Round(p.Y));
         if (!_visible) { Window.SetVisible(_visible = true); Window.PlaceFront(); }
     }

@@ -64,20 +64,20 @@ internal sealed class PropView : IDisposable
         // With no frames the surface is still taken and presented, but nothing is drawn on it.
         int frame = frames.Count == 0 ? -1 : Prop.FrameIndex(frames.Count);
 
-        var tuple = (frame, dirty, w, h);
-        if (tuple == _drawn)
+        var key = (frame, dirty, w, h);
+        if (key == _drawn)
         {
             Window.MoveTo((int)p.X, (int)p.Y);
             return;
         }
-        _drawn = tuple;
+        _drawn = key;
 
         using (var g = Window.Surface(w, h).Begin())
         {
             if (frame >= 0)
             {
                 var f = frames[frame];
-                g.DrawImage(SpriteLibrary.Native(f).Item1, new RectangleF(0, 0, w, h));
+                g.DrawImage(SpriteLibrary.Native(f).normal, new RectangleF(0, 0, w, h));
                 // The dirt is laid over the frame in the frame's own pixel units, scaled to the
                 // window.
                 if (Prop.Kind == PropKind.Litter && dirty > 0) DrawDirt(g, dirty, f.Image.Width, f.Image.Height, w);

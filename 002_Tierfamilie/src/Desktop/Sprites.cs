@@ -60,7 +60,7 @@ internal sealed class SpriteLibrary
         return cached;
     }
 
-    public SpriteSet For(global::Tierfamilie.Core.Model.CatProfile p)
+    public SpriteSet For(CatProfile p)
     {
         // A claimed figure wins over the folder art. Its texture is shared by every copy of that
         // cat, loaded once and cached like everything else here.
@@ -78,11 +78,11 @@ internal sealed class SpriteLibrary
         // Family fallback: a custom cat follows its parent's art.
         if (p.Breed is { } b && Strips(b).Count > 0) return new SpriteSet(Strips(b), b);
         // Then the closest default by pattern and coat colour.
-        var family = (p.IsDog ? CatProfile.DefaultDogs : CatProfile.Defaults)
+        var closest = (p.IsDog ? CatProfile.DefaultDogs : CatProfile.Defaults)
             .OrderBy(d => (d.Appearance.Pattern == p.Appearance.Pattern ? 0 : 60) + ColorDistance(d.Appearance.Base, p.Appearance.Base))
             .Select(d => d.Id).FirstOrDefault(id => Strips(id).Count > 0);
         // When no default has art, the set is empty but keeps the cat's own id.
-        return family is null ? new SpriteSet(new(), p.Id) : new SpriteSet(Strips(family), family);
+        return closest is null ? new SpriteSet(new(), p.Id) : new SpriteSet(Strips(closest), closest);
     }
 
     private static double ColorDistance(string a, string b)

@@ -49,8 +49,8 @@ internal sealed class WindowTracker
         if (top == nint.Zero) return null;
         // GA_ROOT maps a focused child window to its top-level window, so the id matches those
         // from Windows().
-        var owner = Win32.GetAncestor(top, GA_ROOT);
-        return (owner != nint.Zero ? owner : top).ToInt64();
+        var root = Win32.GetAncestor(top, GA_ROOT);
+        return (root != nint.Zero ? root : top).ToInt64();
     }
 
     private static readonly HashSet<string> IgnoredClasses = new()

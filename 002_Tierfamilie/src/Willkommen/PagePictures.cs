@@ -78,9 +78,8 @@ internal static class PagePictures
         flow.Email = "du@example.com";
         await flow.Next();
         await Shoot("code");
-        // This equals PreviewServer.WrongCode, so verify answers 400 and the error state is on
-        // screen.
-        flow.Code = "000000";
+        // PreviewServer.WrongCode makes verify answer 400, so the error state is on screen.
+        flow.Code = PreviewServer.WrongCode;
         await flow.Next();
         await Shoot("code-falsch");
 

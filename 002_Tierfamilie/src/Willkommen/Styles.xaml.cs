@@ -192,7 +192,7 @@ internal static class Theme
             // System colours, nothing hardcoded — the whole point of high-contrast mode is that
             // the user's forced palette wins, warmth included.
             var window = SystemColors.WindowColor;
-            var cat = SystemColors.WindowTextColor;
+            var text = SystemColors.WindowTextColor;
             // Every background-like key gets the window colour and every foreground-like key the
             // text colour, so any pairing keeps the user's contrast.
             foreach (var key in new[] { "Tf.Background", "Tf.Window", "Tf.Surface", "Tf.SurfaceAlt",
@@ -200,7 +200,7 @@ internal static class Theme
                 Set(r, key, window);
             foreach (var key in new[] { "Tf.Ink", "Tf.InkSoft", "Tf.Line", "Tf.Error", "Tf.Focus",
                                         "Tf.Track", "Tf.Honey", "Tf.Leaf" })
-                Set(r, key, cat);
+                Set(r, key, text);
             // Accent and pressed share Highlight; only hover differs, using HotTrack.
             Set(r, "Tf.Accent", SystemColors.HighlightColor);
             Set(r, "Tf.AccentHover", SystemColors.HotTrackColor);

@@ -184,8 +184,8 @@ public sealed partial class Cat
         // Scaling keeps the throw direction and limits the speed to 2200 * D.
         if (len > cap) vel *= cap / len;
 
-        // A pet held in the Calm mood is always dropped calmly. Any other pet is dropped calmly only 30% of the
-        // time and otherwise flees, annoyed for 12 s.
+        // A pet held in the Calm mood is always dropped calmly. Any other pet is dropped calmly only
+        // 30% of the time and otherwise flees, annoyed for 12 s.
         if (_holdMood == HoldMood.Calm || Rnd.Next() < 0.3)
             JustDropped = true;
         else

@@ -55,8 +55,10 @@ public class SyncTests
         }
         await running;
 
+        var synced = laptop.LastSync;
         laptop.SyncSoon();
-        Assert.True(laptop.Syncing);
+        // Continuations run on other threads here, so a quick answer may end the sync before this line.
+        Assert.True(laptop.Syncing || laptop.LastSync != synced);
         while (laptop.Syncing) await Task.Delay(10);
         await office.Sync();
         Assert.Equal("Mieze", Assert.Single(officeCats.Cats).Name);
